@@ -1,0 +1,9 @@
+using System.Security.Cryptography;
+
+namespace App.Licensing
+{
+    internal interface ICryptoTransformProvider
+    {
+        ICryptoTransform GetCryptoTransform(bool encrypt);
+    }
+}

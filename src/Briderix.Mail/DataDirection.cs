@@ -1,0 +1,8 @@
+namespace Briderix.Mail
+{
+    public enum DataDirection
+    {
+        In,
+        Out
+    }
+}

@@ -1,0 +1,9 @@
+namespace Briderix.Mail
+{
+	internal class EmbeddedLicense
+	{
+		public EmbeddedLicense()
+		{
+		}
+	}
+}

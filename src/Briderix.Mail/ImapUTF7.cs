@@ -1,0 +1,189 @@
+using System;
+using System.Text;
+
+namespace Briderix.Mail
+{
+    public class ImapUTF7 : System.Text.Encoding
+    {
+        private static System.Byte AmpersandByte = 38;
+        private static System.Byte CommaByte = 44;
+        private static System.Byte MinusByte = 45;
+        private static System.Byte SlashByte = 47;
+
+        public ImapUTF7()
+        {
+        }
+
+        private int EncodeSegment(char[] chars, int charIndex, int charCount, System.Byte[] bytes, int byteIndex)
+        {
+            System.Text.UnicodeEncoding unicodeEncoding = new System.Text.UnicodeEncoding(true, false);
+            System.Byte[] buffer = unicodeEncoding.GetBytes(chars, charIndex, charCount);
+            string text = System.Convert.ToBase64String(buffer);
+            text = text.Replace('/', ',');
+            text = text.TrimEnd(new char[] {'='});
+            if (bytes != null)
+            {
+                buffer = System.Text.Encoding.ASCII.GetBytes(text);
+                for (int i = 0; i < text.Length; i++)
+                {
+                    bytes[byteIndex + i] = buffer[i];
+                }
+            }
+            return text.Length;
+        }
+
+        private int DecodeSegment(System.Byte[] bytes, int byteIndex, int byteCount, char[] chars, int charIndex)
+        {
+            int i;
+            for (i = byteIndex; i < byteIndex + byteCount; i++)
+            {
+                if (bytes[i] == ImapUTF7.CommaByte)
+                {
+                    bytes[i] = ImapUTF7.SlashByte;
+                }
+            }
+            string s = System.Text.Encoding.ASCII.GetString(bytes, byteIndex, byteCount);
+            if (s.Length % 4 == 2)
+            {
+                s += "==";
+            }
+            else if (s.Length % 4 == 3)
+            {
+                s += "=";
+            }
+            System.Byte[] decoded = System.Convert.FromBase64String(s);
+            if (chars != null)
+            {
+                System.Text.UnicodeEncoding unicodeEncoding = new System.Text.UnicodeEncoding(true, false);
+                char[] array = unicodeEncoding.GetChars(decoded);
+                for (i = 0; i < array.Length; i++)
+                {
+                    chars[i + charIndex] = array[i];
+                }
+            }
+            return decoded.Length / 2;
+        }
+
+        public override int GetByteCount(char[] chars, int index, int count)
+        {
+            return this.GetBytes(chars, index, count, null, 0);
+        }
+
+        public override int GetBytes(char[] chars, int charIndex, int charCount, System.Byte[] bytes, int byteIndex)
+        {
+            int num = -1;
+            int num2 = 0;
+            for (int i = charIndex; i < charCount + charIndex; i++)
+            {
+                if (chars[i] >= ' ' && chars[i] <= '~')
+                {
+                    if (num != -1)
+                    {
+                        num2 += this.EncodeSegment(chars, num, i - num, bytes, num2);
+                        if (bytes != null)
+                        {
+                            bytes[num2] = ImapUTF7.MinusByte;
+                        }
+                        num2++;
+                        num = -1;
+                    }
+                    if (bytes != null)
+                    {
+                        bytes[num2] = (System.Byte)chars[i];
+                    }
+                    num2++;
+                    if (chars[i] == '&')
+                    {
+                        if (bytes != null)
+                        {
+                            bytes[num2] = ImapUTF7.MinusByte;
+                        }
+                        num2++;
+                    }
+                }
+                else
+                {
+                    if (num == -1)
+                    {
+                        if (bytes != null)
+                        {
+                            bytes[num2] = ImapUTF7.AmpersandByte;
+                        }
+                        num2++;
+                        num = i;
+                    }
+                }
+            }
+            if (num != -1)
+            {
+                num2 += this.EncodeSegment(chars, num, charCount + charIndex - num, bytes, num2);
+                if (bytes != null)
+                {
+                    bytes[num2] = ImapUTF7.MinusByte;
+                }
+                num2++;
+            }
+            return num2;
+        }
+
+        public override int GetCharCount(System.Byte[] bytes, int index, int count)
+        {
+            return this.GetChars(bytes, index, count, null, 0);
+        }
+
+        public override int GetChars(System.Byte[] bytes, int byteIndex, int byteCount, char[] chars, int charIndex)
+        {
+            int num = -1;
+            int num2 = 0;
+            for (int i = byteIndex; i < byteCount + byteIndex; i++)
+            {
+                if (num == -1)
+                {
+                    if (bytes[i] != ImapUTF7.AmpersandByte)
+                    {
+                        if (chars != null)
+                        {
+                            chars[num2] = (char)bytes[i];
+                        }
+                        num2++;
+                    }
+                    else
+                    {
+                        if (bytes[i + 1] == ImapUTF7.MinusByte)
+                        {
+                            if (chars != null)
+                            {
+                                chars[num2] = '&';
+                            }
+                            num2++;
+                            i++;
+                        }
+                        else
+                        {
+                            num = i + 1;
+                        }
+                    }
+                }
+                else
+                {
+                    if (bytes[i] == ImapUTF7.MinusByte)
+                    {
+                        num2 += this.DecodeSegment(bytes, num, i - num, chars, num2);
+                        num = -1;
+                    }
+                }
+            }
+            return num2;
+        }
+
+        public override int GetMaxByteCount(int charCount)
+        {
+            return (int)((double)1 + (double)(charCount) * 3.5);
+        }
+
+        public override int GetMaxCharCount(int byteCount)
+        {
+            return byteCount;
+        }
+    }
+}

@@ -1,0 +1,4 @@
+namespace Briderix.Mail
+{
+    public delegate void ReadAsyncCompleted(TcpBase tcp, Data data, object state);
+}

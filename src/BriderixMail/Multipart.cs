@@ -1,0 +1,168 @@
+using System;
+using System.Text;
+using System.Collections.Generic;
+using System.IO;
+using Briderix.Mail;
+
+namespace ImapCommands
+{
+    internal class MultipartStream : ForwardingStream
+    {
+        private enum WriteState
+        {
+            FirstPartBoundary,
+            PartBoundary,
+            Crlf
+        }
+
+        private Multipart multipart;
+        private List<Stream> streamList;
+        private DelimiterStream stream;
+        private WriteState writeState;
+
+        public MultipartStream(Multipart part)
+        {
+            this.multipart = part;
+            MemoryStream ms = new MemoryStream();
+            this.stream = new DelimiterStream(ms, FirstPartBoundary);
+            this.writeState = WriteState.FirstPartBoundary;
+        }
+
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            if (this.streamList == null)
+            {
+                this.streamList = new List<Stream>();
+                if (!string.IsNullOrEmpty(multipart.Parts.Text))
+                    this.streamList.Add(new MemoryStream(Encoding.ASCII.GetBytes(multipart.Parts.Text)));
+                foreach (Part p in multipart.Parts)
+                {
+                    this.streamList.Add(CreateBoundaryStream(false));
+                    this.streamList.Add(p.GetEncodingStream());
+                }
+                if (multipart.Parts.Count > 0)
+                    this.streamList.Add(CreateBoundaryStream(true));
+            }
+
+            int received = 0;
+            while (count > received && streamList.Count > 0)
+            {
+                int rec = this.streamList[0].Read(buffer, offset + received, count - received);
+                received += rec;
+                this.streamPosition += rec;
+                if (rec == 0)
+                {
+                    this.streamList[0].Close();
+                    this.streamList.RemoveAt(0);
+                }
+            }
+
+            return received;
+        }
+
+        internal MemoryStream CreateBoundaryStream(bool isLast)
+        {
+            MemoryStream ms = new MemoryStream();
+            byte[] partBoundary = PartBoundary;
+            ms.Write(partBoundary, 0, partBoundary.Length);
+            if (isLast)
+                ms.Write(new byte[] { 45, 45 }, 0, 2);
+            ms.Write(MimeConstants.CrLfBytes, 0, 2);
+            ms.Position = 0;
+            return ms;
+        }
+
+        private byte[] FirstPartBoundary
+        {
+            get
+            {
+                string b = "--" + multipart.ContentType.Boundary;
+                return Encoding.ASCII.GetBytes(b);
+            }
+        }
+
+        private byte[] PartBoundary
+        {
+            get
+            {
+                string b = "\r\n--" + multipart.ContentType.Boundary;
+                return Encoding.ASCII.GetBytes(b);
+            }
+        }
+
+        private byte[] EndPartBoundary
+        {
+            get
+            {
+                string b = "\r\n--" + multipart.ContentType.Boundary + "--";
+                return Encoding.ASCII.GetBytes(b);
+            }
+        }
+
+        public override void Write(byte[] buffer, int offset, int count)
+        {
+            if (this.stream == null) return;
+            this.streamPosition += count;
+            while (count > 0)
+            {
+                int written = this.stream.WriteToLimit(buffer, offset, count);
+                offset += written;
+                count -= written;
+                if (!this.stream.CanWrite)
+                {
+                    switch (writeState)
+                    {
+                        case WriteState.FirstPartBoundary:
+                            multipart.Parts.Text = Encoding.ASCII.GetString((this.stream.innerStream as MemoryStream).ToArray()).TrimEnd();
+                            this.stream = new DelimiterStream(new MemoryStream(), MimeConstants.CrLfBytes);
+                            this.writeState = WriteState.Crlf;
+                            break;
+                        case WriteState.Crlf:
+                            if ((this.stream.innerStream as MemoryStream).Length == 0)
+                            {
+                                if (multipart.ContentType.MediaType.Equals("multipart/signed", StringComparison.OrdinalIgnoreCase) && multipart.Parts.Count == 0)
+                                    this.stream = new DelimiterStream(new PartStream(true), PartBoundary);
+                                else
+                                    this.stream = new DelimiterStream(new PartStream(false), PartBoundary);
+                                this.writeState = WriteState.PartBoundary;
+                            }
+                            else
+                                if ((this.stream.innerStream as MemoryStream).ToArray()[0] == 45)
+                                {
+                                    this.stream = null;
+                                    return;
+                                }
+                                else
+                                {
+                                    multipart.Parts.Add(new Textpart(Encoding.ASCII.GetString((this.stream.innerStream as MemoryStream).ToArray())));
+                                    return;
+                                }
+                            break;
+                        case WriteState.PartBoundary:
+                            PartStream wos = this.stream.innerStream as PartStream;
+                            wos.Flush();
+                            wos.Close();
+                            Part p = wos.GetPart();
+                            multipart.Parts.Add(p);
+                            this.stream = new DelimiterStream(new MemoryStream(), MimeConstants.CrLfBytes);
+                            this.writeState = WriteState.Crlf;
+                            break;
+                    }
+                }
+            }
+        }
+
+        public override void Flush()
+        {
+            if (this.writeState == WriteState.PartBoundary)
+            {
+                PartStream wos = this.stream.innerStream as PartStream;
+                wos.Flush();
+                wos.Close();
+                Part p = wos.GetPart();
+                if (p != null)
+                    multipart.Parts.Add(p);
+            }
+        }
+    }
+}

@@ -1,0 +1,4 @@
+namespace ImapCommands
+{
+    internal delegate void SlaveCallback(DnsResolver slave, object state);
+}

@@ -1,0 +1,82 @@
+using System;
+using System.IO;
+using System.Text;
+
+using Briderix.Mail;
+
+namespace ImapCommands {
+
+	internal class MultipartAttachmentStream : ForwardingStream {
+		private WriteState writeState = WriteState.Text;
+		private DelimiterStream delimiterStream;
+		private MultipartContent multipart;
+		
+		public MultipartAttachmentStream (MultipartContent content) {
+			multipart = content;
+		}
+		
+		public override int Read (byte[] buffer, int offset, int count) {
+			throw new NotSupportedException ();
+		}
+		
+		public override void Write (byte[] buffer, int offset, int count) {
+			if (delimiterStream == null) {
+				writeState = WriteState.Text;
+				Textpart part = new Textpart (null);
+				multipart.Add (part);
+				delimiterStream = new DelimiterStream (part.GetContentEncodingStream (), MimeConstants.BeginPrefixBytes);
+				delimiterStream.WriteToLimit (MimeConstants.CrLfBytes, 0, 2);
+			}
+			while (count > 0) {
+				int offsetBytes = delimiterStream.WriteToLimit (buffer, offset, count);
+				offset += offsetBytes;
+				count -= offsetBytes;
+				if (!delimiterStream.CanWrite) {
+					switch (writeState) {
+						case WriteState.Text:
+							delimiterStream.Flush();
+							if (delimiterStream.innerStream is ResourceStream) {
+								Textpart part = (delimiterStream.innerStream as ResourceStream).resource as Textpart;
+								if (part.Content.Length > 2 && part.Content.StartsWith (MimeConstants.CrLf)) {
+									part.Content = part.Content.Substring (2);
+								}
+							}
+							delimiterStream = new DelimiterStream (new MemoryStream (), MimeConstants.CrLfBytes);
+							writeState = WriteState.FileName;
+							break;
+						case WriteState.FileName:
+							string str = Encoding.ASCII.GetString ((delimiterStream.innerStream as MemoryStream).ToArray ());
+							HeaderDictionary header = new HeaderDictionary ();
+							header.ContentDisposition = new ContentDisposition ("attachment");
+							header.ContentDisposition.FileName = str.Substring (4).Trim ();
+							header.TransferEncoding = TransferEncoding.Uuencode;
+							Attachment attachment = new Attachment (header);
+							multipart.Add (attachment);
+							attachment.TransferEncoding = TransferEncoding.Uuencode;
+							delimiterStream = new DelimiterStream (attachment.GetContentEncodingStream(), MimeConstants.UuEndBytes);
+							writeState = WriteState.FileBody;
+							break;
+						case WriteState.FileBody:
+							delimiterStream.Flush ();
+							delimiterStream.Close ();
+							delimiterStream = new DelimiterStream (new MemoryStream (), MimeConstants.BeginPrefixBytes);
+							writeState = WriteState.Text;
+							break;
+					}
+				}				
+			}
+		}
+
+		public override void Flush () {
+			if (delimiterStream != null) {
+				delimiterStream.Flush ();
+			}
+		}
+
+		private enum WriteState {
+			Text,
+			FileName,
+			FileBody
+		}
+	}
+}
