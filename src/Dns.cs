@@ -97,7 +97,7 @@ namespace ImapCommands
         
         internal override void Execute2(ComponentBase.WorkItem handler)
         {
-            (handler.worker as SlaveCallback)(new DnsResolver(this, handler.state[0] as Briderix.Mail.IPEndPoint), handler.state[1]);
+            (handler.callback as SlaveCallback)(new DnsResolver(this, handler.arguments[0] as Briderix.Mail.IPEndPoint), handler.arguments[1]);
         }
     }
 }

@@ -66,7 +66,7 @@ namespace Briderix.Mail
 
 		internal override void Execute2(WorkItem asyncTask)
 		{
-			(asyncTask.bv as WaitCallback).Invoke(asyncTask.bu[0]);
+			(asyncTask.callback as WaitCallback).Invoke(asyncTask.arguments[0]);
 		}
 	}
 

@@ -11,7 +11,7 @@ namespace Briderix.Mail
     /// </summary>
     [Serializable]
     [TypeConverter(typeof(ExpandableObjectConverter))]
-    public class MailSecurity : Briderix.ClientSecurity
+    public class MailSecurity : ClientSecurity
     {
         private Encrypt encrypt;
 

@@ -14,7 +14,7 @@ namespace Briderix.Mail
     /// Defines a mail session.
     /// </summary>
     [Serializable]
-    public class MailSession : Briderix.AuthenticatedSession, ICloneable
+    public class MailSession : AuthenticatedSession, ICloneable
     {
         public MailSession()
         {
