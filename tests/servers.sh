@@ -51,6 +51,6 @@ case "${1:-}" in
 	test)
 		start || { stop; exit 1; }
 		trap stop EXIT
-		dotnet test "$here/Briderix.Mail.Tests" ;;
+		env -u DISPLAY dotnet test "$here/Briderix.Mail.Tests" ;;
 	*) echo "usage: $0 start|stop|test" >&2; exit 2 ;;
 esac
