@@ -350,7 +350,7 @@ namespace Briderix.Mail
 						foreach (LinkedResource lr in view.LinkedResources)
 						{
 							MemoryStream ms = new MemoryStream();
-							kb(lr.ContentStream, ms);
+							CopyTo(lr.ContentStream, ms);
 							Resource r = new Resource(ms.ToArray());
 							r.ContentId = lr.ContentId;
 							r.ContentType = new ContentType(lr.ContentType.ToString());
@@ -370,7 +370,7 @@ namespace Briderix.Mail
 			{
 				using (MemoryStream content = new MemoryStream())
 				{
-					kb(file.ContentStream, content);
+					CopyTo(file.ContentStream, content);
 					file.ContentStream.Position = 0;
 					Attachment attachment = new Attachment(content.ToArray(), file.Name);
 					attachment.TransferEncoding = ConvertTransferEncoding(file.TransferEncoding);
@@ -409,7 +409,7 @@ namespace Briderix.Mail
 		private Resource CreateViewPart(AlternateView view)
 		{
 			MemoryStream data = new MemoryStream();
-			kb(view.ContentStream, data);
+			CopyTo(view.ContentStream, data);
 			Resource part;
 			System.Text.Encoding encoding = System.Text.Encoding.ASCII;
 			if (!String.IsNullOrEmpty(view.ContentType.CharSet))
@@ -482,7 +482,7 @@ namespace Briderix.Mail
 		public void Open(Stream encodedStream)
 		{
 			using (Stream entityBody = this.GetEncodingStream())
-				Part.kb(encodedStream, entityBody);
+				Part.CopyTo(encodedStream, entityBody);
 		}
 
 		/// <summary>
@@ -506,7 +506,7 @@ namespace Briderix.Mail
 		public void Save(Stream encodedStream)
 		{
 			using (Stream entityBody = this.GetEncodingStream())
-				kb(entityBody, encodedStream);
+				CopyTo(entityBody, encodedStream);
 		}
 
 		/// <summary>
@@ -596,9 +596,9 @@ namespace Briderix.Mail
 					byte[] signature = (Parts[1] as Attachment).ContentToArray();
 
 					// get the signed content
-					if (Parts[0].jz == null)
-						Parts[0].jz = new MemoryStream(Parts[0].ToArray(true));
-					byte[] signedContent = Parts[0].jz.ToArray();
+					if (Parts[0].RawData == null)
+						Parts[0].RawData = new MemoryStream(Parts[0].ToArray(true));
+					byte[] signedContent = Parts[0].RawData.ToArray();
 
 					// decode verify
 					ContentInfo contentInfo = new ContentInfo(signedContent);
@@ -933,7 +933,7 @@ namespace Briderix.Mail
 			if (detached)
 			{
 				Attachment signature = new Attachment(digitalSignature, "smime.p7s");
-				kq("multipart/signed");
+				SetContentType("multipart/signed");
 				ContentType.Parameters.Add("protocol", "application/pkcs7-signature");
 
 				if (digestAlgorithm == DigestAlgorithm.Md5)
@@ -1247,7 +1247,7 @@ namespace Briderix.Mail
 		public override object Clone()
 		{
 			MailMessage clone = new MailMessage(Headers.Copy());
-			clone.kp(this);
+			clone.CopyMultipartFrom(this);
 			return clone;
 		}
 

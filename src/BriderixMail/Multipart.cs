@@ -166,3 +166,129 @@ namespace ImapCommands
         }
     }
 }
+
+namespace Briderix.Mail
+{
+    using ImapCommands;
+
+    public class Multipart : Part
+    {
+        public const string Mixed = "multipart/mixed";
+        public const string Alternative = "multipart/alternative";
+        public const string Related = "multipart/related";
+
+        public Multipart() : this(Mixed) { }
+
+        public Multipart(string mediaType)
+        {
+            this.Parts = new MultipartContent();
+            SetContentType(mediaType);
+        }
+
+        public Multipart(string text, string html, FileInfo[] htmlResources) : this(Mixed)
+        {
+            if (html == null)
+            {
+                this.Parts.Add(new Textpart(text));
+                return;
+            }
+            Multipart alternative = new Multipart(Alternative);
+            alternative.Parts.Add(new Textpart(text));
+            this.Parts.Add(alternative);
+            if (htmlResources == null || htmlResources.Length == 0)
+            {
+                alternative.Parts.Add(new Htmlpart(html));
+                return;
+            }
+            Multipart related = new Multipart(Related);
+            related.Parts.Add(new Htmlpart(html));
+            foreach (FileInfo file in htmlResources)
+                related.Parts.Add(new Resource(File.ReadAllBytes(file.FullName), file.Name) { ContentId = "<" + file.Name + ">" });
+            alternative.Parts.Add(related);
+        }
+
+        internal Multipart(HeaderDictionary headers) : base(headers)
+        {
+            this.Parts = new MultipartContent();
+        }
+
+        public MultipartContent Parts { get; set; }
+
+        public string Text
+        {
+            get
+            {
+                foreach (Part part in this.Parts.Filter(typeof(Textpart), true, false))
+                    return (part as Textpart).Content;
+                return string.Empty;
+            }
+            set
+            {
+                foreach (Part part in this.Parts.Filter(typeof(Textpart), true, false))
+                {
+                    (part as Textpart).Content = value;
+                    return;
+                }
+                this.Parts.Add(new Textpart(value));
+            }
+        }
+
+        public PartCollection<Attachment> Attachments
+        {
+            get { return new PartCollection<Attachment>(this.Parts); }
+        }
+
+        public void SetContentType(string mediaType)
+        {
+            this.ContentType = new ContentType(mediaType);
+            this.ContentType.Boundary = "=_Part_" + Guid.NewGuid().ToString("N");
+        }
+
+        internal void CopyMultipartFrom(Multipart source)
+        {
+            this.Parts = source.Parts.Clone() as MultipartContent;
+            CopyTo(source);
+        }
+
+        public override long Length
+        {
+            get
+            {
+                long boundary = (ContentType == null || ContentType.Boundary == null) ? 0 : ContentType.Boundary.Length + 6;
+                long length = Headers.Length + this.Parts.Text.Length + boundary + 2;
+                foreach (Part part in this.Parts)
+                    length += part.Length + boundary;
+                return length;
+            }
+        }
+
+        public override Stream GetContentEncodingStream()
+        {
+            return new MultipartStream(this);
+        }
+
+        public override object Clone()
+        {
+            Multipart clone = new Multipart(Headers.Copy());
+            clone.CopyMultipartFrom(this);
+            return clone;
+        }
+
+        public override void Clear()
+        {
+            this.Parts.Clear();
+            this.Parts.Text = string.Empty;
+            base.Clear();
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                foreach (Part part in this.Parts)
+                    part.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+    }
+}

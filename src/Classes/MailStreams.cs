@@ -45,6 +45,7 @@ namespace ImapCommands
 		{
 			string str = HeaderStream.EncodeHeaderValue(hf, Headers.Encoding);
 			StreamWriter writer = new StreamWriter(dest, Encoding.ASCII);
+			writer.NewLine = MimeConstants.CrLf;
 			int max = MailMessage.MaxEncodedLineLength;
 
 			while (str.Length != 0) {

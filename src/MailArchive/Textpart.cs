@@ -106,6 +106,7 @@ namespace Briderix.Mail
                     int max = MailMessage.MaxEncodedLineLength;
                     MemoryStream ms = new MemoryStream();
                     StreamWriter writer = new StreamWriter(ms, this.Encoding);
+                    writer.NewLine = "\r\n";
                     StringReader reader = new StringReader(this.Content);
                     List<string> lines = new List<string>();
                     string eachLine = reader.ReadLine();

@@ -24,8 +24,8 @@ namespace Briderix.Mail.Tests
         [Fact]
         public void LicensedClassesRefuseWithoutALicence()
         {
-            Func<object>[] constructors = { () => new ImapCommands.DnsClient() };
-            Type[] types = { typeof(ImapCommands.DnsClient) };
+            Func<object>[] constructors = { () => new ImapCommands.DnsClient(), () => new MailMessage() };
+            Type[] types = { typeof(ImapCommands.DnsClient), typeof(MailMessage) };
             Briderix.Common.LicenseManager.LicenseValidated = false;
             try
             {

@@ -35,25 +35,28 @@ namespace Briderix.Mail.Tests
         }
 
         /// <summary>
-        /// Makes a self-signed certificate with its private key, with openssl.
+        /// Makes a self-signed certificate with its private key, with openssl; with mine, Mono's certmgr
+        /// also puts it with its key into the current user's My store (X509Store.Add keeps no key on Mono).
         /// </summary>
-        internal static X509Certificate2 MakeCertificate(string subject)
+        internal static X509Certificate2 MakeCertificate(string subject, bool mine = false)
         {
             string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(dir);
-            Run(dir, "req -x509 -newkey rsa:2048 -nodes -days 2 -subj \"" + subject + "\" -keyout key.pem -out cert.pem");
-            Run(dir, "pkcs12 -export -in cert.pem -inkey key.pem -out cert.pfx -passout pass:test -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
+            Run(dir, "openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj \"" + subject + "\" -keyout key.pem -out cert.pem");
+            Run(dir, "openssl", "pkcs12 -export -in cert.pem -inkey key.pem -out cert.pfx -passout pass:test -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
+            if (mine)
+                Run(dir, "certmgr", "-add -c -p test My cert.pfx");
             X509Certificate2 certificate = new X509Certificate2(Path.Combine(dir, "cert.pfx"), "test", X509KeyStorageFlags.Exportable);
             Directory.Delete(dir, true);
             return certificate;
         }
 
-        private static void Run(string dir, string arguments)
+        private static void Run(string dir, string program, string arguments)
         {
-            ProcessStartInfo info = new ProcessStartInfo("openssl", arguments) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardError = true };
+            ProcessStartInfo info = new ProcessStartInfo(program, arguments) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             using (Process process = Process.Start(info))
             {
-                process.StandardError.ReadToEnd();
+                process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
             }
         }

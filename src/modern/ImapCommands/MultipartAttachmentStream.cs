@@ -22,7 +22,7 @@ namespace ImapCommands {
 		public override void Write (byte[] buffer, int offset, int count) {
 			if (delimiterStream == null) {
 				writeState = WriteState.Text;
-				Textpart part = new Textpart (null);
+				Textpart part = new Textpart ((string)null);
 				multipart.Add (part);
 				delimiterStream = new DelimiterStream (part.GetContentEncodingStream (), MimeConstants.BeginPrefixBytes);
 				delimiterStream.WriteToLimit (MimeConstants.CrLfBytes, 0, 2);
