@@ -4,7 +4,8 @@
 set -u
 here=$(cd "$(dirname "$0")" && pwd)
 conf=$here/servers
-run=${BRIDERIX_SERVERS:-/tmp/briderix-servers}
+export BRIDERIX_SERVERS=${BRIDERIX_SERVERS:-/tmp/briderix-servers}
+run=$BRIDERIX_SERVERS
 
 render() { sed "s#@RUN@#$run#g" "$conf/$1" > "$run/$1"; }
 
@@ -24,7 +25,10 @@ wait_port() {
 
 start() {
 	stop
-	mkdir -p "$run"
+	rm -rf "$run"; mkdir -p "$run/postfix" "$run/postfix-queue" "$run/postfix-data"; chown postfix "$run/postfix-data"
+	mkdir -p "$run/mail"; chown mail:mail "$run/mail"
+	openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj /CN=localhost -addext "subjectAltName=DNS:localhost,IP:127.0.0.1" \
+		-keyout "$run/key.pem" -out "$run/cert.pem" 2>/dev/null
 	id proxyuser >/dev/null 2>&1 || useradd -M -s /usr/sbin/nologin proxyuser
 	echo proxyuser:proxysecret | chpasswd
 	render danted.conf; render danted-login.conf; render tinyproxy.conf; render tinyproxy-auth.conf
@@ -33,14 +37,23 @@ start() {
 	background danted-login danted -f "$run/danted-login.conf"
 	background tinyproxy tinyproxy -d -c "$run/tinyproxy.conf"
 	background tinyproxy-auth tinyproxy -d -c "$run/tinyproxy-auth.conf"
-	for port in 10801 10802 18888 18889; do wait_port $port || return 1; done
+	render dovecot.conf; render users; rm -f "$run/dovecot/anvil-auth-penalty"
+	background dovecot dovecot -F -c "$run/dovecot.conf"
+	for f in main.cf master.cf mailboxes; do render postfix/$f; done
+	postfix -c "$run/postfix" start >"$run/postfix.out" 2>&1 || { cat "$run/postfix.out" >&2; return 1; }
+	cp "$run/postfix-queue/pid/master.pid" "$run/postfix.pid"
+	render dnsmasq.conf
+	background dnsmasq dnsmasq --keep-in-foreground --conf-file="$run/dnsmasq.conf"
+	for port in 10801 10802 18888 18889 10143 10993 10110 10995 10025 10465; do wait_port $port || return 1; done
 }
 
 stop() {
 	[ -d "$run" ] || return 0
 	for pidfile in "$run"/*.pid; do
 		[ -e "$pidfile" ] || continue
-		kill "$(cat "$pidfile")" 2>/dev/null
+		local pid; pid=$(cat "$pidfile")
+		kill $pid 2>/dev/null
+		for _ in $(seq 100); do kill -0 $pid 2>/dev/null || break; sleep 0.1; done
 		rm -f "$pidfile"
 	done
 }

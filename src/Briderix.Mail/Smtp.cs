@@ -240,6 +240,7 @@ namespace Briderix.Mail
             dns.Socket.ReceiveTimeout = DnsServerTimeout;
             IdnMapping idn = new IdnMapping();
             MxHost[] hosts = dns.GetMxHostEntries(idn.GetAscii(mxRecipients[0].Host));
+            Close();
             Session.RemoteEndPoint.HostNameOrAddress = hosts[0].HostName;
             SayHello();
         }
@@ -281,7 +282,7 @@ namespace Briderix.Mail
         {
             if (Session.Security.Encrypt == Encrypt.Explicit)
             {
-                CommandExchange r = SendCommand("");
+                CommandExchange r = SendCommand("STARTTLS");
                 if (r.Response.Code == 220)
                 {
                     AuthenticateClient();
@@ -522,7 +523,7 @@ namespace Briderix.Mail
           string bareSender, System.Net.Mail.MailAddress senderAddress, System.Net.Mail.MailAddressCollection recipientAddresses)
         {
             StringBuilder m = new StringBuilder();
-            m.AppendLine(GetBareSender(bareSender, source, senderAddress));
+            m.Append(GetBareSender(bareSender, source, senderAddress)).Append("\r\n");
             foreach (System.Net.Mail.MailAddress address in recipientAddresses)
             {
                 m.Append(GetRecipient(address));
@@ -576,6 +577,7 @@ namespace Briderix.Mail
                             result.Recipients.Add(address);
                         }
                         result.SetSentLength(localResult.SentLength + result.SentLength);
+                        if (message != null) source = message.GetEncodingStream(); else if (source.CanSeek) source.Position = 0;
 
                     } while (allRecipients.Count > 0);
                 }

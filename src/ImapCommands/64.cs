@@ -47,14 +47,14 @@ namespace ImapCommands
         protected override string InternalToString()
         {
             string str = "";
-            if (SelectMailboxCommand.qb(this.messageList))
+            if (AllHaveUids(this.messageList))
             {
                 str = "UID ";
             }
             str = str + "COPY ";
             if (this.isRange)
             {
-                if (SelectMailboxCommand.qb(this.messageList))
+                if (AllHaveUids(this.messageList))
                 {
                     str = str + this.messageList[0].Uid;
                     str = str + ":";
@@ -69,7 +69,7 @@ namespace ImapCommands
             }
             else
             {
-                str = str + SelectMailboxCommand.qa(this.messageList);
+                str = str + GetMessageSet(this.messageList);
             }
             return (str + " " + this.destinationMailbox.EncodedName);
         }

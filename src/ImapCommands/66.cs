@@ -116,14 +116,14 @@ namespace ImapCommands
         protected override string InternalToString()
         {
             string str = "";
-            if (SelectMailboxCommand.qb(this.messages))
+            if (AllHaveUids(this.messages))
             {
                 str = "UID ";
             }
             str = str + "FETCH ";
             if (this.isRange)
             {
-                if (SelectMailboxCommand.qb(this.messages))
+                if (AllHaveUids(this.messages))
                 {
                     str = str + this.messages[0].Uid;
                     str = str + ":";
@@ -138,7 +138,7 @@ namespace ImapCommands
             }
             else
             {
-                str = str + SelectMailboxCommand.qa(this.messages);
+                str = str + GetMessageSet(this.messages);
             }
             if (this.hasAttributeList)
             {

@@ -51,14 +51,14 @@ namespace ImapCommands
         protected override string InternalToString()
         {
             string str = "";
-            if (SelectMailboxCommand.qb(this.messageList))
+            if (AllHaveUids(this.messageList))
             {
                 str = "UID ";
             }
             str = str + "STORE ";
             if (this.isRange)
             {
-                if (SelectMailboxCommand.qb(this.messageList))
+                if (AllHaveUids(this.messageList))
                 {
                     str = str + this.messageList[0].Uid;
                     str = str + ":";
@@ -73,7 +73,7 @@ namespace ImapCommands
             }
             else
             {
-                str = str + SelectMailboxCommand.qa(this.messageList);
+                str = str + GetMessageSet(this.messageList);
             }
             if (this.setFlags)
             {

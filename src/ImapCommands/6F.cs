@@ -90,7 +90,7 @@ namespace ImapCommands
 
         public override bool ProcessData(ImapResponse data)
         {
-            if (data.ResponseType != ImapResponseType.Completion)
+            if (data.ResponseType != ImapResponseType.Continuation)
             {
                 return false;
             }

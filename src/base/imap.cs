@@ -306,7 +306,7 @@ namespace Briderix.Mail
 		{
 			Capabilities = new string[0];
 
-			if (Connection.State == TcpState.Idle)
+			if (Connection.State == ConnectionState.Closed)
 				return null;
 
 			var quit = new LogoutCommand(this);

@@ -24,8 +24,8 @@ namespace Briderix.Mail.Tests
         [Fact]
         public void LicensedClassesRefuseWithoutALicence()
         {
-            Func<object>[] constructors = { () => new ImapCommands.DnsClient(), () => new MailMessage() };
-            Type[] types = { typeof(ImapCommands.DnsClient), typeof(MailMessage) };
+            Func<object>[] constructors = { () => new ImapCommands.DnsClient(), () => new MailMessage(), () => new Smtp(), () => new Pop(), () => new Imap() };
+            Type[] types = { typeof(ImapCommands.DnsClient), typeof(MailMessage), typeof(Smtp), typeof(Pop), typeof(Imap) };
             Briderix.Common.LicenseManager.LicenseValidated = false;
             try
             {

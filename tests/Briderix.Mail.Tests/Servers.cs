@@ -1,5 +1,9 @@
+using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
@@ -18,6 +22,56 @@ namespace Briderix.Mail.Tests
         internal const int HttpLogin = 18889;
         internal const string ProxyUser = "proxyuser";
         internal const string ProxyPassword = "proxysecret";
+        internal const int Smtp = 10025;
+        internal const int Smtps = 10465;
+        internal const int Pop = 10110;
+        internal const int Pops = 10995;
+        internal const int Imap = 10143;
+        internal const int Imaps = 10993;
+        internal const int Dns = 10053;
+        internal const string Alice = "alice@example.test";
+        internal const string Bob = "bob@second.test";
+
+        /// <summary>
+        /// The folder that tests/servers.sh runs the servers in.
+        /// </summary>
+        internal static readonly string RunDirectory = Environment.GetEnvironmentVariable("BRIDERIX_SERVERS") ?? "/tmp/briderix-servers";
+
+        /// <summary>
+        /// A session for a test user, that accepts the servers' self-signed certificate.
+        /// </summary>
+        internal static MailSession Session(int port, string user)
+        {
+            MailSession session = new MailSession { RemoteEndPoint = new IPEndPoint(Host, port), Username = user, Password = user + "pass" };
+            session.Security.ValidationCallback = (sender, certificate, chain, errors) => true;
+            return session;
+        }
+
+        /// <summary>
+        /// Waits for the messages with the subject to be delivered into the user's maildir, and returns them.
+        /// </summary>
+        internal static string[] Delivered(string user, string subject, int count = 1)
+        {
+            string[] found = new string[0];
+            for (int i = 0; i < 100 && found.Length < count; i++)
+            {
+                Thread.Sleep(100);
+                found = Directory.GetFiles(Path.Combine(RunDirectory, "mail", user), "*", SearchOption.AllDirectories)
+                    .Where(f => Path.GetFileName(Path.GetDirectoryName(f)) != "tmp" && !Path.GetFileName(f).StartsWith("dovecot"))
+                    .Select(File.ReadAllText).Where(m => m.Contains("\nSubject: " + subject + "\n")).ToArray();
+            }
+            return found;
+        }
+
+        /// <summary>
+        /// Removes every message and every mailbox but INBOX of the user, with doveadm.
+        /// </summary>
+        internal static void Empty(string user)
+        {
+            string config = Path.Combine(RunDirectory, "dovecot.conf");
+            Run(RunDirectory, "doveadm", "-c " + config + " expunge -u " + user + " mailbox * all");
+            Run(RunDirectory, "doveadm", "-c " + config + " mailbox delete -s -u " + user + " *");
+        }
 
         /// <summary>
         /// Starts a listener on a free loopback port.

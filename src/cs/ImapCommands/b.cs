@@ -105,7 +105,7 @@ namespace ImapCommands {
 
             command.Client.Connection.Write(string.Format(CultureInfo.InvariantCulture, "{0} {1}\r\n", command.Tag, s));
 
-            command.Client.ReadResponse(command);
+            command.Client.ProcessResponses(command);
 
 			return command.Response;
 			}
@@ -122,7 +122,7 @@ namespace ImapCommands {
 
 			command.Client.Connection.Write(ComputeChallengeResponse(response.Explanation, command.Client.Session.Username, command.Client.Session.Password) + "\r\n");
 
-			command.Client.ReadResponse(command);
+			command.Client.ProcessResponses(command);
 
 			return command.Response;
 			}
@@ -167,21 +167,21 @@ namespace ImapCommands {
             command.Client.Connection.Write(command.Tag + command.ClientText + "\r\n");
             command.Response = new ImapResponse(command.Client.Connection.ReadToDelimiter(MimeConstants.CrLfBytes).ToString(), command.Client);
 
-            if (command.Response.ResponseType == ResponseType.Plus) {
+            if (command.Response.ResponseType == ImapResponseType.Continuation) {
                 if (!string.IsNullOrEmpty(command.Client.Session.ServicePrincipleName) && command.Client.Session.ServicePrincipleName.IndexOf('/') == -1)
                     command.Client.Session.ServicePrincipleName = "IMAP/" + command.Client.Session.ServicePrincipleName;
                 SECURITY_HANDLE credentialsHandle;
                 SECURITY_HANDLE securityContextHandle;
                 string toServer = BuildInitialToken(pPackageName, command.Client.Session.Domain, command.Client.Session.Username, command.Client.Session.Password, command.Client.Session.ServicePrincipleName, &credentialsHandle, &securityContextHandle);
-                command.Client.SendLine(toServer + "\r\n");
+                command.Client.SendText(toServer + "\r\n");
                 command.Response = new ImapResponse(command.Client.Connection.ReadToDelimiter(MimeConstants.CrLfBytes).ToString(), command.Client);
-                while (command.Response.ResponseType == ResponseType.Plus) {
+                while (command.Response.ResponseType == ImapResponseType.Continuation) {
                     toServer = ProcessChallenge(command.Response.Explanation, &credentialsHandle, &securityContextHandle);
-                    command.Client.SendLine(toServer + "\r\n");
+                    command.Client.SendText(toServer + "\r\n");
                     command.Response = new ImapResponse(command.Client.Connection.ReadToDelimiter(MimeConstants.CrLfBytes).ToString(), command.Client);
                     if (toServer.Length == 0) {
                         toServer = DecryptServerMessage(command.Response.Explanation, &securityContextHandle);
-                        command.Client.SendLine(toServer + "\r\n");
+                        command.Client.SendText(toServer + "\r\n");
                         command.Response = new ImapResponse(command.Client.Connection.ReadToDelimiter(MimeConstants.CrLfBytes).ToString(), command.Client);
 			            }
 			        }
@@ -200,7 +200,7 @@ namespace ImapCommands {
 
 			string s=command.Tag + " AUTHENTICATE PLAIN\r\n";
 
-			command.Client.SendLine(s);
+			command.Client.SendText(s);
 
 			ImapResponse response=new ImapResponse(command.Client.Connection.ReadToDelimiter(MimeConstants.CrLfBytes).ToString(), command.Client);
 
