@@ -95,6 +95,18 @@ namespace ImapCommands
             this.section = "";
             this.partialOffset = -1;
             this.partialLength = -1;
+        }
+
+        internal override void Prepare()
+        {
+            base.Prepare();
+            base.Client.MessageStream = this.TargetStream;
+            int messageCount = base.TargetMailbox.Count;
+            Mailbox box = base.TargetMailbox;
+            if (this.messages != null)
+            {
+                return;
+            }
             if (box.Count <= 2)
             {
                 this.messages = box.ToArray();
@@ -104,13 +116,6 @@ namespace ImapCommands
                 this.messages = new ImapMessage[] { box[0], box[box.Count - 1] };
                 this.isRange = true;
             }
-        }
-
-        internal override void Prepare()
-        {
-            base.Prepare();
-            base.Client.MessageStream = this.TargetStream;
-            int messageCount = base.TargetMailbox.Count;
         }
 
         protected override string InternalToString()

@@ -533,7 +533,7 @@ namespace Briderix.Mail
 					}
 
 					// Copy literal data to the message stream
-					if (MessageStream != null) {
+					if (MessageStream != null && PendingBytes > 0) {
 						int count = 0;
 						int blocksize;
 						var buffer = new byte[System.Math.Min(Session.BlockSize, PendingBytes)];
@@ -645,6 +645,7 @@ namespace Briderix.Mail
 							var msgId = int.Parse(c.Value, GetInvariantFormat());
 							if (msgId > CurrentMailbox.Count) {
 								CurrentMessage = new ImapMessage(CurrentMailbox);
+								CurrentMessage.Id = msgId;
 								CurrentMailbox.AppendLoadedMessage(CurrentMessage);
 							} else {
 								CurrentMessage = CurrentMailbox[msgId - 1];

@@ -68,9 +68,13 @@ namespace Briderix.Mail.Tests
         /// </summary>
         internal static void Empty(string user)
         {
-            string config = Path.Combine(RunDirectory, "dovecot.conf");
-            Run(RunDirectory, "doveadm", "-c " + config + " expunge -u " + user + " mailbox * all");
-            Run(RunDirectory, "doveadm", "-c " + config + " mailbox delete -s -u " + user + " *");
+            string doveadm = "-c " + Path.Combine(RunDirectory, "dovecot.conf") + " ";
+            foreach (string mailbox in Run(RunDirectory, "doveadm", doveadm + "mailbox list -u " + user).Split('\n'))
+            {
+                if (mailbox.Length > 0 && mailbox != "INBOX")
+                    Run(RunDirectory, "doveadm", doveadm + "mailbox delete -r -s -u " + user + " \"" + mailbox + "\"");
+            }
+            Run(RunDirectory, "doveadm", doveadm + "expunge -u " + user + " mailbox INBOX all");
         }
 
         /// <summary>
@@ -105,13 +109,15 @@ namespace Briderix.Mail.Tests
             return certificate;
         }
 
-        private static void Run(string dir, string program, string arguments)
+        private static string Run(string dir, string program, string arguments)
         {
             ProcessStartInfo info = new ProcessStartInfo(program, arguments) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             using (Process process = Process.Start(info))
             {
-                process.StandardOutput.ReadToEnd();
+                string output = process.StandardOutput.ReadToEnd();
+                process.StandardError.ReadToEnd();
                 process.WaitForExit();
+                return output;
             }
         }
     }

@@ -26,6 +26,7 @@ namespace ImapCommands
 			{
 				//The server is ready for the literal, so send it
 				Client.SendBytes(pendingData, 0, pendingData.Length);
+				Client.SendText("\r\n");
 				return true;
 			}
 
