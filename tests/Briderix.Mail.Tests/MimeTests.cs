@@ -270,7 +270,7 @@ namespace Briderix.Mail.Tests
             string id = Path.GetRandomFileName().Replace(".", "");
             string ann = "ann" + id + "@example.test", bob = "bob" + id + "@example.test";
             X509Certificate2 annCertificate = Servers.MakeCertificate("/CN=Ann/emailAddress=" + ann, true);
-            X509Certificate2 bobCertificate = Servers.MakeCertificate("/CN=Bob/emailAddress=" + bob, true);
+            X509Certificate2 bobCertificate = Servers.MakeCertificate("/CN=Bob/emailAddress=" + bob);
             Store(StoreName.Root, annCertificate, true);
             Store(StoreName.AddressBook, new X509Certificate2(bobCertificate.RawData), true);
             try
@@ -302,7 +302,6 @@ namespace Briderix.Mail.Tests
                 Store(StoreName.AddressBook, annCertificate, false);
                 Store(StoreName.AddressBook, bobCertificate, false);
                 Store(StoreName.My, annCertificate, false);
-                Store(StoreName.My, bobCertificate, false);
             }
         }
     }

@@ -93,8 +93,9 @@ namespace Briderix.Mail.Tests
         }
 
         /// <summary>
-        /// Makes a self-signed certificate with its private key, with openssl; with mine, Mono's certmgr
-        /// also puts it with its key into the current user's My store (X509Store.Add keeps no key on Mono).
+        /// Makes a self-signed certificate with its private key, with openssl. With mine, Mono's certmgr puts it
+        /// with its key into the current user's My store (X509Store.Add keeps no key on Mono), and it is returned
+        /// without its key, so that no second copy of the key is made in this process.
         /// </summary>
         internal static X509Certificate2 MakeCertificate(string subject, bool mine = false)
         {
@@ -104,7 +105,7 @@ namespace Briderix.Mail.Tests
             Run(dir, "openssl", "pkcs12 -export -in cert.pem -inkey key.pem -out cert.pfx -passout pass:test -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
             if (mine)
                 Run(dir, "certmgr", "-add -c -p test My cert.pfx");
-            X509Certificate2 certificate = new X509Certificate2(Path.Combine(dir, "cert.pfx"), "test", X509KeyStorageFlags.Exportable);
+            X509Certificate2 certificate = mine ? new X509Certificate2(Path.Combine(dir, "cert.pem")) : new X509Certificate2(Path.Combine(dir, "cert.pfx"), "test", X509KeyStorageFlags.Exportable);
             Directory.Delete(dir, true);
             return certificate;
         }
