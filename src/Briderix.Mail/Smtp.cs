@@ -577,7 +577,10 @@ namespace Briderix.Mail
                             result.Recipients.Add(address);
                         }
                         result.SetSentLength(localResult.SentLength + result.SentLength);
-                        if (message != null) source = message.GetEncodingStream(); else if (source.CanSeek) source.Position = 0;
+                        if (message != null)
+                            source = message.GetEncodingStream();
+                        else if (source.CanSeek)
+                            source.Position = 0;
 
                     } while (allRecipients.Count > 0);
                 }

@@ -40,7 +40,7 @@ namespace Briderix.Mail
         {
             try
             {
-                return Encoding.GetEncoding(charset.Trim('"'));
+                return Encoding.GetEncoding(charset);
             }
             catch
             {
