@@ -26,9 +26,10 @@ namespace App.Licensing
             {
                 throw new LicenseFormatException("a key is a payload and a signature in base64, joined by '.'.");
             }
-            if (parts.Length != 2 || fields.Length != 3 || fields[0] != "Briderix Mail")
+            string product = Briderix.Common.LicenseManager.GetProductName();
+            if (parts.Length != 2 || fields.Length != 3 || fields[0] != product)
             {
-                throw new LicenseFormatException("the payload must be 'Briderix Mail;serial;edition'.");
+                throw new LicenseFormatException("the payload must be '" + product + ";serial;edition'.");
             }
             IsPlugin = fields[2] == "plugin";
             throw new LicenseVerificationException("its signature can only be checked with the vendor's public key, which this build does not hold.");
