@@ -517,7 +517,6 @@ namespace Briderix.Mail
 
                     queuedStream.Queue(e.Buffer, e.Offset, e.BytesTransferred);
                     Data data = Read(e.Buffer, e.Offset, e.Count);
-                    OnLog(new DataEventArgs(data, null, null));
 
                     worker(this, data, state);
                     e.Dispose();

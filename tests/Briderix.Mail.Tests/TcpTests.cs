@@ -35,6 +35,8 @@ namespace Briderix.Mail.Tests
             Task<Socket> accepted = listener.AcceptSocketAsync();
             client.Connect(new TcpSession(new IPEndPoint(Servers.Host, Servers.Port(listener))));
             TcpBase server = new TcpBase(accepted.Result);
+            List<Data> serverLogged = new List<Data>();
+            server.Log += (s, e) => serverLogged.Add(e.Data);
             Assert.Equal(ConnectionState.Connected, client.State);
 
             client.Write("hello\r\nABCD");
@@ -47,6 +49,7 @@ namespace Briderix.Mail.Tests
             client.Write("async");
             Assert.True(done.WaitOne(5000));
             Assert.Equal("async", received.ToString());
+            Assert.Single(serverLogged, d => d.ToString() == "async");
 
             DataEventArgs marshaled = null;
             server.Data += (s, e) => marshaled = e;
@@ -75,6 +78,16 @@ namespace Briderix.Mail.Tests
             DataException error = Assert.Throws<DataException>(() => client.ReadToDelimiter("\r\n"));
             Assert.Equal(ConnectionState.Closed, client.State);
             Assert.Throws<SocketException>(() => client.Write("more"));
+
+            TcpBase peer;
+            TcpBase reader = Connect(Servers.Listen(), null, out peer);
+            reader.Log += (s, e) => { };
+            Data last = new Data(new byte[0], 0, 0);
+            ManualResetEvent called = new ManualResetEvent(false);
+            reader.ReadAsync(new byte[8], 0, 8, (tcp, data, state) => { last = data; called.Set(); }, null);
+            peer.Close();
+            Assert.True(called.WaitOne(5000));
+            Assert.Null(last);
         }
 
         [Theory]
