@@ -545,6 +545,7 @@ namespace Briderix.Mail
           System.Net.Mail.MailAddressCollection recipientAddresses)
         {
             lock (SyncRoot)
+            try
             {
                 SmtpResult result = new SmtpResult(new System.Net.Mail.MailAddressCollection(), 0);
                 if (SendDirectToMx == false)
@@ -585,6 +586,11 @@ namespace Briderix.Mail
                     } while (allRecipients.Count > 0);
                 }
                 return result;
+            }
+            catch
+            {
+                Connection.Close();
+                throw;
             }
         }
 

@@ -60,6 +60,8 @@ namespace Briderix.Mail.Tests
             }
             Assert.Contains(log, d => d.Direction == DataDirection.In && d.ToString().StartsWith("354 "));
 
+            Assert.Throws<ProtocolException>(() => smtp.Send("nobody@example.test", Servers.Alice, Unique("Refused"), "body"));
+            Assert.Equal(ConnectionState.Closed, smtp.Connection.State);
             subject = Unique("Short form");
             smtp.Send(Servers.Bob, Servers.Alice, subject, "Short body");
             Assert.Contains("\n\nShort body", Servers.Delivered("bob", subject).Single());
@@ -107,6 +109,11 @@ namespace Briderix.Mail.Tests
             List<Data> log = new List<Data>();
             Smtp smtp = NewSmtp(port, log);
             smtp.Session.Security.Encrypt = encrypt;
+            System.Net.Security.RemoteCertificateValidationCallback accept = smtp.Session.Security.ValidationCallback;
+            smtp.Session.Security.ValidationCallback = null;
+            Assert.ThrowsAny<Exception>(() => smtp.Send(Servers.Bob, Servers.Alice, Unique("Refused certificate"), "body"));
+            smtp.Session.Security.ValidationCallback = accept;
+            log.Clear();
             string subject = Unique("Secure " + encrypt);
             smtp.Send(Servers.Bob, Servers.Alice, subject, "Secure body");
             Assert.Equal(ConnectionState.ConnectedAndSecure, smtp.Connection.State);
@@ -135,6 +142,12 @@ namespace Briderix.Mail.Tests
             smtp.Session.Password = "wrong";
             smtp.Connect();
             Assert.Throws<ProtocolException>(() => smtp.Authenticate());
+            smtp.Close();
+            Assert.Throws<ProtocolException>(() => smtp.Send(Servers.Bob, Servers.Alice, Unique("Refused login"), "body"));
+            smtp.Session.Password = "alicepass";
+            log.Clear();
+            smtp.Send(Servers.Bob, Servers.Alice, Unique("After a refused login"), "body");
+            Assert.Contains(log, d => d.ToString().StartsWith("235 "));
         }
 
         [Fact]
