@@ -252,14 +252,7 @@ namespace Briderix.Mail
 
         public override long Length
         {
-            get
-            {
-                long boundary = (ContentType == null || ContentType.Boundary == null) ? 0 : ContentType.Boundary.Length + 6;
-                long length = Headers.Length + this.Parts.Text.Length + boundary + 2;
-                foreach (Part part in this.Parts)
-                    length += part.Length + boundary;
-                return length;
-            }
+            get { return ToArray(true).LongLength; }
         }
 
         public override Stream GetContentEncodingStream()

@@ -44,6 +44,7 @@ namespace Briderix.Mail.Tests
             Assert.Equal(new[] { Servers.Alice, Servers.Bob }, result.Recipients.Select(a => a.Address).ToArray());
             Assert.Equal(message.ToArray(true).Length + 1 - 2, result.SentLength); // a dot stuffed; the last CRLF goes with the end mark
             Assert.True(progress.Last().Final);
+            Assert.Equal(message.ToArray(true).Length, progress.First().Length);
             Assert.Equal(result.SentLength, progress.Last().Position);
             foreach (string user in new[] { "alice", "bob" })
                 Assert.Contains("\n\nHello both\n.leading dot\n", Servers.Delivered(user, subject).Single());
@@ -51,7 +52,7 @@ namespace Briderix.Mail.Tests
             string batch = log.Select(d => d.ToString()).First(d => d.StartsWith("MAIL FROM:"));
             if (pipeline)
             {
-                Assert.Equal("MAIL FROM:<alice@example.test> BODY=8BITMIME SIZE=" + message.GetEncodingStream().Length + "\r\nRCPT TO:<alice@example.test>\r\nRCPT TO:<bob@second.test>\r\nDATA\r\n", batch);
+                Assert.Equal("MAIL FROM:<alice@example.test> BODY=8BITMIME SIZE=" + message.ToArray(true).Length + "\r\nRCPT TO:<alice@example.test>\r\nRCPT TO:<bob@second.test>\r\nDATA\r\n", batch);
             }
             else
             {
@@ -85,10 +86,12 @@ namespace Briderix.Mail.Tests
             smtp.DeliveryStatusNotification.EnvelopeID = "envelope-1";
             smtp.DeliveryStatusNotification.ReturnMessage = true;
             string subject = Unique("Notified");
-            smtp.Send(Servers.Bob, Servers.Alice, subject, "DSN body");
+            MailMessage message = new MailMessage { From = Servers.Alice, To = Servers.Bob, Subject = subject, Text = "DSN body" };
+            message.Attachments.Add(new Attachment(new byte[] { 1, 2, 3 }, "data.bin"));
+            smtp.Send(message);
             Assert.Single(Servers.Delivered("bob", subject));
             string sent = Sent(log);
-            Assert.Matches(@"MAIL FROM:<alice@example\.test> BODY=8BITMIME SIZE=\d+ RET=FULL ENVID=envelope-1\r\n", sent);
+            Assert.Contains("MAIL FROM:<alice@example.test> BODY=8BITMIME SIZE=" + message.ToArray(true).Length + " RET=FULL ENVID=envelope-1\r\n", sent);
             Assert.Contains("RCPT TO:<bob@second.test> NOTIFY=FAILURE,DELAY ORCPT=rfc822;bob@second.test\r\n", sent);
 
             smtp.DeliveryStatusNotification.Options = DeliveryNotificationOptions.None;
