@@ -42,6 +42,19 @@ namespace ImapCommands
             }
         }
 
+        public override object InternalExecute()
+        {
+            try
+            {
+                return base.InternalExecute();
+            }
+            catch (ProtocolException)
+            {
+                base.Client.CurrentMailbox = null;
+                throw;
+            }
+        }
+
         public override bool ProcessData(ImapResponse data)
         {
             bool flag = false;

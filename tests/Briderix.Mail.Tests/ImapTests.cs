@@ -82,6 +82,10 @@ namespace Briderix.Mail.Tests
             Assert.True(ReferenceEquals(archive, imap.SelectedMailbox));
             imap.SelectedMailbox = null;
             Assert.Null(imap.SelectedMailbox);
+            imap.Invoke("DELETE Old");
+            Assert.Throws<ProtocolException>(() => imap.SelectedMailbox = archive);
+            Assert.Null(imap.SelectedMailbox);
+            imap.Invoke("CREATE Old");
 
             imap.Mailboxes.Remove(archive);
             Assert.DoesNotContain(imap.Mailboxes, m => m.FullName == "Old");
