@@ -1060,7 +1060,7 @@ namespace Briderix.Mail
 		///	</summary>
 		public string Subject
 		{
-			get { return Headers.GetValue("Subject"); }
+			get { return Headers.ContainsKey("Subject") ? Headers["Subject"].Body : string.Empty; }
 			set { Headers.SetValue("Subject", value); }
 		}
 

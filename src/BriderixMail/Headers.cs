@@ -179,7 +179,8 @@ namespace Briderix.Mail
                 int index = post.IndexOf("=?");
                 if (index != -1)
                 {
-                    post = RemoveNewlines(post.Substring(0, index)) + post.Substring(index, post.Length - index);
+                    if (RemoveNewlines(post.Substring(0, index)).Length == 0)
+                        post = post.Substring(index, post.Length - index);
                     string decodedContent = Decode(encoding, encoded);
                     byte[] testBytes = encoding.GetBytes(decodedContent);
                     if (testBytes.Length != encoded.Length)

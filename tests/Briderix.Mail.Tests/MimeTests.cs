@@ -92,7 +92,7 @@ namespace Briderix.Mail.Tests
 
         private const string Tree =
             "From: =?iso-8859-1?Q?Andr=E9?= <andre@example.test>\r\n" +
-            "Subject: =?utf-8?B?w4ljaMOpYW5jZQ==?= report\r\n" +
+            "Subject: =?iso-8859-1?Q?Caf=E9?= und =?utf-8?B?bmHDr3Zl?= =?utf-8?Q?_Tee?=; report\r\n" +
             "Content-Type: multipart/mixed; boundary=\"outer\"\r\n\r\n" +
             "preamble\r\n" +
             "--outer\r\nContent-Type: multipart/alternative; boundary=\"inner\"\r\n\r\n" +
@@ -115,7 +115,7 @@ namespace Briderix.Mail.Tests
                 Attachment.DecodeToMemory = true;
                 MailMessage message = new MailMessage(Tree);
                 Assert.Equal("André <andre@example.test>", message.From);
-                Assert.Equal("Échéance report", message.Subject);
+                Assert.Equal("Café und naïve Tee; report", message.Subject);
                 Assert.Equal("preamble", message.Parts.Text);
                 Assert.Equal(new[] { typeof(Multipart), typeof(Resource), typeof(Attachment), typeof(Messagepart), typeof(Attachment) }, message.Parts.Select(p => p.GetType()).ToArray());
                 Multipart alternative = (Multipart)message.Parts[0];
