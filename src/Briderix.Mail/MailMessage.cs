@@ -895,7 +895,8 @@ namespace Briderix.Mail
 				// look up certificate in MY store
 				if (String.IsNullOrEmpty(From))
 					throw new InvalidOperationException(LocalizedStrings.LocalizeString("NoFrom"));
-				string lookup = From;
+				MailAddress sender = new MailAddress(From);
+				string lookup = sender.User + "@" + sender.Host;
 				X509Store addressBook = new X509Store(StoreName.My, StoreLocation.CurrentUser);
 				addressBook.Open(OpenFlags.ReadOnly);
 				foreach (X509Certificate2 x509 in addressBook.Certificates)

@@ -275,7 +275,7 @@ namespace Briderix.Mail.Tests
             Store(StoreName.AddressBook, new X509Certificate2(bobCertificate.RawData), true);
             try
             {
-                MailMessage signed = new MailMessage { From = ann, To = bob, Subject = "Signed", Text = "Signed text" };
+                MailMessage signed = new MailMessage { From = "\"Ann\" <" + ann + ">", To = bob, Subject = "Signed", Text = "Signed text" };
                 signed.SecureSign();
                 string text = Encoding.ASCII.GetString(signed.ToArray(true));
                 MailMessage received = new MailMessage(text);
