@@ -1150,6 +1150,7 @@ namespace Briderix.Mail
 			}
 			else
 			{
+				Directory.CreateDirectory(Attachment.Directory);
 				FileInfo encodedMessage = new FileInfo(Path.Combine(Attachment.Directory, Path.GetRandomFileName()));
 				using (FileStream output = encodedMessage.OpenWrite())
 				{

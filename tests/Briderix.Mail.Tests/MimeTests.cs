@@ -203,6 +203,11 @@ namespace Briderix.Mail.Tests
             Attachment eml = attached.Attachments.Single();
             Assert.Equal("Plan.eml", eml.FileName);
             Assert.Equal("Original text", new MailMessage(new MemoryStream(eml.ContentToArray())).Text);
+            string directory = Attachment.Directory;
+            Attachment.Directory = Path.Combine(TempDirectory(), "new");
+            eml = original.Forward("me@example.test", "dee@example.test", "FYI", ForwardFormat.Attachment).Attachments.Single();
+            Attachment.Directory = directory;
+            Assert.Equal("Original text", new MailMessage(new MemoryStream(eml.ContentToArray())).Text);
 
             MailMessage redirect = original.Forward("me@example.test", "dee@example.test", "FYI", ForwardFormat.Redirect);
             Assert.Equal("dee@example.test", redirect.To);
