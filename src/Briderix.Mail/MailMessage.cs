@@ -1250,6 +1250,7 @@ namespace Briderix.Mail
 		{
 			MailMessage clone = new MailMessage(Headers.Copy());
 			clone.CopyMultipartFrom(this);
+			clone.Bcc = Bcc;
 			return clone;
 		}
 

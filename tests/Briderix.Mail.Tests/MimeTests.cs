@@ -176,6 +176,7 @@ namespace Briderix.Mail.Tests
             original.From = "ann@example.test";
             original.To = "bob@example.test, me@example.test";
             original.Cc = "cy@example.test";
+            original.Bcc = "hidden@example.test";
             original.Subject = "Plan";
             original.Text = "Original text";
             original.Attachments.Add(new Attachment(new byte[] { 5 }, "plan.bin"));
@@ -184,6 +185,7 @@ namespace Briderix.Mail.Tests
             clone.Text = "changed";
             Assert.Equal("Original text", original.Text);
             Assert.Equal("Plan", clone.Subject);
+            Assert.Equal("hidden@example.test", clone.Bcc);
             Assert.Equal(new byte[] { 5 }, clone.Attachments.Single().ContentToArray());
 
             MailMessage standard = original.Forward("me@example.test", "dee@example.test", "FYI: ", ForwardFormat.Standard);
