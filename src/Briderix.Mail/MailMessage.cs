@@ -352,7 +352,7 @@ namespace Briderix.Mail
 							MemoryStream ms = new MemoryStream();
 							CopyTo(lr.ContentStream, ms);
 							Resource r = new Resource(ms.ToArray());
-							r.ContentId = lr.ContentId;
+							r.ContentId = "<" + lr.ContentId + ">";
 							r.ContentType = new ContentType(lr.ContentType.ToString());
 							r.TransferEncoding = ConvertTransferEncoding(lr.TransferEncoding);
 							related.Parts.Add(r);

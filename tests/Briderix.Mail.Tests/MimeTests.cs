@@ -165,7 +165,7 @@ namespace Briderix.Mail.Tests
             Multipart related = (Multipart)alternative.Parts[0];
             Assert.Equal("<img src=\"cid:dot\">", ((Htmlpart)related.Parts[0]).Content);
             Assert.Equal(Gif, ((Resource)related.Parts[1]).Content);
-            Assert.Equal("dot", ((Resource)related.Parts[1]).ContentId);
+            Assert.Equal("<dot>", ((Resource)related.Parts[1]).ContentId);
             Assert.Equal(new byte[] { 9, 8, 7 }, back.Attachments.Single().ContentToArray());
         }
 
