@@ -102,7 +102,7 @@ namespace Briderix.Mail.Tests
             MailMessage first = new MailMessage { From = "ann@example.test", To = Servers.Alice, Subject = "First note", Text = "First body" };
             first.Attachments.Add(new Attachment(new byte[] { 1, 2, 3, 4 }, "four.bin"));
             Assert.NotNull(inbox.Add(first));
-            byte[] raw = Encoding.ASCII.GetBytes("From: Bob <bob@second.test>\r\nTo: alice@example.test\r\nSubject: Second note\r\nContent-Type: text/plain\r\n\r\nSecond body\r\n");
+            byte[] raw = Encoding.ASCII.GetBytes("From: Bob <bob@second.test>\r\nTo: alice@example.test\r\nSubject: Second note\r\n\r\nSecond body\r\n");
             inbox.Add(new MemoryStream(raw), ImapFlags.Flagged, new DateTime(2026, 1, 2, 3, 4, 5));
 
             ImapMessage[] messages = inbox.Get();

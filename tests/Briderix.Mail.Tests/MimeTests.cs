@@ -258,6 +258,7 @@ namespace Briderix.Mail.Tests
             Assert.IsType<Textpart>(back.Parts.Single());
 
             Assert.EndsWith("\r\nContent-Type: text/plain\r\n\r\n\r\n", Encoding.ASCII.GetString(new MailMessage().ToArray(true)));
+            Assert.Equal("Hello there\r\n", new MailMessage("From: a@example.test\r\nSubject: plain\r\n\r\nHello there\r\n").Text);
         }
     
         private static void Store(StoreName name, X509Certificate2 certificate, bool add)

@@ -34,13 +34,7 @@ namespace ImapCommands {
 				if (!delimiterStream.CanWrite) {
 					switch (writeState) {
 						case WriteState.Text:
-							delimiterStream.Flush();
-							if (delimiterStream.innerStream is ResourceStream) {
-								Textpart part = (delimiterStream.innerStream as ResourceStream).resource as Textpart;
-								if (part.Content.Length > 2 && part.Content.StartsWith (MimeConstants.CrLf)) {
-									part.Content = part.Content.Substring (2);
-								}
-							}
+							Flush();
 							delimiterStream = new DelimiterStream (new MemoryStream (), MimeConstants.CrLfBytes);
 							writeState = WriteState.FileName;
 							break;
@@ -70,6 +64,12 @@ namespace ImapCommands {
 		public override void Flush () {
 			if (delimiterStream != null) {
 				delimiterStream.Flush ();
+				if (writeState == WriteState.Text && delimiterStream.innerStream is ResourceStream) {
+					Textpart part = (delimiterStream.innerStream as ResourceStream).resource as Textpart;
+					if (part.Content.Length > 2 && part.Content.StartsWith (MimeConstants.CrLf)) {
+						part.Content = part.Content.Substring (2);
+					}
+				}
 			}
 		}
 
