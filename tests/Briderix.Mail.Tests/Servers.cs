@@ -95,7 +95,8 @@ namespace Briderix.Mail.Tests
         /// <summary>
         /// Makes a self-signed certificate with its private key, with openssl. With mine, Mono's certmgr puts it
         /// with its key into the current user's My store (X509Store.Add keeps no key on Mono), and it is returned
-        /// without its key, so that no second copy of the key is made in this process.
+        /// without its key, so that no second copy of the key is made in this process. For some keys the store's copy
+        /// comes back without its key, every time: that certificate is taken out of the store and another is made.
         /// </summary>
         internal static X509Certificate2 MakeCertificate(string subject, bool mine = false)
         {
@@ -107,6 +108,17 @@ namespace Briderix.Mail.Tests
                 Run(dir, "certmgr", "-add -c -p test My cert.pfx");
             X509Certificate2 certificate = mine ? new X509Certificate2(Path.Combine(dir, "cert.pem")) : new X509Certificate2(Path.Combine(dir, "cert.pfx"), "test", X509KeyStorageFlags.Exportable);
             Directory.Delete(dir, true);
+            if (mine)
+            {
+                X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+                store.Open(OpenFlags.ReadWrite);
+                bool hasKey = store.Certificates.Find(X509FindType.FindByThumbprint, certificate.Thumbprint, false)[0].HasPrivateKey;
+                if (!hasKey)
+                    store.Remove(certificate);
+                store.Close();
+                if (!hasKey)
+                    return MakeCertificate(subject, true);
+            }
             return certificate;
         }
 
