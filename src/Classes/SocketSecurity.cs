@@ -23,7 +23,7 @@ namespace Briderix.Mail
         /// </summary>
         public Security()
         {
-            this.Protocols = SslProtocols.Default;
+            this.Protocols = SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12;
             this.CheckCertificateRevocation = false;
         }
 

@@ -108,6 +108,7 @@ namespace ImapCommands
             }
             catch
             {
+                pos = 0;
                 byte[] bSend = new byte[ip.HostNameOrAddress.Length + 7];
                 bSend[pos++] = 0x05;
                 bSend[pos++] = 0x01;

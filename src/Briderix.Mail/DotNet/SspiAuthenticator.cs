@@ -90,10 +90,14 @@ namespace ImapCommands
 				authIdentity = Marshal.AllocHGlobal(Marshal.SizeOf(identity));
 				Marshal.StructureToPtr(identity, authIdentity, false);
 			}
-			SspiAuthenticator.AcquireCredentials(package, authIdentity, credentials);
+			uint status = SspiAuthenticator.AcquireCredentials(package, authIdentity, credentials);
 			if (authIdentity != IntPtr.Zero)
 			{
 				Marshal.FreeHGlobal(authIdentity);
+			}
+			if (status != 0u)
+			{
+				throw new ProtocolException(((SecErr)status).ToString());
 			}
 			SecBufferDesc secBufferDesc;
 			secBufferDesc.cBuffers = 1u;
@@ -105,7 +109,12 @@ namespace ImapCommands
 			secBuffer.Type = SecBufferType.Token;
 			secBuffer.cbBuffer = 0u;
 			secBuffer.pvBuffer = null;
-			SspiAuthenticator.InitializeContext(credentials, targetName, context, &secBufferDesc);
+			status = SspiAuthenticator.InitializeContext(credentials, targetName, context, &secBufferDesc);
+			if (status >= 0x80000000u)
+			{
+				SspiNative.FreeCredentialsHandle(credentials);
+				throw new ProtocolException(((SecErr)status).ToString());
+			}
 			var token = new byte[secBuffer.cbBuffer];
 			if (secBuffer.pvBuffer != null)
 			{

@@ -54,7 +54,9 @@ namespace ImapCommands {
                 }
 
 			DnsMessage message=new DnsMessage();
-			message.TransactionId=1;
+			byte[] id=new byte[2];
+			System.Security.Cryptography.RandomNumberGenerator.Create().GetBytes(id);
+			message.TransactionId=id[0] * 256 + id[1];
 			message.Request=request;
 			message.RecursionDesired=true;
 			message.Type=type;
@@ -63,7 +65,9 @@ namespace ImapCommands {
 
 			this.Socket.SendTo(message.BuildQuery(), remoteEndPoint);
 			try {
-				this.Socket.ReceiveFrom(buffer, ref from);
+				do {
+					this.Socket.ReceiveFrom(buffer, ref from);
+					} while (!from.Equals(remoteEndPoint) || buffer[0] * 256 + buffer[1] != message.TransactionId);
 				}
 			catch(Exception e) {
                 throw new System.IO.IOException(LocalizedStrings.LocalizeString("DnsException"), e);
