@@ -286,12 +286,7 @@ namespace Briderix.Mail
                 if (r.Response.Code == 220)
                 {
                     AuthenticateClient();
-                    try
-                    {
-                        SayHelloNative();
-                    }
-                    catch (Exception)
-                    { }
+                    SayHelloNative();
                 }
                 else
                 {
@@ -368,8 +363,7 @@ namespace Briderix.Mail
         {
             CheckResponseLine(354, header);
             long result = SendData(message, source);
-            if (result > 0)
-                CheckResponse(250, header);
+            CheckResponse(250, header);
             return result;
         }
 
@@ -387,10 +381,11 @@ namespace Briderix.Mail
                 SendCommand(GetBareSender(verb, source, p), 250);
             }
 
-            foreach (System.Net.Mail.MailAddress address in recipients)
+            foreach (System.Net.Mail.MailAddress address in new List<System.Net.Mail.MailAddress>(recipients))
             {
                 Connection.Write(GetRecipient(address));
-                ReadResponse();
+                if (ReadResponse().Code / 100 != 2)
+                    recipients.Remove(address);
             }
         }
 
@@ -530,14 +525,14 @@ namespace Briderix.Mail
             }
             m.Append("DATA");
             SendCommand(m.ToString(), 250);
-            foreach (System.Net.Mail.MailAddress address in recipientAddresses)
+            foreach (System.Net.Mail.MailAddress address in new List<System.Net.Mail.MailAddress>(recipientAddresses))
             {
-                ReadResponseLine();
+                if (ReadResponseLine().Code / 100 != 2)
+                    recipientAddresses.Remove(address);
             }
             CheckResponseLine(354, m.ToString());
             long sent = SendData(message, source);
-            if (sent > 0)
-                CheckResponse(250, m.ToString());
+            CheckResponse(250, m.ToString());
             return new SmtpResult(recipientAddresses, sent);
         }
 

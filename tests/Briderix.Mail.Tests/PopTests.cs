@@ -90,6 +90,7 @@ namespace Briderix.Mail.Tests
             Assert.Equal(new byte[] { 1, 2, 3 }, message.Message.Attachments.Single().ContentToArray());
             Assert.True(progress.Last().Final);
 
+            Assert.Throws<NotSupportedException>(() => message.Get(new MemoryStream(new byte[16])));
             MemoryStream raw = new MemoryStream();
             message.Get(raw);
             Assert.Contains("\r\n.dotted line\r\n", Encoding.ASCII.GetString(raw.ToArray()));
@@ -112,9 +113,14 @@ namespace Briderix.Mail.Tests
             DeliverToAlice(new MailMessage { From = Servers.Alice, To = Servers.Alice, Subject = "Delete me", Text = "x" },
                 new MailMessage { From = Servers.Alice, To = Servers.Alice, Subject = "Keep me", Text = "y" });
             Pop pop = Authenticate(Servers.Pop, Encrypt.None, Authentication.Auto, new List<Data>());
+            Pop other = Authenticate(Servers.Pop, Encrypt.None, Authentication.Auto, new List<Data>());
             pop.Messages[0].Deleted = true;
             pop.Close();
             Assert.Equal(ConnectionState.Closed, pop.Connection.State);
+            Assert.Throws<ProtocolException>(() => other.Messages[0].Get());
+            other.Messages[1].Get();
+            Assert.Equal("Keep me", other.Messages[1].Message.Subject);
+            other.Close();
             pop.Connect();
             pop.Authenticate(false, false);
             pop.Messages.Single().Get(0);

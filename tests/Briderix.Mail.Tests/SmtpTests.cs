@@ -60,6 +60,8 @@ namespace Briderix.Mail.Tests
                 Assert.Contains(log, d => d.ToString() == "DATA\r\n");
             }
             Assert.Contains(log, d => d.Direction == DataDirection.In && d.ToString().StartsWith("354 "));
+            result = smtp.Send(new MailMessage { From = Servers.Alice, To = Servers.Alice + ", nobody@example.test", Subject = Unique("One refused"), Text = "x" });
+            Assert.Equal(new[] { Servers.Alice }, result.Recipients.Select(a => a.Address).ToArray());
 
             Assert.Throws<ProtocolException>(() => smtp.Send("nobody@example.test", Servers.Alice, Unique("Refused"), "body"));
             Assert.Equal(ConnectionState.Closed, smtp.Connection.State);

@@ -185,6 +185,10 @@ namespace Briderix.Mail
 					string text = (bodyLines == -1) ? string.Format("RETR {0}\r\n", message.Id) : string.Format("TOP {0} {1}\r\n", message.Id, bodyLines);
 					this.Connection.Write(text);
 					string text2 = this.Connection.ReadToDelimiter(MimeConstants.CrLfBytes).ToString();
+					if (!text2.StartsWith("+OK"))
+					{
+						throw new ProtocolException(string.Format(LocalizedStrings.LocalizeString("Request") + ": {0}\r\n" + LocalizedStrings.LocalizeString("Response") + ": {1}", text.Trim(), text2.Trim()));
+					}
 					this.OnProgress(new PopProgressEventArgs(message, 0L, message.Size, false));
 					Stream dataDestination = new BoundarySearchStream(new byte[]
 					{
@@ -208,6 +212,7 @@ namespace Briderix.Mail
 					});
 					byte[] copyBuffer = new byte[this.Session.BlockSize];
 					Data data = this.Connection.Read(copyBuffer);
+					Exception writeError = null;
 					while (data != null && d.CanWrite)
 					{
 						try
@@ -215,8 +220,9 @@ namespace Briderix.Mail
 							d.WriteToLimit(data.Buffer, 0, data.Count);
 							this.OnProgress(new PopProgressEventArgs(message, destination.Length, Math.Max(destination.Length, message.Size), false));
 						}
-						catch
+						catch (Exception ex)
 						{
+							writeError = ex;
 							d.innerStream = new MemoryStream();
 						}
 						if (d.CanWrite)
@@ -230,6 +236,10 @@ namespace Briderix.Mail
 						10
 					}, 0, 2);
 					d.Flush();
+					if (writeError != null)
+					{
+						throw writeError;
+					}
 					this.OnProgress(new PopProgressEventArgs(message, destination.Length, Math.Max(destination.Length, message.Size), true));
 				}
 				catch (DataException ex)
