@@ -35,6 +35,7 @@ namespace Briderix.Mail
         private int DecodeSegment(System.Byte[] bytes, int byteIndex, int byteCount, char[] chars, int charIndex)
         {
             int i;
+            bytes = (System.Byte[])bytes.Clone();
             for (i = byteIndex; i < byteIndex + byteCount; i++)
             {
                 if (bytes[i] == ImapUTF7.CommaByte)
@@ -178,7 +179,7 @@ namespace Briderix.Mail
 
         public override int GetMaxByteCount(int charCount)
         {
-            return (int)((double)1 + (double)(charCount) * 3.5);
+            return (int)((double)2 + (double)(charCount) * 3.5);
         }
 
         public override int GetMaxCharCount(int byteCount)

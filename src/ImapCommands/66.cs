@@ -240,7 +240,7 @@ namespace ImapCommands
                     {
                         str2 = str2 + " ";
                     }
-                    str2 = str2 + ImapMessageInfo.Uid.ToString().ToUpper();
+                    str2 = str2 + ImapMessageInfo.Uid.ToString().ToUpperInvariant();
                 }
                 str = str + str2;
                 str = str + ")";

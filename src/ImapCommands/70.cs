@@ -32,7 +32,6 @@ namespace ImapCommands
         internal override void Prepare()
         {
             this.previousMailbox = base.Client.SelectedMailbox;
-            base.Client.CurrentMailbox = base.TargetMailbox;
             if (this.isSelect)
             {
                 if ((base.TargetMailbox != null) && !base.TargetMailbox.Selectable)
@@ -40,6 +39,7 @@ namespace ImapCommands
                     throw new InvalidOperationException(LocalizedStrings.LocalizeString("MailboxUnselectable") + " " + base.TargetMailbox.PathName);
                 }
             }
+            base.Client.CurrentMailbox = base.TargetMailbox;
         }
 
         public override object InternalExecute()

@@ -15,6 +15,7 @@ namespace Briderix.Mail
 		internal string PathName = "";
 		internal Mailbox ParentMailbox;
 		internal uint UidValidity;
+		internal uint UidNext;
 		internal int RecentCount;
 		internal int FirstUnseenIndex;
 		internal MailboxCollection RootMailboxes;
@@ -213,12 +214,12 @@ namespace Briderix.Mail
 		/// <returns></returns>
 		public ImapMessage[] Get(int startIndex, int length, ImapMessageInfo sections)
 		{
-			FetchCommand cmd = new FetchCommand(this[startIndex], this[startIndex + length - 1], sections);
+			FetchCommand cmd = new FetchCommand(this[startIndex - 1], this[startIndex + length - 2], sections);
 			ImapResponse response = (ImapResponse)cmd.Execute();
 			ImapMessage[] messages = new ImapMessage[length];
 			if (response.Status == ImapStatus.Ok) {
 				for (int i = 0; i < length; i++) {
-					messages[i] = this[i + startIndex];
+					messages[i] = this[i + startIndex - 1];
 				}
 				return messages;
 			} else {
@@ -501,7 +502,7 @@ namespace Briderix.Mail
 			}
 			string top = name.Substring(0, count);
 			int count2 = this.PathName.IndexOf(Imap.Delimiter);
-			string top2 = this.PathName.Substring(0, count2);
+			string top2 = count2 == -1 ? this.PathName : this.PathName.Substring(0, count2);
 			if (top == top2) {
 				return true;
 			} else {

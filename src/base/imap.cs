@@ -310,10 +310,12 @@ namespace Briderix.Mail
 				return null;
 
 			var quit = new LogoutCommand(this);
-			var response = (ImapResponse)quit.Execute();
-
-			if (response.Status == ImapStatus.Ok)
+			ImapResponse response;
+			try {
+				response = (ImapResponse)quit.Execute();
+			} finally {
 				Connection.Close();
+			}
 
 			// if something bad happens and stream isn't closed
 			// we need to flush the buffer to the file
@@ -656,6 +658,7 @@ namespace Briderix.Mail
 								MessageStream = null;
 							}
 							// get the correct message
+							CurrentMessage = null;
 							foreach (ImapMessage m in CurrentMailbox) {
 								if (m.Id == int.Parse(c.Value, GetInvariantFormat())) {
 									CurrentMessage = m;
@@ -664,6 +667,7 @@ namespace Briderix.Mail
 							}
 							if (CurrentMessage == null) {
 								CurrentMessage = new ImapMessage(CurrentMailbox);
+								CurrentMessage.Id = int.Parse(c.Value, GetInvariantFormat());
 								CurrentMailbox.AppendLoadedMessage(CurrentMessage);
 							}
 						}
@@ -686,12 +690,12 @@ namespace Briderix.Mail
 						}
 						if (c.Code == ImapCode.UidValidity) {
 							if (CurrentMailbox != null)
-								CurrentMailbox.HighestModSeq = uint.Parse(c.CodeValue, GetInvariantFormat());
+								CurrentMailbox.UidValidity = uint.Parse(c.CodeValue, GetInvariantFormat());
 							modified = true;
 						}
 						if (c.Code == ImapCode.UidNext) {
 							if (CurrentMailbox != null)
-								CurrentMailbox.UidValidity = uint.Parse(c.CodeValue, GetInvariantFormat());
+								CurrentMailbox.UidNext = uint.Parse(c.CodeValue, GetInvariantFormat());
 							modified = true;
 						}
 						if (c.Code == ImapCode.ReadOnly) {
@@ -859,7 +863,7 @@ namespace Briderix.Mail
 
 			string internalDate = ImapParser.ExtractValue(line, internalDateKey, "\"");
 			if (internalDate.Length > 0)
-				CurrentMessage.Date = DateTime.Parse(internalDate);
+				CurrentMessage.Date = DateTime.Parse(internalDate, CultureInfo.InvariantCulture);
 
 			int structureStart = line.IndexOf(structureKey);
 			if (structureStart != -1) {

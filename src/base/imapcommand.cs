@@ -54,7 +54,7 @@ namespace ImapCommands
 				return "\"\"";
 
 			if (s.IndexOfAny(QuoteChars) != -1)
-				return "\"" + s + "\"";
+				return "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 
 			return s;
 		}

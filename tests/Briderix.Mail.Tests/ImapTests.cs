@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -63,6 +65,7 @@ namespace Briderix.Mail.Tests
             Mailbox projects = imap.Mailboxes.Add("Projects");
             Mailbox alpha = projects.Mailboxes.Add("Alpha");
             Assert.Equal("Projects/Alpha", alpha.FullName);
+            Assert.True(projects.IsSameTopLevel("Projects/Alpha"));
             Assert.Equal(new[] { "INBOX", "Projects" }, imap.List().Select(m => m.FullName).OrderBy(n => n).ToArray());
             Assert.Equal(new[] { "Projects/Alpha" }, imap.List("Projects", "%", false).Select(m => m.FullName).ToArray());
 
@@ -117,10 +120,29 @@ namespace Briderix.Mail.Tests
 
             ImapMessage found = inbox.Search(new[] { new ImapSearchParameter(ImapCriterion.Subject, "note"), new ImapSearchParameter(ImapCriterion.From, "bob") }).Single();
             Assert.True(ReferenceEquals(messages[1], found));
+            Assert.Empty(inbox.Search(new[] { new ImapSearchParameter(ImapCriterion.Subject, "\"quoted\" \\ note") }));
+            Assert.Equal(messages, inbox.Get(1, 2, ImapMessageInfo.Flags));
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("tr-TR");
+                Assert.Equal(2, inbox.Search(new[] { new ImapSearchParameter(ImapCriterion.Since, "1-Jan-2000") }).Length);
+                inbox.Get(messages, ImapMessageInfo.Uid);
+                CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+                inbox.Get(messages, ImapMessageInfo.Date);
+                Assert.Equal(new DateTime(2026, 1, 2), messages[1].Date.Date);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             Imap other = Login();
             Mailbox otherInbox = Inbox(other);
             other.SelectedMailbox = otherInbox;
+            Match status = Regex.Match(other.Invoke("STATUS INBOX (UIDVALIDITY UIDNEXT)").Single().ToString(), @"UIDNEXT (\d+) UIDVALIDITY (\d+)");
+            Assert.Equal(status.Groups[2].Value, otherInbox.UidValidity.ToString());
+            Assert.Equal(status.Groups[1].Value, otherInbox.UidNext.ToString());
             ImapMessage[] fetched = otherInbox.Get(otherInbox.ToArray(), ImapMessageInfo.Envelope | ImapMessageInfo.Flags | ImapMessageInfo.Size | ImapMessageInfo.Uid);
             Assert.Equal("Second note", fetched[1].Message.Subject);
             Assert.Equal("\"Bob\" <bob@second.test>", fetched[1].Message.From);
@@ -170,6 +192,11 @@ namespace Briderix.Mail.Tests
             Mailbox inbox = Inbox(imap);
             Assert.Throws<InvalidOperationException>(() => imap.Idle());
             imap.SelectedMailbox = inbox;
+            string[] capabilities = imap.Capabilities;
+            imap.Capabilities = capabilities.Where(c => c != "IDLE").ToArray();
+            Assert.Throws<NotSupportedException>(() => imap.Idle());
+            Assert.Equal(10000, imap.Connection.SocketOption.ReceiveTimeout);
+            imap.Capabilities = capabilities;
             ManualResetEvent idling = new ManualResetEvent(false);
             imap.Connection.Log += (sender, e) => { if (e.Data.ToString().StartsWith("+ ")) idling.Set(); };
             ManualResetEvent updated = new ManualResetEvent(false);
@@ -194,6 +221,29 @@ namespace Briderix.Mail.Tests
             Assert.Contains(append, r => r.Operation == "EXISTS" && r.Value == "2");
             Assert.Equal("Invoked", inbox.Get()[1].Message.Subject);
             imap.Close();
+        }
+
+        [Fact]
+        public void LogsInWithANonAsciiPassword()
+        {
+            Imap imap = new Imap { Session = Servers.Session(Servers.Imap, "carol") };
+            imap.Connection.Encoding = Encoding.UTF8;
+            imap.Session.Password = "c\u00e4rolpass";
+            imap.Session.Authentication = Authentication.ClearText;
+            imap.Connect();
+            imap.Authenticate();
+            Assert.Contains(imap.Mailboxes, m => m.Name == "INBOX");
+            imap.Close();
+        }
+
+        [Fact]
+        public void ParsesQuotedTokensAndMailboxNames()
+        {
+            string token = null;
+            Assert.True(Task.Run(() => ImapCommands.ImapParser.GetToken("\"no closing quote", ref token)).Wait(5000));
+            byte[] name = Encoding.ASCII.GetBytes("&A,A-");
+            Assert.Equal("\u03f0", new ImapUTF7().GetString(name));
+            Assert.Equal("&A,A-", Encoding.ASCII.GetString(name));
         }
 
         [Fact]

@@ -181,7 +181,7 @@ namespace Briderix.Mail
 					else
 						codeKeyword = codeString.Substring(0, posSpace);
 
-					codeKeyword.ToUpper(System.Globalization.CultureInfo.InvariantCulture);
+					codeKeyword = codeKeyword.ToUpper(System.Globalization.CultureInfo.InvariantCulture);
 
 					string codeText = codeString.Substring(posSpace + 1);
 
@@ -246,7 +246,7 @@ namespace Briderix.Mail
 			string str = "";
 			string cmd = "";
 
-			if (line.Length < 5)
+			if (line.Length < 6)
 				return line;
 
 			cmd = line.Substring(2, 4).ToUpper();

@@ -257,6 +257,8 @@ namespace ImapCommands
 				while (cursor == -1 && searchstart < data.Length)
 				{
 					cursor = data.IndexOf(quoted, searchstart);
+					if (cursor == -1)
+						break;
 					if ((cursor > 0) && (data[cursor - 1] == '\\' && ((cursor > 1) && data[cursor - 2] != '\\')))
 					{
 						searchstart = cursor + 1;
@@ -279,7 +281,7 @@ namespace ImapCommands
 				int depth = GetParenGroup(data, ref token);
 
 				
-				return data.Substring(depth + close.Length);
+				return data.Substring(Math.Min(depth + close.Length, data.Length));
 			}
 
 			if (data.StartsWith(litopen))

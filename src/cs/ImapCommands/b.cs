@@ -87,7 +87,7 @@ namespace ImapCommands {
 			if (i == command.Client.Session.Username.Length)
 				s="LOGIN \"" + command.Client.Session.Username.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\" ";
 			else
-                s="LOGIN {" + command.Client.Session.Username.Length.ToString(CultureInfo.InvariantCulture) + "}\r\n" + command.Client.Session.Username + " ";
+                s="LOGIN {" + command.Client.Connection.Encoding.GetByteCount(command.Client.Session.Username).ToString(CultureInfo.InvariantCulture) + "}\r\n" + command.Client.Session.Username + " ";
 
 			//Test password if it needs to be sent as a literal:
 			i=0;
@@ -99,7 +99,7 @@ namespace ImapCommands {
 			if (i == command.Client.Session.Password.Length)
 				s+="\"" + command.Client.Session.Password.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 			else
-                s+="{" + command.Client.Session.Password.Length.ToString(CultureInfo.InvariantCulture) + "}\r\n" + command.Client.Session.Password;
+                s+="{" + command.Client.Connection.Encoding.GetByteCount(command.Client.Session.Password).ToString(CultureInfo.InvariantCulture) + "}\r\n" + command.Client.Session.Password;
 
 			command.ClientText=s;
 
@@ -133,6 +133,9 @@ namespace ImapCommands {
 			command.Client.Connection.Write(string.Format(CultureInfo.InvariantCulture, "{0} {1}\r\n", command.Tag, "AUTHENTICATE LOGIN"));
 
 			ImapResponse response=new ImapResponse(command.Client.Connection.ReadToDelimiter(MimeConstants.CrLfBytes).ToString(), command.Client);
+
+			if (response.Status == ImapStatus.Bad || response.Status == ImapStatus.No)
+				throw new ProtocolException(LocalizedStrings.LocalizeString("AuthenticationFailed") + " " + response);
 
 			string s=Encoding.ASCII.GetString(Convert.FromBase64String(response.Explanation));
 

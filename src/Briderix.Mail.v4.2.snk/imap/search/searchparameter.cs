@@ -31,7 +31,9 @@ namespace Briderix.Mail
 				case ImapCriterion.Subject:
 				case ImapCriterion.Text:
 				case ImapCriterion.To:
-					Parameter = "\"" + parameter + "\"";
+					if (parameter.IndexOfAny(Imap.CrLfChars) != -1)
+						throw new ArgumentException(null, "parameter");
+					Parameter = "\"" + parameter.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 					break;
 				default:
 					Parameter = parameter;
@@ -97,7 +99,7 @@ namespace Briderix.Mail
 				case ImapCriterion.NotSeen:
 					return "UNSEEN";
 				default:
-					return Criterion.ToString().ToUpper();
+					return Criterion.ToString().ToUpperInvariant();
 			}
 		}
 	}

@@ -18,9 +18,6 @@ namespace ImapCommands
 
 		internal override void Prepare()
 		{
-			timeout = Client.Connection.SocketOption.ReceiveTimeout;
-			Client.Connection.SocketOption.ReceiveTimeout = 0;
-
 			bool ok = false;
 			foreach (string capability in Client.Capabilities)
 			{
@@ -30,6 +27,9 @@ namespace ImapCommands
 
 			if (!ok)
 				throw new System.NotSupportedException(LocalizedStrings.LocalizeString("IdleNotSupported"));
+
+			timeout = Client.Connection.SocketOption.ReceiveTimeout;
+			Client.Connection.SocketOption.ReceiveTimeout = 0;
 		}
 	}
 }
