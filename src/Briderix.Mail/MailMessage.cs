@@ -76,8 +76,9 @@ namespace Briderix.Mail
 				else
 					ParseBodyPart(parameters, this);
 			}
-			catch
+			catch (Exception ex)
 			{
+				DecodeErrors.Add(ex);
 			}
 		}
 
@@ -105,7 +106,7 @@ namespace Briderix.Mail
 			}
 
 			if (partCount < parameters.Count && !String.IsNullOrEmpty(parameters[partCount]))
-				parent.ContentType.MediaType = "multipart/" + parameters[partCount];
+				parent.ContentType.MediaType = "multipart/" + parameters[partCount].ToLowerInvariant();
 			if (partCount + 1 < parameters.Count && !String.IsNullOrEmpty(parameters[partCount + 1]))
 			{
 				StringCollection contentParameters = this.ParseList(parameters[partCount + 1]);
@@ -142,7 +143,7 @@ namespace Briderix.Mail
 				StringCollection contentTypeParameters = this.ParseList(parameters[2]);
 				for (Int32 i = 0; i < contentTypeParameters.Count; i += 2)
 				{
-					switch (contentTypeParameters[i])
+					switch (contentTypeParameters[i].ToLowerInvariant())
 					{
 						case "charset":
 						{
@@ -164,7 +165,7 @@ namespace Briderix.Mail
 			if (parameters.Count > 4 && !String.IsNullOrEmpty(parameters[4]))
 				contentDescription = parameters[4];
 			if (parameters.Count > 5 && !String.IsNullOrEmpty(parameters[5]))
-				contentTransferEncoding = parameters[5];
+				contentTransferEncoding = parameters[5].ToLowerInvariant();
 
 			Int32 optionalPart = 7;
 			if (parameters[0].Equals("MESSAGE", StringComparison.OrdinalIgnoreCase) && parameters[1].Equals("RFC822", StringComparison.OrdinalIgnoreCase))
@@ -177,13 +178,13 @@ namespace Briderix.Mail
 			{
 				StringCollection contentDispositionParameters = this.ParseList(parameters[optionalPart]);
 				if (contentDispositionParameters.Count > 0)
-					contentDisposition = new ContentDisposition(contentDispositionParameters[0]);
+					contentDisposition = new ContentDisposition(contentDispositionParameters[0].ToLowerInvariant());
 				if (contentDispositionParameters.Count > 1 && !String.IsNullOrEmpty(contentDispositionParameters[1]))
 				{
 					StringCollection parameterValues = this.ParseList(contentDispositionParameters[1]);
 					for (Int32 i = 0; i < parameterValues.Count; i += 2)
 					{
-						switch (parameterValues[i])
+						switch (parameterValues[i].ToLowerInvariant())
 						{
 							case "filename":
 								contentDisposition.FileName = parameterValues[i + 1];
@@ -256,7 +257,7 @@ namespace Briderix.Mail
 						int close = work.IndexOf('"', 1);
 						if (close == -1)
 							throw new FormatException();
-						parameters.Add(work.Substring(1, close - 1).ToLowerInvariant());
+						parameters.Add(work.Substring(1, close - 1));
 						if (work.Length > (close + 1))
 							work = work.Substring(close + 1).Trim();
 						else
@@ -380,7 +381,8 @@ namespace Briderix.Mail
 
 			Bcc = message.Bcc.ToString();
 			Cc = message.CC.ToString();
-			From = message.From.ToString();
+			if (message.From != null)
+				From = message.From.ToString();
 			foreach (String name in message.Headers.Keys)
 				Headers.Add(name + ": " + message.Headers[name]);
 
@@ -1172,6 +1174,7 @@ namespace Briderix.Mail
 			forward.From = from;
 			forward.To = to;
 			forward.Cc = null;
+			forward.Bcc = null;
 			forward.Sender = null;
 			forward.Parts.Insert(0, new Textpart(comment));
 			return forward;

@@ -99,7 +99,7 @@ namespace Briderix.Mail
                                     work = work + body[i];
                                 int idx = work.IndexOf('=');
                                 if (idx > -1)
-                                    d[work.Substring(0, idx)] = work.Substring(idx + 1);
+                                    d[work.Substring(0, idx).Trim()] = work.Substring(idx + 1);
                                 work = string.Empty;
                             }
                             else
@@ -167,7 +167,13 @@ namespace Briderix.Mail
             if (input.Contains("xn--") && input.Contains("@"))
             {
                 IdnMapping idn = new IdnMapping();
-                input = idn.GetUnicode(input);
+                try
+                {
+                    input = idn.GetUnicode(input);
+                }
+                catch (ArgumentException)
+                {
+                }
             }
 
             string pre = string.Empty;
@@ -188,7 +194,8 @@ namespace Briderix.Mail
                         string dummyPre = string.Empty;
                         Encoding nextEncoding = null;
                         byte[] nextEncoded = null;
-                        while (Decode(post, ref dummyPre, ref nextEncoding, ref nextEncoded, ref post))
+                        string rest = post;
+                        while (Decode(post, ref dummyPre, ref nextEncoding, ref nextEncoded, ref rest) && RemoveNewlines(dummyPre).Length == 0)
                         {
                             if (encoding == nextEncoding)
                             {
@@ -196,7 +203,10 @@ namespace Briderix.Mail
                                 encoded.CopyTo(newEncoded, 0);
                                 nextEncoded.CopyTo(newEncoded, encoded.Length);
                                 encoded = newEncoded;
+                                post = rest;
                             }
+                            else
+                                break;
                         }
                     }
                     return pre + Decode(encoding, encoded) + DecodeHeaderValue(post);
@@ -371,7 +381,8 @@ namespace Briderix.Mail
             }
             set
             {
-                this[HeaderKey.Date] = new HeaderField(HeaderKey.Date, value.ToString(DateFormatFull, CultureInfo.InvariantCulture) + "00");
+                string date = value.ToString(DateFormatFull + "z", CultureInfo.InvariantCulture);
+                this[HeaderKey.Date] = new HeaderField(HeaderKey.Date, date.Remove(date.Length - 3, 1));
             }
         }
 

@@ -86,8 +86,9 @@ namespace ImapCommands
 				}
 
 				writer.WriteLine(str.Substring(0, max));
+				writer.Write(" ");
 				str = str.Substring(max);
-				max = MailMessage.MaxEncodedLineLength;
+				max = (MailMessage.MaxEncodedLineLength - 1);
 			}
 			writer.Flush();
 		}

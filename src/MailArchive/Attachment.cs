@@ -72,8 +72,9 @@ namespace Briderix.Mail
             if (source.Content != null) {
                 this.Content = new FileInfo(source.Content.FullName);
             }
-            if (source.SavedFilePath != string.Empty) {
-                this.SavedFilePath = source.SavedFilePath;
+            if (source.SavedFilePath != string.Empty && source.Content != null) {
+                this.Content = source.Content.CopyTo(System.IO.Path.Combine(source.Content.DirectoryName, System.IO.Path.GetRandomFileName()));
+                this.SavedFilePath = this.Content.FullName;
             }
             CopyResourceFrom(source);
         }

@@ -242,7 +242,7 @@ namespace Briderix.Mail
                         return "image/gif";
                     case "JPG":
                     case "JFIF":
-                        return "image/jpg";
+                        return "image/jpeg";
                     case "TIF":
                     case "TIFF":
                         return "image/tiff";

@@ -62,7 +62,7 @@ namespace Briderix.Mail
                                     if (charset == -1) {
                                         break;
                                     }
-                                    string[] cset = str.Substring(charset + 8).Split(new char[] { '"' });
+                                    string[] cset = str.Substring(charset + 8).Split(new char[] { '"', '\'', ';', '>', ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                                     if (cset.Length <= 0) {
                                         break;
                                     }
@@ -131,7 +131,7 @@ namespace Briderix.Mail
                                     count--;
                                     bytes = Encoding.GetByteCount(chArray, k, count);
                                 }
-                                if (j == lines.Count - 1 && !this.Content.EndsWith("\r\n")) {
+                                if (j == lines.Count - 1 && k + count == chArray.Length && !this.Content.EndsWith("\r\n")) {
                                     writer.Write(chArray, k, count);
                                 } else {
                                     writer.WriteLine(chArray, k, count);
@@ -172,7 +172,7 @@ namespace Briderix.Mail
             get {
                 long length = this.Headers.Length;
                 if (this.Content != null) {
-                    length += this.Content.Length + 2;
+                    length += this.Encoding.GetByteCount(this.Content) + 2;
                 }
                 return length;
             }

@@ -103,7 +103,7 @@ namespace Briderix.Mail.Tests
             Imap imap = Login();
             Mailbox inbox = Inbox(imap);
             MailMessage first = new MailMessage { From = "ann@example.test", To = Servers.Alice, Subject = "First note", Text = "First body" };
-            first.Attachments.Add(new Attachment(new byte[] { 1, 2, 3, 4 }, "four.bin"));
+            first.Attachments.Add(new Attachment(new byte[] { 1, 2, 3, 4 }, "Four.bin"));
             Assert.NotNull(inbox.Add(first));
             byte[] raw = Encoding.ASCII.GetBytes("From: Bob <bob@second.test>\r\nTo: alice@example.test\r\nSubject: Second note\r\n\r\nSecond body\r\n");
             inbox.Add(new MemoryStream(raw), ImapFlags.Flagged, new DateTime(2026, 1, 2, 3, 4, 5));
@@ -151,7 +151,7 @@ namespace Briderix.Mail.Tests
             otherInbox.Get(otherInbox.ToArray(), ImapMessageInfo.Header);
             Assert.Equal("First note", fetched[0].Message.Subject);
             otherInbox.Get(otherInbox.ToArray(), ImapMessageInfo.Structure);
-            Assert.Equal("four.bin", fetched[0].Message.Attachments.Single().FileName);
+            Assert.Equal("Four.bin", fetched[0].Message.Attachments.Single().FileName);
 
             inbox.Add(new MemoryStream(raw), ImapFlags.None, DateTime.Now);
             MemoryStream stream = new MemoryStream();

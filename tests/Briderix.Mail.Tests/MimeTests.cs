@@ -66,6 +66,8 @@ namespace Briderix.Mail.Tests
             MailMessage sevenBit = new MailMessage();
             sevenBit.Parts.Add(new Textpart("one\r\ntwo") { TransferEncoding = Mail.TransferEncoding.SevenBit });
             Assert.Contains("Content-Transfer-Encoding: 7bit\r\nContent-Type: text/plain\r\n\r\none\r\ntwo\r\n", Encoding.ASCII.GetString(sevenBit.ToArray(true)));
+            sevenBit.Parts.Add(new Textpart(new string('a', 1500)) { TransferEncoding = Mail.TransferEncoding.SevenBit });
+            Assert.Contains("\r\n\r\n" + new string('a', 998) + "\r\n" + new string('a', 502) + "\r\n", Encoding.ASCII.GetString(sevenBit.ToArray(true)));
         }
 
         [Fact]
@@ -136,6 +138,9 @@ namespace Briderix.Mail.Tests
                 Attachment onDisk = (Attachment)new MailMessage(Tree).Parts[2];
                 Assert.Equal(Attachment.Directory, onDisk.Content.DirectoryName);
                 Assert.Equal("%PDF-1.4", File.ReadAllText(onDisk.Content.FullName));
+                Attachment copy = (Attachment)onDisk.Clone();
+                onDisk.Dispose();
+                Assert.Equal(Encoding.ASCII.GetBytes("%PDF-1.4"), copy.ContentToArray());
             }
             finally
             {
@@ -167,6 +172,7 @@ namespace Briderix.Mail.Tests
             Assert.Equal(Gif, ((Resource)related.Parts[1]).Content);
             Assert.Equal("<dot>", ((Resource)related.Parts[1]).ContentId);
             Assert.Equal(new byte[] { 9, 8, 7 }, back.Attachments.Single().ContentToArray());
+            Assert.Equal("", new MailMessage(new System.Net.Mail.MailMessage { Subject = "No sender", Body = "x" }).From);
         }
 
         [Fact]
@@ -226,6 +232,42 @@ namespace Briderix.Mail.Tests
             MailMessage replyAll = original.ReplyAll("me@example.test", "Agreed");
             Assert.Equal("ann@example.test", replyAll.To);
             Assert.Equal("bob@example.test, cy@example.test", replyAll.Cc);
+        }
+
+        [Fact]
+        public void DecodesFoldsAndDatesHeaders()
+        {
+            Assert.Equal("\u00e9 and \u00e0", new MailMessage("Subject: =?utf-8?B?ww==?= =?utf-8?B?qQ==?= and =?iso-8859-1?Q?=E0?=\r\n\r\nx\r\n").Subject);
+            Assert.Equal("a.txt", new HeaderField("Content-Disposition", "attachment; filename=a.txt").Parameters["filename"]);
+
+            MailMessage message = new MailMessage { Subject = new string('\u00e9', 800), Text = "x" };
+            string text = Encoding.ASCII.GetString(message.ToArray(true));
+            Assert.All(text.Substring(0, text.IndexOf("\r\n\r\n")).Split(new[] { "\r\n" }, StringSplitOptions.None), line => Assert.Matches("^([A-Za-z-]+:| )", line));
+            Assert.Equal(message.Subject, new MailMessage(text).Subject);
+
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Kolkata");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                message.Date = new DateTime(2026, 1, 2, 3, 4, 5);
+                Assert.Contains("Date: Fri, 02 Jan 2026 03:04:05 +0530\r\n", Encoding.ASCII.GetString(message.ToArray(true)));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
+        }
+
+        [Fact]
+        public void ReadsABodyWithoutContentType()
+        {
+            byte[] html = Encoding.GetEncoding("iso-8859-1").GetBytes("Content-Type: text/html\r\n\r\n<meta charset=\"iso-8859-1\">caf\u00e9\r\n");
+            Assert.Equal("<meta charset=\"iso-8859-1\">caf\u00e9\r\n", ((Textpart)new MailMessage(new MemoryStream(html)).Parts.Single()).Content);
+            MailMessage uuencoded = new MailMessage("Subject: uu\r\n\r\nIntro\r\nbegin 644 file.txt\r\n#86)C\r\n`\r\nend\r\nAfter the file\r\n");
+            Assert.Equal(Encoding.ASCII.GetBytes("abc"), uuencoded.Attachments.Single().ContentToArray());
+            Assert.Equal("After the file\r\n", ((Textpart)uuencoded.Parts.Last()).Content);
         }
 
         [Theory]

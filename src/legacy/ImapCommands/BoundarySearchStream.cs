@@ -115,6 +115,7 @@ namespace ImapCommands {
 			//we didn't hit the end marker; pass on the data we've been absorbing
 			if (matchPosition != 0) {
 				base.Write (searchMarker, 0, matchPosition);
+				matchPosition = 0;
 			}
 			innerStream.Flush ();
 		}

@@ -66,6 +66,7 @@ namespace ImapCommands {
 		public override void Flush () {
 			if (markerPosition < marker.Length) {
 				Write(marker, 0, markerPosition);
+				markerPosition = 0;
 			}
 			innerStream.Flush ();
         }

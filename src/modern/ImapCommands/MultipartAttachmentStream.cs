@@ -53,7 +53,9 @@ namespace ImapCommands {
 						case WriteState.FileBody:
 							delimiterStream.Flush ();
 							delimiterStream.Close ();
-							delimiterStream = new DelimiterStream (new MemoryStream (), MimeConstants.BeginPrefixBytes);
+							Textpart text = new Textpart ((string)null);
+							multipart.Add (text);
+							delimiterStream = new DelimiterStream (text.GetContentEncodingStream (), MimeConstants.BeginPrefixBytes);
 							writeState = WriteState.Text;
 							break;
 					}
