@@ -182,13 +182,8 @@ namespace Briderix.Mail
 					{
 						message.Info = PopMessageInfo.BodyLines;
 					}
-					string text = (bodyLines == -1) ? string.Format("RETR {0}\r\n", message.Id) : string.Format("TOP {0} {1}\r\n", message.Id, bodyLines);
-					this.Connection.Write(text);
-					string text2 = this.Connection.ReadToDelimiter(MimeConstants.CrLfBytes).ToString();
-					if (!text2.StartsWith("+OK"))
-					{
-						throw new ProtocolException(string.Format(LocalizedStrings.LocalizeString("Request") + ": {0}\r\n" + LocalizedStrings.LocalizeString("Response") + ": {1}", text.Trim(), text2.Trim()));
-					}
+					string text = (bodyLines == -1) ? string.Format("RETR {0}", message.Id) : string.Format("TOP {0} {1}", message.Id, bodyLines);
+					this.SendCommand(text);
 					this.OnProgress(new PopProgressEventArgs(message, 0L, message.Size, false));
 					Stream dataDestination = new BoundarySearchStream(new byte[]
 					{
