@@ -71,7 +71,8 @@ namespace Briderix.Mail
         /// </summary>
         /// <param name="hostNameOrAddress">The string representation of an IP address
         /// to convert.</param>
-        public IPEndPoint(string hostNameOrAddress) : base(__GetAddressFromString(
+        public IPEndPoint(string hostNameOrAddress) : base(GetAddressFromString(
+
             hostNameOrAddress, AddressFamily.InterNetwork), 0)
         {
             _hostNameOrAddress = hostNameOrAddress;
@@ -87,7 +88,8 @@ namespace Briderix.Mail
         /// <B>address</B>, or 0 to specify any available port.
         /// <B>port</B> is in host order.</param>
         public IPEndPoint(string hostNameOrAddress, int port)
-            : base(__GetAddressFromString(
+            : base(GetAddressFromString(
+
                 hostNameOrAddress, AddressFamily.InterNetwork), port)
         {
             _hostNameOrAddress = hostNameOrAddress;
@@ -103,7 +105,8 @@ namespace Briderix.Mail
         /// <B>address</B>, or 0 to specify any available port.
         /// <B>port</B> is in host order.</param>
         public IPEndPoint(string hostNameOrAddress, AddressFamily addressFamily, int port)
-            : base(__GetAddressFromString(
+            : base(GetAddressFromString(
+
                 hostNameOrAddress, addressFamily), port)
         {
             _hostNameOrAddress = hostNameOrAddress;
@@ -120,7 +123,8 @@ namespace Briderix.Mail
         /// <B>port</B> is in host order.</param>
         /// <param name="range">The port range.</param>
         public IPEndPoint(string hostNameOrAddress, AddressFamily addressFamily, int port, int range)
-            : base(__GetAddressFromString(
+            : base(GetAddressFromString(
+
                 hostNameOrAddress, addressFamily), port)
         {
             _hostNameOrAddress = hostNameOrAddress;
@@ -160,7 +164,8 @@ namespace Briderix.Mail
 
             set
             {
-                Address = __GetAddressFromString(value, this.AddressFamily);
+                Address = GetAddressFromString(
+value, this.AddressFamily);
                 _hostNameOrAddress = value;
             }
         }
@@ -218,33 +223,34 @@ namespace Briderix.Mail
         /// <summary>
         /// Converts a hostname string to a valid IP address.
         /// </summary>
-        /// <param name="sAddress">A string representation of an IP address.</param>
+        /// <param name="hostNameOrAddress">A string representation of an IP address.</param>
         /// <param name="addressFamily">The AddressFamily.</param>
         /// <returns>The IP address.</returns>
-        private static IPAddress __GetAddressFromString(string sAddress, AddressFamily addressFamily)
+        private static IPAddress GetAddressFromString(
+string hostNameOrAddress, AddressFamily addressFamily)
         {
-            IPAddress ipaddress;
-            if (IPAddress.TryParse(sAddress, out ipaddress))
+            IPAddress parsed;
+            if (IPAddress.TryParse(hostNameOrAddress, out parsed))
             {
-                return ipaddress;
+                return parsed;
             }
-            if (!String.IsNullOrEmpty(sAddress))
+            if (!String.IsNullOrEmpty(hostNameOrAddress))
             {
                 IdnMapping idn = new IdnMapping();
-                sAddress = idn.GetAscii(sAddress);
+                hostNameOrAddress = idn.GetAscii(hostNameOrAddress);
             }
 
-            IPAddress[] addresses = Dns.GetHostAddresses(sAddress);
+            IPAddress[] addresses = Dns.GetHostAddresses(hostNameOrAddress);
 
-            foreach (IPAddress srvr in addresses)
+            foreach (IPAddress address in addresses)
             {
-                if (srvr.AddressFamily == addressFamily)
+                if (address.AddressFamily == addressFamily)
                 {
-                    return srvr;
+                    return address;
                 }
             }
 
-            throw (new SocketException(11001));
+            throw new SocketException((int)SocketError.HostNotFound);
         }
 
         #endregion

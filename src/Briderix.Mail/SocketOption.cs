@@ -75,15 +75,15 @@ namespace Briderix.Mail
             ReuseAddress = _ReuseAddress;
             ReceiveTimeout = receiveTimeoutValue;
             
-            int LocalPort = localEndPoint.Port;
+            int lastPort = localEndPoint.Port;
             if (localEndPoint is IPEndPoint)
             {
-                // If specified, add Range to var LocalPort
-                LocalPort += ((IPEndPoint)localEndPoint).Range;
+                // If specified, add Range to the last port
+                lastPort += ((IPEndPoint)localEndPoint).Range;
             }
 
             // Set the Port used locally, if not available, set next port
-            for (int i = localEndPoint.Port; i <= LocalPort; i++)
+            for (int i = localEndPoint.Port; i <= lastPort; i++)
             {
                 try
                 {
@@ -91,7 +91,8 @@ namespace Briderix.Mail
                 }
                 catch (Exception)
                 {
-                    if (i == LocalPort)
+                    if (i == lastPort)
+
                     {
                         throw;
                     }

@@ -696,16 +696,16 @@ namespace ImapCommands
 {   
     internal class TcpBaseStream : StreamWrapper
     {     
-        private readonly Briderix.Mail.TcpBase TcpBase;
+        private readonly Briderix.Mail.TcpBase owner;
        
         internal TcpBaseStream(Briderix.Mail.TcpBase tcpBase, Stream stream) : base(stream)
         {
-            TcpBase = tcpBase;
+            owner = tcpBase;
         }
         
         public override int Read(byte[] buffer, int offset, int count)
         {
-            if (TcpBase.Socket == null) {
+            if (owner.Socket == null) {
                 return 0;
             }
             
@@ -731,8 +731,8 @@ namespace ImapCommands
                         // For some reason, if Receive times out while large amounts of data pending, Receive will not
                         // timeout again. To remedy the issue the socket must be put back in blocking mode and Receive
                         // called again.
-                        TcpBase.Socket.Blocking = false;
-                        TcpBase.Socket.Blocking = true;
+                        owner.Socket.Blocking = false;
+                        owner.Socket.Blocking = true;
                     }
                     else
                     {
@@ -764,7 +764,8 @@ namespace ImapCommands
         
         public override void Close()
         {
-            TcpBase.Close();
+            owner.Close();
+
         }
     }
 }

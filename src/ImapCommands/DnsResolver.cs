@@ -72,8 +72,8 @@ namespace ImapCommands {
 			catch(Exception e) {
                 throw new System.IO.IOException(LocalizedStrings.LocalizeString("DnsException"), e);
 				}
-			DnsMessage getMessage=new DnsMessage();
-			return getMessage.ParseResponse(request, buffer);
+			DnsMessage response=new DnsMessage();
+			return response.ParseResponse(request, buffer);
 
 			}
 
@@ -94,7 +94,7 @@ namespace ImapCommands {
 			public int AdditionalCount;
 
 			internal byte[] BuildQuery() {
-					byte[] bytes=new byte[0];
+					byte[] bytes;
 					if (this.Type == DnsType.PTR)
                         bytes=new byte[Request.Length + 31];
 					else
@@ -131,8 +131,8 @@ namespace ImapCommands {
 						case DnsType.PTR:
 							IPAddress ip=IPAddress.Parse(Request);
 							string[] ipparts=Request.Split(".".ToCharArray());
-							string ptrstring=ipparts[3] + "." + ipparts[2] + "." + ipparts[1] + "." + ipparts[0] + ".in-addr.arpa";
-							parts=ptrstring.Split(".".ToCharArray());
+							string ptrName=ipparts[3] + "." + ipparts[2] + "." + ipparts[1] + "." + ipparts[0] + ".in-addr.arpa";
+							parts=ptrName.Split(".".ToCharArray());
 							break;
 						case DnsType.MX:
 							parts = Request.Split(".".ToCharArray());
@@ -153,7 +153,7 @@ namespace ImapCommands {
 				}
 
 			internal object ParseResponse(string request, byte[] bytes) {
-				this.TransactionId=(ushort)(bytes[0]*256+bytes[1]);
+				this.TransactionId=bytes[0]*256+bytes[1];
 				this.RecursionDesired=(bytes[2] & 0x1) == 1;
 				this.Truncated=(bytes[2] & 0x2) == 0x2;
 				this.AuthoritativeAnswer=(bytes[2] & 0x4) == 0x4;
@@ -161,9 +161,9 @@ namespace ImapCommands {
 				this.Response=(bytes[2] & 0x80) == 0x2;
 				this.Result=(byte)(bytes[3] & 0xf);
 				this.RecursionAvailable=(bytes[3] & 0x80) == 0x1;
-				int answerCount=(ushort)(bytes[6] * 256 + bytes[7]);
-				this.NSCount=(ushort)(bytes[8] * 256 + bytes[9]);
-				this.AdditionalCount=(ushort)(bytes[10] * 256 + bytes[11]);
+				int answerCount=bytes[6] * 256 + bytes[7];
+				this.NSCount=bytes[8] * 256 + bytes[9];
+				this.AdditionalCount=bytes[10] * 256 + bytes[11];
 				this.Request=DnsRecord.GetName(bytes, 12, string.Empty);
 				this.Type=(DnsType)bytes[15 + Request.Length];
 
@@ -197,11 +197,11 @@ namespace ImapCommands {
 					index+=reply.Length;
 					}
 					replies.Sort();
-					MxHost[] mxRr=new MxHost[answerCount];
+					MxHost[] hosts=new MxHost[answerCount];
 					for (int i=0; i < answerCount; i++) {
-						mxRr[i]=new MxHost(replies[i].MxServer, replies[i].MxPreference);
+						hosts[i]=new MxHost(replies[i].MxServer, replies[i].MxPreference);
                         }
-                    return mxRr;
+                    return hosts;
 					}
 
 			private IPHostEntry GetHostEntry(int answerCount, string request, byte[] response, int start) {
@@ -240,8 +240,8 @@ namespace ImapCommands {
 						hostEntry.HostName=reply.HostName;
 						hostEntry.AddressList=new IPAddress[1];
 						string[] parts=reply.Name.Split(".".ToCharArray());
-						string adrstring=parts[3] + "." + parts[2] + "." + parts[1] + "." + parts[0];
-						hostEntry.AddressList[0]=IPAddress.Parse(adrstring);
+						string address=parts[3] + "." + parts[2] + "." + parts[1] + "." + parts[0];
+						hostEntry.AddressList[0]=IPAddress.Parse(address);
 						}
 					else {
 						throw new SocketException((int)System.Net.Sockets.SocketError.HostNotFound);
@@ -319,10 +319,11 @@ namespace ImapCommands {
 				while (response[pos] != 0) {
 					//A pointer to another location in the packet
 					if ((response[pos] & 0xC0) == 0xC0) {
-						int adr=response[pos + 1];
+						int offset=response[pos + 1];
 						if ((response[pos] & 1) == 1)
-							adr+=256;
-						return GetName(response, adr, name);
+							offset+=256;
+						return GetName(response, offset, name);
+
 						}
 					int nameLength=response[pos++];
 					if (name.Length != 0)

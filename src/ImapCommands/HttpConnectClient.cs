@@ -10,46 +10,47 @@ namespace ImapCommands
 
         public HttpConnectClient(Proxy proxy) : base(proxy) { }
 
-        internal override void Connect(System.IO.Stream io, IPEndPoint ip, Encoding encode)
+        internal override void Connect(System.IO.Stream io, IPEndPoint ip, Encoding encoding)
         {
-            string pSend = "CONNECT " + ip.HostNameOrAddress + ":" + ip.Port + " HTTP/1.1\r\nHost: " + ip.HostNameOrAddress + ":" + ip.Port;
+            string request = "CONNECT " + ip.HostNameOrAddress + ":" + ip.Port + " HTTP/1.1\r\nHost: " + ip.HostNameOrAddress + ":" + ip.Port;
 
             if (proxySettings.Username.Length > 0)
             {
-                pSend += "\r\nProxy-Authorization: Basic ";
+                request += "\r\nProxy-Authorization: Basic ";
 
                 string auth = proxySettings.Username + ":" + proxySettings.Password;
-                byte[] authbytes = encode.GetBytes(auth);
+                byte[] authbytes = encoding.GetBytes(auth);
                 string authb64 = Convert.ToBase64String(authbytes);
-                pSend += authb64;
+                request += authb64;
             }
 
-            pSend += "\r\n\r\n";
-            byte[] bSend = encode.GetBytes(pSend);
-            io.Write(bSend, 0, bSend.Length);
+            request += "\r\n\r\n";
+            byte[] requestBytes = encoding.GetBytes(request);
+            io.Write(requestBytes, 0, requestBytes.Length);
 
-            byte[] bRecv = new byte[1];
-            string pRecv = String.Empty;
-            while (!pRecv.EndsWith("\r\n\r\n")) 
+            byte[] received = new byte[1];
+            string response = String.Empty;
+            while (!response.EndsWith("\r\n\r\n")) 
             {
-                if (io.Read(bRecv, 0, 1) == 0)
+                if (io.Read(received, 0, 1) == 0)
                 {
                     break;
                 }
-                pRecv += encode.GetString(bRecv, 0, bRecv.Length);
+                response += encoding.GetString(received, 0, received.Length);
             }
 
             try
             {
-                if (pRecv.Substring(9, 3) != "200")
+                if (response.Substring(9, 3) != "200")
                 {
-                    throw new ProtocolException(String.Format(LocalizedStrings.LocalizeString("SocksException16"), pRecv));
+                    throw new ProtocolException(String.Format(LocalizedStrings.LocalizeString("SocksException16"), response));
                 }
             }
             catch
             {
-                throw new ProtocolException(String.Format(LocalizedStrings.LocalizeString("SocksException16"), pRecv));
+                throw new ProtocolException(String.Format(LocalizedStrings.LocalizeString("SocksException16"), response));
             }
+
         }
     }
 }

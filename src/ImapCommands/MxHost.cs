@@ -1,7 +1,5 @@
-using System.Security;
-using Briderix.Mail;
-
 namespace ImapCommands {
+
     internal class MxHost {
         #region Constructors
 

@@ -13,7 +13,8 @@ namespace ImapCommands
             proxySettings = proxy;
         }
 
-        internal abstract void Connect(Stream io, IPEndPoint ip, Encoding encode);
+        internal abstract void Connect(Stream io, IPEndPoint ip, Encoding encoding);
+
 
         protected static int ReadFully(Stream io, byte[] buffer)
         {

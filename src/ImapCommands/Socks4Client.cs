@@ -12,33 +12,34 @@ namespace ImapCommands
 
         public Socks4Client(Proxy proxy) : base(proxy) { }
 
-        internal override void Connect(System.IO.Stream io, IPEndPoint ip, Encoding encode)
+        internal override void Connect(System.IO.Stream io, IPEndPoint ip, Encoding encoding)
         {
-            byte[] bRecv = new byte[9 + proxySettings.Username.Length];
-            int nSend = 0;
+            byte[] request = new byte[9 + proxySettings.Username.Length];
+            int pos = 0;
 
-            bRecv[nSend++] = 0x04;
-            bRecv[nSend++] = 0x01;
-            bRecv[nSend++] = (byte)(ip.Port / 256);
-            bRecv[nSend++] = (byte)(ip.Port % 256);
+            request[pos++] = 0x04;
+            request[pos++] = 0x01;
+            request[pos++] = (byte)(ip.Port / 256);
+            request[pos++] = (byte)(ip.Port % 256);
 
             byte[] ipbytes = ip.Address.GetAddressBytes();
-            ipbytes.CopyTo(bRecv, nSend);
-            nSend += 4;
+            ipbytes.CopyTo(request, pos);
+            pos += 4;
 
-            byte[] temp = encode.GetBytes(proxySettings.Username);
-            for (int n = 0; n < temp.Length; n++)
+            byte[] username = encoding.GetBytes(proxySettings.Username);
+            for (int n = 0; n < username.Length; n++)
             {
-                bRecv[nSend++] = temp[n];
+                request[pos++] = username[n];
             }
 
-            bRecv[nSend] = 0;
+            request[pos] = 0;
 
-            io.Write(bRecv, 0, bRecv.Length);
+            io.Write(request, 0, request.Length);
 
-            byte[] hostbytes = new byte[8];
-            ReadFully(io, hostbytes);
-            switch (hostbytes[1])
+            byte[] reply = new byte[8];
+            ReadFully(io, reply);
+            switch (reply[1])
+
             {
                 case 0x5B:
                     do

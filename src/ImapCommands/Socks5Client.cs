@@ -12,54 +12,54 @@ namespace ImapCommands
 
         public Socks5Client(Proxy proxy) : base(proxy) { }
 
-        internal override void Connect(System.IO.Stream io, IPEndPoint ip, Encoding encode)
+        internal override void Connect(System.IO.Stream io, IPEndPoint ip, Encoding encoding)
         {
-            byte[] bRecv;
+            byte[] buffer;
             if (proxySettings.Username.Length > 0)
             {
-                bRecv = new byte[4];
-                bRecv[0] = 0x05;
-                bRecv[1] = 0x02;
-                bRecv[2] = 0x00;
-                bRecv[3] = 0x02;
+                buffer = new byte[4];
+                buffer[0] = 0x05;
+                buffer[1] = 0x02;
+                buffer[2] = 0x00;
+                buffer[3] = 0x02;
             }
             else
             {
-                bRecv = new byte[3];
-                bRecv[0] = 0x05;
-                bRecv[1] = 0x01;
-                bRecv[2] = 0x00;
+                buffer = new byte[3];
+                buffer[0] = 0x05;
+                buffer[1] = 0x01;
+                buffer[2] = 0x00;
             }
 
-            io.Write(bRecv, 0, bRecv.Length);
+            io.Write(buffer, 0, buffer.Length);
 
-            bRecv = new byte[2];
-            ReadFully(io, bRecv);
-            if (bRecv[1] == 0x00)
+            buffer = new byte[2];
+            ReadFully(io, buffer);
+            if (buffer[1] == 0x00)
             {
-                SendConnectRequest(io, ip, encode);
+                SendConnectRequest(io, ip, encoding);
             }
-            else if (bRecv[1] == 0x02)
+            else if (buffer[1] == 0x02)
             {
-                byte[] bSend = new byte[3 + proxySettings.Username.Length + proxySettings.Password.Length];
-                int nSend = 0;
+                byte[] request = new byte[3 + proxySettings.Username.Length + proxySettings.Password.Length];
+                int pos = 0;
 
-                bSend[nSend++] = 0x01;
+                request[pos++] = 0x01;
 
-                byte[] username = encode.GetBytes(proxySettings.Username);
-                bSend[nSend++] = (byte)username.Length;
-                username.CopyTo(bSend, nSend);
-                nSend += username.Length;
+                byte[] username = encoding.GetBytes(proxySettings.Username);
+                request[pos++] = (byte)username.Length;
+                username.CopyTo(request, pos);
+                pos += username.Length;
 
-                byte[] password = encode.GetBytes(proxySettings.Password);
-                bSend[nSend++] = (byte)password.Length;
-                password.CopyTo(bSend, nSend);
+                byte[] password = encoding.GetBytes(proxySettings.Password);
+                request[pos++] = (byte)password.Length;
+                password.CopyTo(request, pos);
 
-                io.Write(bSend, 0, bSend.Length);
-                io.Read(bSend, 0, bSend.Length);
-                if (bSend[1] == 0x00)
+                io.Write(request, 0, request.Length);
+                io.Read(request, 0, request.Length);
+                if (request[1] == 0x00)
                 {
-                    SendConnectRequest(io, ip, encode);
+                    SendConnectRequest(io, ip, encoding);
                 }
                 else
                 {
@@ -76,79 +76,79 @@ namespace ImapCommands
             }
         }
 
-        void SendConnectRequest(System.IO.Stream io, IPEndPoint ip, Encoding encode)
+        void SendConnectRequest(System.IO.Stream io, IPEndPoint ip, Encoding encoding)
         {
             int pos = 0;
 
             try
             {
-                byte[] bSend;
+                byte[] request;
                 if (ip.AddressFamily == AddressFamily.InterNetwork)
-                    bSend = new byte[10]; //ipv4
+                    request = new byte[10]; //ipv4
                 else
-                    bSend = new byte[22]; //ipv6
+                    request = new byte[22]; //ipv6
 
-                bSend[pos++] = 0x05;
-                bSend[pos++] = 0x01;
-                bSend[pos++] = 0x00;
+                request[pos++] = 0x05;
+                request[pos++] = 0x01;
+                request[pos++] = 0x00;
                 if (ip.AddressFamily == AddressFamily.InterNetwork)
-                    bSend[pos++] = (byte)0x01; //ipv4
+                    request[pos++] = 0x01; //ipv4
                 else
-                    bSend[pos++] = (byte)0x04; //ipv6
+                    request[pos++] = 0x04; //ipv6
                 
                 byte[] ipbytes = ip.Address.GetAddressBytes();
-                ipbytes.CopyTo(bSend, pos);
+                ipbytes.CopyTo(request, pos);
                 if (ip.AddressFamily == AddressFamily.InterNetwork)
                     pos += 4; //ipv4
                 else
                     pos += 16; //ipv6
-                bSend[pos++] = (byte)(ip.Port / 256);
-                bSend[pos++] = (byte)(ip.Port % 256);
-                io.Write(bSend, 0, bSend.Length);
+                request[pos++] = (byte)(ip.Port / 256);
+                request[pos++] = (byte)(ip.Port % 256);
+                io.Write(request, 0, request.Length);
             }
             catch
             {
                 pos = 0;
-                byte[] bSend = new byte[ip.HostNameOrAddress.Length + 7];
-                bSend[pos++] = 0x05;
-                bSend[pos++] = 0x01;
-                bSend[pos++] = 0x00;
-                bSend[pos++] = 0x03;
+                byte[] request = new byte[ip.HostNameOrAddress.Length + 7];
+                request[pos++] = 0x05;
+                request[pos++] = 0x01;
+                request[pos++] = 0x00;
+                request[pos++] = 0x03;
 
-                byte[] hostname = encode.GetBytes(ip.HostNameOrAddress);
-                bSend[pos++] = (byte)hostname.Length;
-                hostname.CopyTo(bSend, pos);
+                byte[] hostname = encoding.GetBytes(ip.HostNameOrAddress);
+                request[pos++] = (byte)hostname.Length;
+                hostname.CopyTo(request, pos);
                 pos += hostname.Length;
 
-                bSend[pos++] = (byte)(ip.Port / 256);
-                bSend[pos++] = (byte)(ip.Port % 256);
-                io.Write(bSend, 0, bSend.Length);
+                request[pos++] = (byte)(ip.Port / 256);
+                request[pos++] = (byte)(ip.Port % 256);
+                io.Write(request, 0, request.Length);
             }
 
-            byte[] bRecvHeader = new byte[4];
-            int nRecv = ReadFully(io, bRecvHeader);
+            byte[] reply = new byte[4];
+            int read = ReadFully(io, reply);
 
-            switch (bRecvHeader[3])
+            switch (reply[3])
             {
                 case 0x01:
-                    byte[] bIPv4 = new byte[6];
-                    nRecv = ReadFully(io, bIPv4);
+                    byte[] ipv4Address = new byte[6];
+                    read = ReadFully(io, ipv4Address);
                     break;
                 case 0x03:
-                    byte[] bLen = new byte[1];
-                    nRecv = ReadFully(io, bLen);
-                    byte[] bDomain = new byte[bLen[0] + 2];
-                    nRecv = ReadFully(io, bDomain);
+                    byte[] domainLength = new byte[1];
+                    read = ReadFully(io, domainLength);
+                    byte[] domain = new byte[domainLength[0] + 2];
+                    read = ReadFully(io, domain);
                     break;
                 case 0x04:
-                    byte[] bIPv6 = new byte[18];
-                    nRecv = ReadFully(io, bIPv6);
+                    byte[] ipv6Address = new byte[18];
+                    read = ReadFully(io, ipv6Address);
                     break;
             }
 
-            if (nRecv > 0)
+            if (read > 0)
             {
-                switch (bRecvHeader[1])
+                switch (reply[1])
                 {
                     case 0x00:
                         break;
@@ -169,7 +169,7 @@ namespace ImapCommands
                     case 0x08:
                         throw new ProtocolException(LocalizedStrings.LocalizeString("SocksException14"));
                     default:
-                        throw new ProtocolException(String.Format(LocalizedStrings.LocalizeString("SocksException15"), bRecvHeader[1].ToString()));
+                        throw new ProtocolException(String.Format(LocalizedStrings.LocalizeString("SocksException15"), reply[1].ToString()));
                 }
             }
         }

@@ -19,17 +19,15 @@ namespace ImapCommands
 
 		private const int OutboundCredentials = 2;
 
+		private const uint ContextRequirements = (uint)(SspiContextFlags.ISC_REQ_ALLOCATE_MEMORY | SspiContextFlags.ISC_REQ_EXTENDED_ERROR | SspiContextFlags.ISC_REQ_INTEGRITY);
+
 		protected static string ComputeChallengeResponse(string challenge, string userName, string password)
 		{
 			byte[] challengeBytes = Convert.FromBase64String(challenge);
 			using (HMACMD5 hmac = new HMACMD5(Encoding.ASCII.GetBytes(password)))
 			{
 				var digest = hmac.ComputeHash(challengeBytes);
-				var response = string.Format(CultureInfo.InvariantCulture, "{0} {1}", new object[]
-				{
-					userName,
-					ToHexString(digest)
-				});
+				var response = string.Format(CultureInfo.InvariantCulture, "{0} {1}", userName, ToHexString(digest));
 				var encoded = Convert.ToBase64String(Encoding.ASCII.GetBytes(response));
 
 				return encoded;
@@ -59,25 +57,25 @@ namespace ImapCommands
 
 		private unsafe static uint AcquireCredentials(string package, IntPtr authIdentity, SECURITY_HANDLE* credentials)
 		{
-			return SspiNative.AcquireCredentialsHandle(null, package, 2, IntPtr.Zero, authIdentity, IntPtr.Zero, IntPtr.Zero, credentials, IntPtr.Zero);
+			return SspiNative.AcquireCredentialsHandle(null, package, OutboundCredentials, IntPtr.Zero, authIdentity, IntPtr.Zero, IntPtr.Zero, credentials, IntPtr.Zero);
 		}
 
 		private unsafe static uint InitializeContext(SECURITY_HANDLE* credentials, string targetName, SECURITY_HANDLE* context, SecBufferDesc* output)
 		{
-			uint result = 0u;
-			return SspiNative.InitializeSecurityContext(credentials, null, targetName, 82176u, 0u, 0u, null, 0u, context, output, &result, null);
+			uint contextAttributes = 0u;
+			return SspiNative.InitializeSecurityContext(credentials, null, targetName, ContextRequirements, 0u, 0u, null, 0u, context, output, &contextAttributes, null);
 		}
 
 		private unsafe static uint ContinueContext(SECURITY_HANDLE* credentials, SECURITY_HANDLE* context, SecBufferDesc* input, SecBufferDesc* output)
 		{
-			uint result = 0u;
-			return SspiNative.InitializeSecurityContext(credentials, context, null, 82176u, 0u, 0u, input, 0u, context, output, &result, null);
+			uint contextAttributes = 0u;
+			return SspiNative.InitializeSecurityContext(credentials, context, null, ContextRequirements, 0u, 0u, input, 0u, context, output, &contextAttributes, null);
 		}
 
 		protected unsafe static string BuildInitialToken(string package, string domain, string userName, string password, string targetName, SECURITY_HANDLE* credentials, SECURITY_HANDLE* context)
 		{
 			IntPtr authIdentity = IntPtr.Zero;
-			SspiAuthenticator.SEC_WINNT_AUTH_IDENTITY identity;
+			SEC_WINNT_AUTH_IDENTITY identity;
 			if (!string.IsNullOrEmpty(userName))
 			{
 				identity.Domain = domain;
@@ -90,7 +88,7 @@ namespace ImapCommands
 				authIdentity = Marshal.AllocHGlobal(Marshal.SizeOf(identity));
 				Marshal.StructureToPtr(identity, authIdentity, false);
 			}
-			uint status = SspiAuthenticator.AcquireCredentials(package, authIdentity, credentials);
+			uint status = AcquireCredentials(package, authIdentity, credentials);
 			if (authIdentity != IntPtr.Zero)
 			{
 				Marshal.FreeHGlobal(authIdentity);
@@ -109,7 +107,7 @@ namespace ImapCommands
 			secBuffer.Type = SecBufferType.Token;
 			secBuffer.cbBuffer = 0u;
 			secBuffer.pvBuffer = null;
-			status = SspiAuthenticator.InitializeContext(credentials, targetName, context, &secBufferDesc);
+			status = InitializeContext(credentials, targetName, context, &secBufferDesc);
 			if (status >= 0x80000000u)
 			{
 				SspiNative.FreeCredentialsHandle(credentials);
@@ -129,43 +127,40 @@ namespace ImapCommands
 
 		internal unsafe static string ProcessChallenge(string challenge, SECURITY_HANDLE* credentials, SECURITY_HANDLE* context)
 		{
-			SecBufferDesc secBufferDesc = default(SecBufferDesc);
-			secBufferDesc.cBuffers = 1u;
+			SecBufferDesc inputDesc = default(SecBufferDesc);
+			inputDesc.cBuffers = 1u;
 #pragma warning disable 618
-			SecBuffer secBuffer;
-			secBufferDesc.pBuffers = &secBuffer;
+			SecBuffer inputBuffer;
+			inputDesc.pBuffers = &inputBuffer;
 #pragma warning restore 618
 			byte[] challengeBytes = Convert.FromBase64String(challenge);
-			(*secBufferDesc.pBuffers).cbBuffer = (uint)challengeBytes.Length;
-			(*secBufferDesc.pBuffers).Type = SecBufferType.Token;
-			string result;
+			inputBuffer.cbBuffer = (uint)challengeBytes.Length;
+			inputBuffer.Type = SecBufferType.Token;
 			fixed (byte* challengePointer = challengeBytes)
 			{
-				(*secBufferDesc.pBuffers).pvBuffer = challengePointer;
-				SecBufferDesc secBufferDesc2;
-				secBufferDesc2.cBuffers = 1u;
+				inputBuffer.pvBuffer = challengePointer;
+				SecBufferDesc outputDesc;
+				outputDesc.cBuffers = 1u;
 #pragma warning disable 618
-				SecBuffer secBuffer2;
-				secBufferDesc2.pBuffers = &secBuffer2;
+				SecBuffer outputBuffer;
+				outputDesc.pBuffers = &outputBuffer;
 #pragma warning restore 618
-				secBufferDesc2.ulVersion = 0u;
-				secBuffer2.Type = SecBufferType.Token;
-				secBuffer2.cbBuffer = 0u;
-				secBuffer2.pvBuffer = null;
-				SspiAuthenticator.ContinueContext(credentials, context, &secBufferDesc, &secBufferDesc2);
-				var response = new byte[secBuffer2.cbBuffer];
-				if (secBuffer2.pvBuffer != null)
+				outputDesc.ulVersion = 0u;
+				outputBuffer.Type = SecBufferType.Token;
+				outputBuffer.cbBuffer = 0u;
+				outputBuffer.pvBuffer = null;
+				ContinueContext(credentials, context, &inputDesc, &outputDesc);
+				var response = new byte[outputBuffer.cbBuffer];
+				if (outputBuffer.pvBuffer != null)
 				{
-					uint index;
-					for (index = 0u; index < secBuffer2.cbBuffer; index += 1u)
+					for (uint index = 0u; index < outputBuffer.cbBuffer; index += 1u)
 					{
-						response[index] = secBuffer2.pvBuffer[index];
+						response[index] = outputBuffer.pvBuffer[index];
 					}
-					SspiNative.FreeContextBuffer(secBuffer2.pvBuffer);
+					SspiNative.FreeContextBuffer(outputBuffer.pvBuffer);
 				}
-				result = Convert.ToBase64String(response);
+				return Convert.ToBase64String(response);
 			}
-			return result;
 		}
 
 		internal unsafe static string DecryptServerMessage(string message, SECURITY_HANDLE* context)
@@ -180,7 +175,6 @@ namespace ImapCommands
 			buffers[1].Type = SecBufferType.Data;
 			buffers[1].cbBuffer = 0u;
 			buffers[1].pvBuffer = null;
-			string result;
 			fixed (SecBuffer* buffersPointer = buffers)
 			{
 				secBufferDesc.pBuffers = buffersPointer;
@@ -190,8 +184,7 @@ namespace ImapCommands
 				{
 					buffers[0].pvBuffer = messagePointer;
 					SspiNative.DecryptMessage(context, &secBufferDesc, 0u, null);
-					byte[] decrypted = null;
-					decrypted = new byte[buffers[1].cbBuffer];
+					byte[] decrypted = new byte[buffers[1].cbBuffer];
 					if (buffers[1].pvBuffer != null)
 					{
 						for (uint index = 0u; index < buffers[1].cbBuffer; index += 1u)
@@ -200,10 +193,9 @@ namespace ImapCommands
 						}
 						SspiNative.FreeContextBuffer(buffers[1].pvBuffer);
 					}
-					result = SspiAuthenticator.BuildWrapResponse(context);
+					return BuildWrapResponse(context);
 				}
 			}
-			return result;
 		}
 
 		private unsafe static string BuildWrapResponse(SECURITY_HANDLE* context)
@@ -233,25 +225,23 @@ namespace ImapCommands
 			{
 				fixed (byte* tokenPointer = tokenBytes)
 				{
-					byte* pvBuffer = tokenPointer;
 					fixed (byte* dataPointer = dataBytes)
 					{
-						byte* pvBuffer2 = dataPointer;
 						fixed (byte* paddingPointer = paddingBytes)
 						{
-							byte* pvBuffer3 = paddingPointer;
 							secBufferDesc.pBuffers = buffersPointer;
-							buffers[0].pvBuffer = pvBuffer;
-							buffers[1].pvBuffer = pvBuffer2;
-							buffers[2].pvBuffer = pvBuffer3;
+							buffers[0].pvBuffer = tokenPointer;
+							buffers[1].pvBuffer = dataPointer;
+							buffers[2].pvBuffer = paddingPointer;
 							SspiNative.EncryptMessage(context, 2147483649u, &secBufferDesc, 0u);
 						}
 					}
 				}
 			}
 			byte[] wrapped = new byte[buffers[0].cbBuffer + buffers[1].cbBuffer];
-			Array.Copy(tokenBytes, 0L, wrapped, 0L, (long)buffers[0].cbBuffer);
-			Array.Copy(dataBytes, 0L, wrapped, (long)buffers[0].cbBuffer, (long)buffers[1].cbBuffer);
+			Array.Copy(tokenBytes, 0L, wrapped, 0L, buffers[0].cbBuffer);
+			Array.Copy(dataBytes, 0L, wrapped, buffers[0].cbBuffer, buffers[1].cbBuffer);
+
 			return Convert.ToBase64String(wrapped);
 		}
 
