@@ -9,7 +9,7 @@ namespace Briderix.Mail
     /// </summary>
     public class SocketBase : ComponentBase
     {
-        private bool __disposed;
+        private bool disposed;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="SocketBase"/> class.
@@ -38,7 +38,7 @@ namespace Briderix.Mail
         /// resources; <c>false</c> to release only unmanaged resources.</param>
         protected override void Dispose(bool disposing)
         {
-            if (__disposed)
+            if (disposed)
             {
                 return;
             }
@@ -52,7 +52,7 @@ namespace Briderix.Mail
             }
 
             base.Dispose(disposing);
-            __disposed = true;
+            disposed = true;
         }
         #endregion
     }
