@@ -110,7 +110,7 @@ namespace Briderix.Mail
 		[DesignerSerializationVisibility(DesignerSerializationVisibility.Content)]
 		public TcpBase Connection
 		{
-			get { return Connection2; }
+			get { return connection; }
 		}
 
 		/// <remarks>

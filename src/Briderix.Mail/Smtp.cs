@@ -91,7 +91,7 @@ namespace Briderix.Mail
         ]
         public TcpBase Connection
         {
-            get { return Connection2; }
+            get { return connection; }
         }
 
 //<include file='Documentation.xml' path='Class[@name="Smtp"]/GetDefaultPort/*'/>

@@ -8,13 +8,13 @@ namespace Briderix.Mail
 	public class MailBase : ComponentBase
 	{
 		internal const Int32 BufferSize = 0x3000;
-		internal TcpBase Connection2 = new TcpBase();
+		internal TcpBase connection = new TcpBase();
 		Boolean disposed = false;
 
 		public MailBase()
 		{
-			Connection2.SocketOption.ReceiveTimeout = Connection2.SocketOption.SendTimeout = 10000;
-			Connection2.Encoding = Part.EncodingMap["default"];
+			connection.SocketOption.ReceiveTimeout = connection.SocketOption.SendTimeout = 10000;
+			connection.Encoding = Part.EncodingMap["default"];
 			this.Session = new MailSession();
 
 			this.ServerGreeting = string.Empty;
@@ -28,7 +28,7 @@ namespace Briderix.Mail
 					return;
 
 				if (disposing) 
-					Connection2.Dispose();
+					connection.Dispose();
 
 				base.Dispose(disposing);
 				disposed = true;
@@ -42,7 +42,7 @@ namespace Briderix.Mail
 			try {
 				if (string.IsNullOrEmpty(this.Session.Security.TargetHost))
 					this.Session.Security.TargetHost = this.Session.RemoteEndPoint.HostNameOrAddress;
-				Connection2.AuthenticateAsClient(this.Session.Security);
+				connection.AuthenticateAsClient(this.Session.Security);
 			} finally {
 				this.Session.Security.TargetHost = oldTargetHost;
 			}
@@ -64,7 +64,7 @@ namespace Briderix.Mail
 			ThreadPool.QueueUserWorkItem(this.RunWorker, new WorkItem(worker, new Object[] { state }));
 		}
 
-		internal override void Execute2(WorkItem asyncTask)
+		internal override void Execute(WorkItem asyncTask)
 		{
 			(asyncTask.callback as WaitCallback).Invoke(asyncTask.arguments[0]);
 		}

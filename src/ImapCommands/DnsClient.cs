@@ -95,7 +95,7 @@ namespace ImapCommands
             ThreadPool.QueueUserWorkItem(new WaitCallback(RunWorker), new ComponentBase.WorkItem(worker, new object[] { localEndPoint, state }));
         }
         
-        internal override void Execute2(ComponentBase.WorkItem handler)
+        internal override void Execute(ComponentBase.WorkItem handler)
         {
             (handler.callback as SlaveCallback)(new DnsResolver(this, handler.arguments[0] as Briderix.Mail.IPEndPoint), handler.arguments[1]);
         }

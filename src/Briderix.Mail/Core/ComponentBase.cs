@@ -129,7 +129,7 @@ namespace Briderix.Mail
 			OnError(new ErrorEventArgs(exception));
 		}
 
-		internal virtual void Execute2(WorkItem item)
+		internal virtual void Execute(WorkItem item)
 		{
 		}
 
@@ -141,7 +141,7 @@ namespace Briderix.Mail
 				{
 					Thread.CurrentThread.Name = "PowerTCP Worker";
 				}
-				Execute2(state as WorkItem);
+				Execute(state as WorkItem);
 			}
 			catch (Exception exception)
 			{

@@ -33,7 +33,7 @@ namespace Briderix.Mail
 		{
 			get
 			{
-				return this.Connection2;
+				return this.connection;
 			}
 		}
 
