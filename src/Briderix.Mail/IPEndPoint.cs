@@ -72,7 +72,6 @@ namespace Briderix.Mail
         /// <param name="hostNameOrAddress">The string representation of an IP address
         /// to convert.</param>
         public IPEndPoint(string hostNameOrAddress) : base(GetAddressFromString(
-
             hostNameOrAddress, AddressFamily.InterNetwork), 0)
         {
             _hostNameOrAddress = hostNameOrAddress;
@@ -89,7 +88,6 @@ namespace Briderix.Mail
         /// <B>port</B> is in host order.</param>
         public IPEndPoint(string hostNameOrAddress, int port)
             : base(GetAddressFromString(
-
                 hostNameOrAddress, AddressFamily.InterNetwork), port)
         {
             _hostNameOrAddress = hostNameOrAddress;
@@ -106,7 +104,6 @@ namespace Briderix.Mail
         /// <B>port</B> is in host order.</param>
         public IPEndPoint(string hostNameOrAddress, AddressFamily addressFamily, int port)
             : base(GetAddressFromString(
-
                 hostNameOrAddress, addressFamily), port)
         {
             _hostNameOrAddress = hostNameOrAddress;
@@ -124,7 +121,6 @@ namespace Briderix.Mail
         /// <param name="range">The port range.</param>
         public IPEndPoint(string hostNameOrAddress, AddressFamily addressFamily, int port, int range)
             : base(GetAddressFromString(
-
                 hostNameOrAddress, addressFamily), port)
         {
             _hostNameOrAddress = hostNameOrAddress;
@@ -164,8 +160,7 @@ namespace Briderix.Mail
 
             set
             {
-                Address = GetAddressFromString(
-value, this.AddressFamily);
+                Address = GetAddressFromString(value, this.AddressFamily);
                 _hostNameOrAddress = value;
             }
         }
@@ -226,8 +221,7 @@ value, this.AddressFamily);
         /// <param name="hostNameOrAddress">A string representation of an IP address.</param>
         /// <param name="addressFamily">The AddressFamily.</param>
         /// <returns>The IP address.</returns>
-        private static IPAddress GetAddressFromString(
-string hostNameOrAddress, AddressFamily addressFamily)
+        private static IPAddress GetAddressFromString(string hostNameOrAddress, AddressFamily addressFamily)
         {
             IPAddress parsed;
             if (IPAddress.TryParse(hostNameOrAddress, out parsed))

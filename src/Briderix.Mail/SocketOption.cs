@@ -92,7 +92,6 @@ namespace Briderix.Mail
                 catch (Exception)
                 {
                     if (i == lastPort)
-
                     {
                         throw;
                     }

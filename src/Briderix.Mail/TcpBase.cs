@@ -765,7 +765,6 @@ namespace ImapCommands
         public override void Close()
         {
             owner.Close();
-
         }
     }
 }

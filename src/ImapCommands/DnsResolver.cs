@@ -323,7 +323,6 @@ namespace ImapCommands {
 						if ((response[pos] & 1) == 1)
 							offset+=256;
 						return GetName(response, offset, name);
-
 						}
 					int nameLength=response[pos++];
 					if (name.Length != 0)

@@ -50,7 +50,6 @@ namespace ImapCommands
             {
                 throw new ProtocolException(String.Format(LocalizedStrings.LocalizeString("SocksException16"), response));
             }
-
         }
     }
 }

@@ -1,5 +1,4 @@
 namespace ImapCommands {
-
     internal class MxHost {
         #region Constructors
 

@@ -15,7 +15,6 @@ namespace ImapCommands
 
         internal abstract void Connect(Stream io, IPEndPoint ip, Encoding encoding);
 
-
         protected static int ReadFully(Stream io, byte[] buffer)
         {
             int offset = 0;

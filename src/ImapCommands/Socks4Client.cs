@@ -39,7 +39,6 @@ namespace ImapCommands
             byte[] reply = new byte[8];
             ReadFully(io, reply);
             switch (reply[1])
-
             {
                 case 0x5B:
                     do

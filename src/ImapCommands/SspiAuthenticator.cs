@@ -241,7 +241,6 @@ namespace ImapCommands
 			byte[] wrapped = new byte[buffers[0].cbBuffer + buffers[1].cbBuffer];
 			Array.Copy(tokenBytes, 0L, wrapped, 0L, buffers[0].cbBuffer);
 			Array.Copy(dataBytes, 0L, wrapped, buffers[0].cbBuffer, buffers[1].cbBuffer);
-
 			return Convert.ToBase64String(wrapped);
 		}
 

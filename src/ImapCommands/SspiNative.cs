@@ -33,7 +33,6 @@ internal class SspiNative {
 
 	[DllImport ("secur32", EntryPoint="EncryptMessage")]
 	internal static extern unsafe uint EncryptMessage (SECURITY_HANDLE* inContext, uint qop, SecBufferDesc* inBufferDesc, uint sequenceNumber);
-
 }
 
 #endregion Unsafe libraries
