@@ -19,7 +19,7 @@ namespace Briderix.Mail
 	public class Imap : MailBase
 	{
 
-		#region memberses
+		#region Members
 
 		/// <summary>
 		/// Character used in messages for line termination.
@@ -137,16 +137,16 @@ namespace Briderix.Mail
 		[Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
 		public System.Text.Encoding MailboxNameEncoding { get; set; }
 
-		internal string DecodeMailboxName(string c)
+		internal string DecodeMailboxName(string name)
 		{
-			byte[] d = System.Text.Encoding.ASCII.GetBytes(c);
-			return MailboxNameEncoding.GetString(d);
+			byte[] bytes = System.Text.Encoding.ASCII.GetBytes(name);
+			return MailboxNameEncoding.GetString(bytes);
 		}
 
-		internal string EncodeMailboxName(string c)
+		internal string EncodeMailboxName(string name)
 		{
-			byte[] d = MailboxNameEncoding.GetBytes(c);
-			return System.Text.Encoding.ASCII.GetString(d);
+			byte[] bytes = MailboxNameEncoding.GetBytes(name);
+			return System.Text.Encoding.ASCII.GetString(bytes);
 		}
 
 		/// <summary>
@@ -181,7 +181,7 @@ namespace Briderix.Mail
 		public int CommandCount { get { return IssuedCommands; } }
 		#endregion
 
-		#region methodses
+		#region Methods
 
 		/// <summary>
 		/// Returns the tag for the next command sent to the server.
@@ -382,7 +382,7 @@ namespace Briderix.Mail
 
 		#endregion
 
-		#region overrideses
+		#region Event raisers
 
 		/// <remarks>
 		/// Called when a progress event is executed
@@ -412,7 +412,7 @@ namespace Briderix.Mail
 		}
 		#endregion
 
-		#region delegateses, eventses
+		#region Events
 
 		/// <remarks>
 		/// Occurs when progress is made in issuing an IMAP command on the remote host.
@@ -486,23 +486,23 @@ namespace Briderix.Mail
 
 		#endregion
 
-		#region privates
+		#region Internals
 
-		internal void SendText(string c)
+		internal void SendText(string text)
 		{
-			Connection.Write(c);
+			Connection.Write(text);
 		}
 
-		internal ImapResponse SendBytes(byte[] c, int d, int e)
+		internal ImapResponse SendBytes(byte[] buffer, int offset, int count)
 		{
-			Connection.Write(c, d, e);
+			Connection.Write(buffer, offset, count);
 			return null;
 		}
 
-		internal void ProcessResponses(object c)
+		internal void ProcessResponses(object state)
 		{
 			try {
-				var command = c as Command;
+				var command = state as Command;
 				Data data = Connection.ReadToDelimiter(MimeConstants.CrLfBytes);
 				ImapResponse response = null;
 				if (data != null) {
@@ -519,19 +519,19 @@ namespace Briderix.Mail
 						Connection.ReadToDelimiter(MimeConstants.CrLfBytes);
 					}
 
-					bool ba = command.ProcessData(response);
+					bool handled = command.ProcessData(response);
 
-					HandleResponse(response, ba);
+					HandleResponse(response, handled);
 
 					if (command is FetchCommand) {
-						var meC = (command as FetchCommand);
-						var mared = ImapMessageInfo.Message | ImapMessageInfo.Structure | ImapMessageInfo.Header;
-						if ((meC.attributes & mared) != 0) {
+						var fetch = (command as FetchCommand);
+						var replaced = ImapMessageInfo.Message | ImapMessageInfo.Structure | ImapMessageInfo.Header;
+						if ((fetch.attributes & replaced) != 0) {
 							//clear any existing that we will be overwriting so info works below
-							CurrentMessage.Info &= ~mared;
+							CurrentMessage.Info &= ~replaced;
 						}
 						// append to existing information
-						CurrentMessage.Info |= meC.attributes;
+						CurrentMessage.Info |= fetch.attributes;
 					}
 
 					// Copy literal data to the message stream
@@ -593,58 +593,58 @@ namespace Briderix.Mail
 			return false;
 		}
 
-		private void HandleResponse(ImapResponse c, bool ba)
+		private void HandleResponse(ImapResponse response, bool handled)
 		{
-			if (c.ResponseType == ImapResponseType.Raw && MessageStream == null) {
-				ParseFetchResponse(c);
-			} else if (c.ResponseType == ImapResponseType.Data) {
-				switch (c.Operation) {
+			if (response.ResponseType == ImapResponseType.Raw && MessageStream == null) {
+				ParseFetchResponse(response);
+			} else if (response.ResponseType == ImapResponseType.Data) {
+				switch (response.Operation) {
 					case "CAPABILITY":
-						Capabilities = c.Explanation.Split(MimeConstants.SpaceChars, StringSplitOptions.RemoveEmptyEntries);
+						Capabilities = response.Explanation.Split(MimeConstants.SpaceChars, StringSplitOptions.RemoveEmptyEntries);
 						break;
 
 					case "EXPUNGE":
 						if (CurrentMailbox == null)
 							return;
-						var expunged = CurrentMailbox.ExtractMessageAt(int.Parse(c.Value, GetInvariantFormat()) - 1);
-						if (!ba)
-							OnUpdate(new ImapUpdateEventArgs(c, new[] { expunged }));
+						var expunged = CurrentMailbox.ExtractMessageAt(int.Parse(response.Value, GetInvariantFormat()) - 1);
+						if (!handled)
+							OnUpdate(new ImapUpdateEventArgs(response, new[] { expunged }));
 						break;
 
 					case "EXISTS":
-						var message = new List<ImapMessage>();
+						var added = new List<ImapMessage>();
 						if (CurrentMailbox != null) {
-							var exists = int.Parse(c.Value, GetInvariantFormat());
+							var exists = int.Parse(response.Value, GetInvariantFormat());
 							var count = CurrentMailbox.Count;
 							if (count != exists) {
 								if (exists < count) {
 									CurrentMailbox.LoadMessageStubs(exists);
 								} else {
 									for (var i = count + 1; i <= exists; ++i) {
-										var imsg = new ImapMessage(CurrentMailbox);
-										imsg.Id = i;
-										message.Add(imsg);
-										CurrentMailbox.AppendLoadedMessage(imsg);
+										var stub = new ImapMessage(CurrentMailbox);
+										stub.Id = i;
+										added.Add(stub);
+										CurrentMailbox.AppendLoadedMessage(stub);
 									}
 								}
 							}
-							if (!ba)
-								OnUpdate(new ImapUpdateEventArgs(c, message.ToArray()));
+							if (!handled)
+								OnUpdate(new ImapUpdateEventArgs(response, added.ToArray()));
 						}
 						break;
 
 					case "RECENT":
 						if (CurrentMailbox != null)
-							CurrentMailbox.RecentCount = int.Parse(c.Value, GetInvariantFormat());
-						if (!ba)
-							OnUpdate(new ImapUpdateEventArgs(c, null));
+							CurrentMailbox.RecentCount = int.Parse(response.Value, GetInvariantFormat());
+						if (!handled)
+							OnUpdate(new ImapUpdateEventArgs(response, null));
 						break;
 
 					case "FETCH":
 						if (CurrentMailbox == null)
 							throw new InvalidOperationException(LocalizedStrings.LocalizeString("NoMailboxSelected"));
 						if (CurrentMessage == null) {
-							var msgId = int.Parse(c.Value, GetInvariantFormat());
+							var msgId = int.Parse(response.Value, GetInvariantFormat());
 							if (msgId > CurrentMailbox.Count) {
 								CurrentMessage = new ImapMessage(CurrentMailbox);
 								CurrentMessage.Id = msgId;
@@ -652,7 +652,7 @@ namespace Briderix.Mail
 							} else {
 								CurrentMessage = CurrentMailbox[msgId - 1];
 							}
-						} else if (CurrentMessage.Id != int.Parse(c.Value, GetInvariantFormat())) {
+						} else if (CurrentMessage.Id != int.Parse(response.Value, GetInvariantFormat())) {
 							if (MessageStream != null) {
 								MessageStream.Flush();
 								MessageStream = null;
@@ -660,63 +660,63 @@ namespace Briderix.Mail
 							// get the correct message
 							CurrentMessage = null;
 							foreach (ImapMessage m in CurrentMailbox) {
-								if (m.Id == int.Parse(c.Value, GetInvariantFormat())) {
+								if (m.Id == int.Parse(response.Value, GetInvariantFormat())) {
 									CurrentMessage = m;
 									break;
 								}
 							}
 							if (CurrentMessage == null) {
 								CurrentMessage = new ImapMessage(CurrentMailbox);
-								CurrentMessage.Id = int.Parse(c.Value, GetInvariantFormat());
+								CurrentMessage.Id = int.Parse(response.Value, GetInvariantFormat());
 								CurrentMailbox.AppendLoadedMessage(CurrentMessage);
 							}
 						}
 						PendingBytes = 0;
 						if (CurrentMessage != null)
-							ParseFetchResponse(c);
-						if (!ba)
-							OnUpdate(new ImapUpdateEventArgs(c, new[] { CurrentMessage }));
+							ParseFetchResponse(response);
+						if (!handled)
+							OnUpdate(new ImapUpdateEventArgs(response, new[] { CurrentMessage }));
 						break;
 						// Status Codes
 					default:
 						var modified = false;
 
-						if (c.Code == ImapCode.Alert)
-							OnAlert(new ImapAlertEventArgs(c.Explanation));
+						if (response.Code == ImapCode.Alert)
+							OnAlert(new ImapAlertEventArgs(response.Explanation));
 
-						if (c.Code == ImapCode.Capability) {
-							var capabilities = ImapParser.ExtractValue(c.ToString(), "CAPABILITY", "]");
+						if (response.Code == ImapCode.Capability) {
+							var capabilities = ImapParser.ExtractValue(response.ToString(), "CAPABILITY", "]");
 							Capabilities = capabilities.Split(MimeConstants.SpaceChars, StringSplitOptions.RemoveEmptyEntries);
 						}
-						if (c.Code == ImapCode.UidValidity) {
+						if (response.Code == ImapCode.UidValidity) {
 							if (CurrentMailbox != null)
-								CurrentMailbox.UidValidity = uint.Parse(c.CodeValue, GetInvariantFormat());
+								CurrentMailbox.UidValidity = uint.Parse(response.CodeValue, GetInvariantFormat());
 							modified = true;
 						}
-						if (c.Code == ImapCode.UidNext) {
+						if (response.Code == ImapCode.UidNext) {
 							if (CurrentMailbox != null)
-								CurrentMailbox.UidNext = uint.Parse(c.CodeValue, GetInvariantFormat());
+								CurrentMailbox.UidNext = uint.Parse(response.CodeValue, GetInvariantFormat());
 							modified = true;
 						}
-						if (c.Code == ImapCode.ReadOnly) {
+						if (response.Code == ImapCode.ReadOnly) {
 							if (CurrentMailbox != null)
 								CurrentMailbox.IsWritable = false;
 							modified = true;
 						}
-						if (c.Code == ImapCode.ReadWrite) {
+						if (response.Code == ImapCode.ReadWrite) {
 							if (CurrentMailbox != null)
 								CurrentMailbox.IsWritable = true;
 							modified = true;
 						}
 
-						if (!ba && modified)
-							OnUpdate(new ImapUpdateEventArgs(c, null));
+						if (!handled && modified)
+							OnUpdate(new ImapUpdateEventArgs(response, null));
 						break;
 				}
 			}
 
-			if (c.Code == ImapCode.Unseen && CurrentMailbox != null)
-				CurrentMailbox.FirstUnseenIndex = int.Parse(c.CodeValue, GetInvariantFormat());
+			if (response.Code == ImapCode.Unseen && CurrentMailbox != null)
+				CurrentMailbox.FirstUnseenIndex = int.Parse(response.CodeValue, GetInvariantFormat());
 		}
 
 		internal void ParseFetchResponse(ImapResponse response)

@@ -29,10 +29,10 @@ namespace Briderix.Mail
 
 	public class ImapProgressEventArgs : ProgressEventArgs
 	{
-		internal ImapProgressEventArgs(ImapMessage msg, long position, long length, bool final)
+		internal ImapProgressEventArgs(ImapMessage message, long position, long length, bool final)
 			: base(position, length, final)
 		{
-			Message = msg;
+			Message = message;
 		}
 
 		/// <summary>

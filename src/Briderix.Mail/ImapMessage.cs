@@ -4,9 +4,9 @@ namespace Briderix.Mail
 
 	public class ImapMessage : MessageBase
 	{
-		internal ImapMessage(Mailbox mbox)
+		internal ImapMessage(Mailbox mailbox)
 		{
-			Mailbox = mbox;
+			Mailbox = mailbox;
 			Info = ImapMessageInfo.Empty;
 			Answered = false;
 			Flagged = false;

@@ -16,24 +16,24 @@ namespace Briderix.Mail
 		private ImapResponseType responseType = ImapResponseType.Status;
 		private string responseValue = "";
 		private string tag = "";
-		private Imap _imap;
+		private Imap imap;
 
 		internal ImapResponse()
 		{
 		}
 
-		internal ImapResponse(string line, Imap _imap)
+		internal ImapResponse(string line, Imap imap)
 		{
 			raw = line;
-			this._imap = _imap;
+			this.imap = imap;
 
 			line = ParseUtf7(line).Trim();
 
-			int nArgStart = line.IndexOf(" ");
-			if (nArgStart == -1)
-				nArgStart = line.Length;
+			int tagEnd = line.IndexOf(" ");
+			if (tagEnd == -1)
+				tagEnd = line.Length;
 
-			string arg = line.Substring(0, nArgStart);
+			string arg = line.Substring(0, tagEnd);
 
 			if (arg == "+")
 			{
@@ -70,22 +70,22 @@ namespace Briderix.Mail
 			}
 
 			//We get rid of the * or + for the rest of our parsing
-			if (nArgStart == line.Length)
-				nArgStart = line.Length - 1;
+			if (tagEnd == line.Length)
+				tagEnd = line.Length - 1;
 
-			int nOpStart = line.IndexOf(" ", nArgStart + 1);
-			string temp = "";
-			int nOpEnd = -1;
+			int keywordEnd = line.IndexOf(" ", tagEnd + 1);
+			string keyword = "";
+			int explanationStart = -1;
 
-			if (nOpStart != -1)
+			if (keywordEnd != -1)
 			{
-				temp = line.Substring(nArgStart + 1, nOpStart - (nArgStart + 1));
-				nOpEnd = line.IndexOf(" ", nOpStart);
+				keyword = line.Substring(tagEnd + 1, keywordEnd - (tagEnd + 1));
+				explanationStart = line.IndexOf(" ", keywordEnd);
 
-				temp.ToUpper(System.Globalization.CultureInfo.InvariantCulture);
+				keyword.ToUpper(System.Globalization.CultureInfo.InvariantCulture);
 			}
 
-			switch (temp)
+			switch (keyword)
 			{
 				//Response is OK
 				case "OK":
@@ -128,7 +128,7 @@ namespace Briderix.Mail
 						return;
 					}
 
-					responseValue = temp;
+					responseValue = keyword;
 					switch (responseValue.ToUpper(System.Globalization.CultureInfo.InvariantCulture))
 					{
 						/* These prefixes come AFTER the * */
@@ -144,18 +144,18 @@ namespace Briderix.Mail
 								break;
 							}
 						default:
-							int nParamStart = line.IndexOf(" ", nOpStart + 1);
+							int operationEnd = line.IndexOf(" ", keywordEnd + 1);
 
-							if (nParamStart == -1)
+							if (operationEnd == -1)
 							{
-								op = line.Substring(nOpStart + 1, line.Length - (nOpStart + 1));
+								op = line.Substring(keywordEnd + 1, line.Length - (keywordEnd + 1));
 							}
 							else
 							{
-								op = line.Substring(nOpStart + 1, nParamStart - (nOpStart + 1));
+								op = line.Substring(keywordEnd + 1, operationEnd - (keywordEnd + 1));
 								op.ToUpper(System.Globalization.CultureInfo.InvariantCulture);
 							}
-							nOpEnd = nParamStart;
+							explanationStart = operationEnd;
 							break;
 					}
 					break;
@@ -163,9 +163,9 @@ namespace Briderix.Mail
 
 			if (statusResult != ImapStatus.None)
 			{
-				int openbrace = line.IndexOf("[", nOpStart + 1);
+				int openbrace = line.IndexOf("[", keywordEnd + 1);
 
-				if (openbrace == nOpStart + 1)
+				if (openbrace == keywordEnd + 1)
 				{
 					int closebrace = line.IndexOf("]", openbrace + 1);
 
@@ -228,52 +228,52 @@ namespace Briderix.Mail
 							break;
 					}
 
-					nOpEnd = line.IndexOf(" ", closebrace + 1);
+					explanationStart = line.IndexOf(" ", closebrace + 1);
 				}
 			}
 
-			if (nOpEnd != -1)
+			if (explanationStart != -1)
 			{
 				// Explanation 
-				explanation = line.Substring(nOpEnd + 1, line.Length - (nOpEnd + 1));
+				explanation = line.Substring(explanationStart + 1, line.Length - (explanationStart + 1));
 			}
 		}
 
 		private string ParseUtf7(string line)
 		{
-			int strt = -1;
-			string uriname = "";
-			string str = "";
-			string cmd = "";
+			int nameStart = -1;
+			string name = "";
+			string text = "";
+			string command = "";
 
 			if (line.Length < 6)
 				return line;
 
-			cmd = line.Substring(2, 4).ToUpper();
+			command = line.Substring(2, 4).ToUpper();
 
-			if ((cmd.CompareTo("LIST") != 0) && (cmd.CompareTo("LSUB") != 0))
+			if ((command.CompareTo("LIST") != 0) && (command.CompareTo("LSUB") != 0))
 				return line;
 
 			if (line[line.Length - 3] != '"')
 			{
-				str = line;
-				strt = line.LastIndexOf(" ");
+				text = line;
+				nameStart = line.LastIndexOf(" ");
 			}
 			else
 			{
-				str = line.Substring(0, line.Length - 3);
-				strt = str.LastIndexOf("\"");
+				text = line.Substring(0, line.Length - 3);
+				nameStart = text.LastIndexOf("\"");
 			}
 
-			if (strt == -1)
+			if (nameStart == -1)
 				return line;
 
-			uriname = str.Substring(strt + 1);
+			name = text.Substring(nameStart + 1);
 
-			if (uriname.Length == 0)
+			if (name.Length == 0)
 				return line;
 
-			line = line.Replace(uriname, _imap.DecodeMailboxName(uriname));
+			line = line.Replace(name, imap.DecodeMailboxName(name));
 
 			return line;
 		}

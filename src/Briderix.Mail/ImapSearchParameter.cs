@@ -57,13 +57,13 @@ namespace Briderix.Mail
 		/// <returns>The search option as a string.</returns>
 		public override string ToString()
 		{
-			string temp = GetCriterionName(null);
+			string text = GetCriterionName(null);
 
-			temp = temp.ToUpper(CultureInfo.InvariantCulture);
+			text = text.ToUpper(CultureInfo.InvariantCulture);
 			if (Parameter != null && Parameter.Length > 0)
-				temp = temp + " " + Parameter;
+				text = text + " " + Parameter;
 
-			return temp;
+			return text;
 		}
 
 		/// <summary>
@@ -73,13 +73,13 @@ namespace Briderix.Mail
 		/// <returns>The search option as a string.</returns>
 		public virtual string ToString(IFormatProvider provider)
 		{
-			string temp = GetCriterionName(provider);
+			string text = GetCriterionName(provider);
 
-			temp = temp.ToUpper(CultureInfo.InvariantCulture);
+			text = text.ToUpper(CultureInfo.InvariantCulture);
 			if (Parameter != null && Parameter.Length > 0)
-				temp = temp + " " + Parameter;
+				text = text + " " + Parameter;
 
-			return temp;
+			return text;
 		}
 
 		private string GetCriterionName(IFormatProvider provider)

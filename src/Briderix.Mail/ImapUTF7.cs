@@ -72,59 +72,59 @@ namespace Briderix.Mail
 
         public override int GetBytes(char[] chars, int charIndex, int charCount, System.Byte[] bytes, int byteIndex)
         {
-            int num = -1;
-            int num2 = 0;
+            int runStart = -1;
+            int length = 0;
             for (int i = charIndex; i < charCount + charIndex; i++)
             {
                 if (chars[i] >= ' ' && chars[i] <= '~')
                 {
-                    if (num != -1)
+                    if (runStart != -1)
                     {
-                        num2 += this.EncodeSegment(chars, num, i - num, bytes, num2);
+                        length += this.EncodeSegment(chars, runStart, i - runStart, bytes, length);
                         if (bytes != null)
                         {
-                            bytes[num2] = ImapUTF7.MinusByte;
+                            bytes[length] = ImapUTF7.MinusByte;
                         }
-                        num2++;
-                        num = -1;
+                        length++;
+                        runStart = -1;
                     }
                     if (bytes != null)
                     {
-                        bytes[num2] = (System.Byte)chars[i];
+                        bytes[length] = (System.Byte)chars[i];
                     }
-                    num2++;
+                    length++;
                     if (chars[i] == '&')
                     {
                         if (bytes != null)
                         {
-                            bytes[num2] = ImapUTF7.MinusByte;
+                            bytes[length] = ImapUTF7.MinusByte;
                         }
-                        num2++;
+                        length++;
                     }
                 }
                 else
                 {
-                    if (num == -1)
+                    if (runStart == -1)
                     {
                         if (bytes != null)
                         {
-                            bytes[num2] = ImapUTF7.AmpersandByte;
+                            bytes[length] = ImapUTF7.AmpersandByte;
                         }
-                        num2++;
-                        num = i;
+                        length++;
+                        runStart = i;
                     }
                 }
             }
-            if (num != -1)
+            if (runStart != -1)
             {
-                num2 += this.EncodeSegment(chars, num, charCount + charIndex - num, bytes, num2);
+                length += this.EncodeSegment(chars, runStart, charCount + charIndex - runStart, bytes, length);
                 if (bytes != null)
                 {
-                    bytes[num2] = ImapUTF7.MinusByte;
+                    bytes[length] = ImapUTF7.MinusByte;
                 }
-                num2++;
+                length++;
             }
-            return num2;
+            return length;
         }
 
         public override int GetCharCount(System.Byte[] bytes, int index, int count)
@@ -134,19 +134,19 @@ namespace Briderix.Mail
 
         public override int GetChars(System.Byte[] bytes, int byteIndex, int byteCount, char[] chars, int charIndex)
         {
-            int num = -1;
-            int num2 = 0;
+            int runStart = -1;
+            int length = 0;
             for (int i = byteIndex; i < byteCount + byteIndex; i++)
             {
-                if (num == -1)
+                if (runStart == -1)
                 {
                     if (bytes[i] != ImapUTF7.AmpersandByte)
                     {
                         if (chars != null)
                         {
-                            chars[num2] = (char)bytes[i];
+                            chars[length] = (char)bytes[i];
                         }
-                        num2++;
+                        length++;
                     }
                     else
                     {
@@ -154,14 +154,14 @@ namespace Briderix.Mail
                         {
                             if (chars != null)
                             {
-                                chars[num2] = '&';
+                                chars[length] = '&';
                             }
-                            num2++;
+                            length++;
                             i++;
                         }
                         else
                         {
-                            num = i + 1;
+                            runStart = i + 1;
                         }
                     }
                 }
@@ -169,17 +169,17 @@ namespace Briderix.Mail
                 {
                     if (bytes[i] == ImapUTF7.MinusByte)
                     {
-                        num2 += this.DecodeSegment(bytes, num, i - num, chars, num2);
-                        num = -1;
+                        length += this.DecodeSegment(bytes, runStart, i - runStart, chars, length);
+                        runStart = -1;
                     }
                 }
             }
-            return num2;
+            return length;
         }
 
         public override int GetMaxByteCount(int charCount)
         {
-            return (int)((double)2 + (double)(charCount) * 3.5);
+            return (int)(2 + charCount * 3.5);
         }
 
         public override int GetMaxCharCount(int byteCount)

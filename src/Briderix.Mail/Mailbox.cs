@@ -23,7 +23,7 @@ namespace Briderix.Mail
 		internal bool NotSelectable;
 		internal bool NoSublevels;
 		internal bool MarkedFlag;
-		internal bool ExtraFlag;
+		internal bool Subscribed;
 		internal bool AutoRefresh = true;
 		internal ulong HighestModSeq;
 		
@@ -496,14 +496,14 @@ namespace Briderix.Mail
 		
 		internal bool IsSameTopLevel(string name)
 		{
-			int count = name.IndexOf(Imap.Delimiter);
-			if (count == -1) {
+			int end = name.IndexOf(Imap.Delimiter);
+			if (end == -1) {
 				return false;
 			}
-			string top = name.Substring(0, count);
-			int count2 = this.PathName.IndexOf(Imap.Delimiter);
-			string top2 = count2 == -1 ? this.PathName : this.PathName.Substring(0, count2);
-			if (top == top2) {
+			string top = name.Substring(0, end);
+			int ownEnd = this.PathName.IndexOf(Imap.Delimiter);
+			string ownTop = ownEnd == -1 ? this.PathName : this.PathName.Substring(0, ownEnd);
+			if (top == ownTop) {
 				return true;
 			} else {
 				return false;

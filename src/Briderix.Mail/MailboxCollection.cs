@@ -64,8 +64,8 @@ namespace Briderix.Mail
 						return m;
 					}
 					if (this.OwnerMailbox != null) {
-						string pref = OwnerMailbox.PathName + OwnerImap.Delimiter + name;
-						if (m.PathName == pref) {
+						string childPath = OwnerMailbox.PathName + OwnerImap.Delimiter + name;
+						if (m.PathName == childPath) {
 							return m;
 						}
 					}
@@ -78,14 +78,14 @@ namespace Briderix.Mail
 		
 		internal Mailbox FindByPath(string name, ref List<Mailbox> list)
 		{
-			string[] ss = name.Split(new char[]{OwnerImap.Delimiter}, 2);
-			if (ss.Length > 1) {
-				Mailbox m = list.Find(delegate(Mailbox box) { return box.Name.Equals(ss[0]); });
+			string[] parts = name.Split(new char[]{OwnerImap.Delimiter}, 2);
+			if (parts.Length > 1) {
+				Mailbox m = list.Find(delegate(Mailbox box) { return box.Name.Equals(parts[0]); });
 				if (m == null || m.Mailboxes.Count == 0) {
 					return null;
 				}
 				List<Mailbox> sublist = m.Mailboxes;
-				return FindByPath(ss[1], ref sublist);
+				return FindByPath(parts[1], ref sublist);
 			}
 
             return list.Find(delegate(Mailbox box) { return box.Name.Equals(name); });
@@ -116,7 +116,7 @@ namespace Briderix.Mail
 		public new void Remove(Mailbox value)
 		{
 			DeleteCommand cmd = new DeleteCommand(value, this);
-			ImapResponse response = (ImapResponse)cmd.Execute();
+			cmd.Execute();
 		}
 		
 		

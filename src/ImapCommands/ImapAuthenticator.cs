@@ -1,5 +1,4 @@
 using System;
-using System.Security;
 using System.Text;
 using Briderix.Mail;
 using System.Globalization;
@@ -158,15 +157,15 @@ namespace ImapCommands {
 			}
 
         private static ImapResponse AuthenticateNtlm(LoginCommand command) {
-            return AuthenticateSspi(command, "NTLM", "NTLM");
+            return AuthenticateSspi(command, NtlmPackageName, NtlmPackageName);
 		    }
 
         private static ImapResponse AuthenticateGssApi(LoginCommand command) {
-            return AuthenticateSspi(command, "Negotiate", "GSSAPI");
+            return AuthenticateSspi(command, NegotiatePackageName, GssapiPackageName);
 		    }
 
-        private static unsafe ImapResponse AuthenticateSspi(LoginCommand command, string pPackageName, string pSchannelPackageName) {
-            command.ClientText = " AUTHENTICATE " + pSchannelPackageName;
+        private static unsafe ImapResponse AuthenticateSspi(LoginCommand command, string packageName, string mechanism) {
+            command.ClientText = " AUTHENTICATE " + mechanism;
             command.Client.Connection.Write(command.Tag + command.ClientText + "\r\n");
             command.Response = new ImapResponse(command.Client.Connection.ReadToDelimiter(MimeConstants.CrLfBytes).ToString(), command.Client);
 
@@ -175,7 +174,7 @@ namespace ImapCommands {
                     command.Client.Session.ServicePrincipleName = "IMAP/" + command.Client.Session.ServicePrincipleName;
                 SECURITY_HANDLE credentialsHandle;
                 SECURITY_HANDLE securityContextHandle;
-                string toServer = BuildInitialToken(pPackageName, command.Client.Session.Domain, command.Client.Session.Username, command.Client.Session.Password, command.Client.Session.ServicePrincipleName, &credentialsHandle, &securityContextHandle);
+                string toServer = BuildInitialToken(packageName, command.Client.Session.Domain, command.Client.Session.Username, command.Client.Session.Password, command.Client.Session.ServicePrincipleName, &credentialsHandle, &securityContextHandle);
                 command.Client.SendText(toServer + "\r\n");
                 command.Response = new ImapResponse(command.Client.Connection.ReadToDelimiter(MimeConstants.CrLfBytes).ToString(), command.Client);
                 while (command.Response.ResponseType == ImapResponseType.Continuation) {

@@ -1,7 +1,6 @@
 namespace ImapCommands
 {
 	using System;
-	using System.Text;
 	using System.Collections;
 	using System.Net.Mail;
 
@@ -31,8 +30,6 @@ namespace ImapCommands
 		public static string ExtractValueBySize(string buf, string starttoken, string endtoken)
 		{
 			string result = "";
-			Encoding enc = Briderix.Mail.Part.EncodingMap["default"];
-			byte[] bytes = enc.GetBytes(buf);
 
 			int startindex = buf.IndexOf(starttoken);
 			if (startindex != -1)
@@ -42,8 +39,8 @@ namespace ImapCommands
 					endindex = buf.IndexOf(")", startindex + starttoken.Length);
 				if (endindex != -1)
 				{
-					string size1 = buf.Substring(startindex + starttoken.Length, endindex - (startindex + starttoken.Length));
-					int size = Int32.Parse(size1, Briderix.Mail.Imap.GetInvariantFormat());
+					string sizeText = buf.Substring(startindex + starttoken.Length, endindex - (startindex + starttoken.Length));
+					int size = Int32.Parse(sizeText, Briderix.Mail.Imap.GetInvariantFormat());
 					result += buf.Substring(endindex + endtoken.Length + 2, size);
 
 				}
@@ -53,17 +50,14 @@ namespace ImapCommands
 
 		public static int ExtractSizeOfValue(string buf, string starttoken, string endtoken)
 		{
-			Encoding enc = Briderix.Mail.Part.EncodingMap["default"];
-			byte[] bytes = enc.GetBytes(buf);
-
 			int startindex = buf.IndexOf(starttoken);
 			if (startindex != -1)
 			{
 				int endindex = buf.IndexOf(endtoken, startindex + starttoken.Length);
 				if (endindex != -1)
 				{
-					string size1 = buf.Substring(startindex + starttoken.Length, endindex - (startindex + starttoken.Length));
-					int size = Int32.Parse(size1, Briderix.Mail.Imap.GetInvariantFormat());
+					string sizeText = buf.Substring(startindex + starttoken.Length, endindex - (startindex + starttoken.Length));
+					int size = Int32.Parse(sizeText, Briderix.Mail.Imap.GetInvariantFormat());
 					return size;
 				}
 			}
@@ -134,13 +128,9 @@ namespace ImapCommands
 					{
 						if (!inQuotes && !inSlashes && temp[n] == '{')
 						{
-							int temp5 = temp.IndexOf("}", n + 1);
-							string temp6 = temp.Substring(n + 1, temp5 - (n + 1));
-							int temp7 = Convert.ToInt32(temp6);
-							int temp8 = 2;
-							int temp9 = 2;
-							int temp10 = temp5 - (n + 1);
-							n = n + temp7 + temp8 + temp9 + temp10;
+							int closeBrace = temp.IndexOf("}", n + 1);
+							int literalSize = Convert.ToInt32(temp.Substring(n + 1, closeBrace - (n + 1)));
+							n = closeBrace + literalSize + 3;
 						}
 
 						if (temp[n] == '\"' && !inSlashes)
@@ -315,10 +305,9 @@ namespace ImapCommands
 			return data.Substring(pos + space.Length);
 		}
 
-		public static string FormatDate(DateTime dt)
+		public static string FormatDate(DateTime date)
 		{
-			DateTime utc = dt.ToUniversalTime();
-			string fs = utc.ToString(Briderix.Mail.Imap.GetInvariantFormat());
+			DateTime utc = date.ToUniversalTime();
 
 			string s = "";
 			if (utc.Day < 10)
@@ -398,29 +387,29 @@ namespace ImapCommands
 				if (addr.Length == 0)
 					return null;
 
-				string delim = addr;
+				string original = addr;
 				string name = "";
 				string route = "";
-				string mbox = "";
+				string mailbox = "";
 				string hostname = "";
 				string q = "\"";
 				addr = addr.Substring(1);
 
-				string trim = GetToken(addr, ref name);
-				if (name == "NIL" && delim.Substring(0, 1) != q)
+				string rest = GetToken(addr, ref name);
+				if (name == "NIL" && original.Substring(0, 1) != q)
 					name = "";
-				trim = GetToken(trim, ref route);
-				trim = GetToken(trim, ref mbox);
-				trim = GetToken(trim, ref hostname);
+				rest = GetToken(rest, ref route);
+				rest = GetToken(rest, ref mailbox);
+				rest = GetToken(rest, ref hostname);
 
 				if (String.IsNullOrEmpty(hostname))
 					return null;
 
-				int i = mbox.IndexOf(':');
+				int i = mailbox.IndexOf(':');
 				if (i != -1)
-					mbox = mbox.Substring(i + 1);
+					mailbox = mailbox.Substring(i + 1);
 
-				return new MailAddress(mbox + "@" + hostname, name);
+				return new MailAddress(mailbox + "@" + hostname, name);
 			}
 			catch (Exception)
 			{

@@ -38,16 +38,16 @@ namespace ImapCommands
 			else
 				s = s + "LIST ";
 
-			string encRef = Client.EncodeMailboxName(Reference);
+			string encodedReference = Client.EncodeMailboxName(Reference);
 			if (Reference.Length > 0)
 			{
 				if (Client.Delimiter.Equals('\\'))
-					s = s + QuoteName(encRef + "\\\\") + " " + QuoteName(SearchTerm);
+					s = s + QuoteName(encodedReference + "\\\\") + " " + QuoteName(SearchTerm);
 				else
-					s = s + QuoteName(encRef + Client.Delimiter) + " " + QuoteName(SearchTerm);
+					s = s + QuoteName(encodedReference + Client.Delimiter) + " " + QuoteName(SearchTerm);
 			}
 			else
-				s = s + QuoteName(encRef) + " " + QuoteName(SearchTerm);
+				s = s + QuoteName(encodedReference) + " " + QuoteName(SearchTerm);
 			return s;
 		}
 
@@ -104,22 +104,22 @@ namespace ImapCommands
 							return true;
 					}
 
-					string _op = data.Explanation.ToUpper(System.Globalization.CultureInfo.InvariantCulture);
-					int pos1 = _op.IndexOf("(");
-					int pos2 = _op.IndexOf(")");
-					string op = _op.Substring(pos1 + 1, pos2 - pos1 - 1);
-					if (op.IndexOf("UNMARKED") != -1)
+					string upper = data.Explanation.ToUpper(System.Globalization.CultureInfo.InvariantCulture);
+					int open = upper.IndexOf("(");
+					int close = upper.IndexOf(")");
+					string attributes = upper.Substring(open + 1, close - open - 1);
+					if (attributes.IndexOf("UNMARKED") != -1)
 						box.MarkedFlag = false;
-					else if (op.IndexOf("MARKED") != -1)
+					else if (attributes.IndexOf("MARKED") != -1)
 						box.MarkedFlag = true;
 
-					if (op.IndexOf("NOINFERIORS") != -1)
+					if (attributes.IndexOf("NOINFERIORS") != -1)
 						box.NoSublevels = true;
-					if (op.IndexOf("NOSELECT") != -1)
+					if (attributes.IndexOf("NOSELECT") != -1)
 						box.NotSelectable = true;
-					if (op.IndexOf("HASNOCHILDREN") != -1)
+					if (attributes.IndexOf("HASNOCHILDREN") != -1)
 						box.AutoRefresh = false;
-					if (op.IndexOf("HASCHILDREN") != -1)
+					if (attributes.IndexOf("HASCHILDREN") != -1)
 						box.AutoRefresh = true;
 
 					FoundMailboxes.Add(box);

@@ -35,8 +35,7 @@ namespace ImapCommands
 
 		protected override string InternalToString()
 		{
-			string s = "";
-			s += Name;
+			string s = Name;
 
 			if (pendingData != null)
 				s = s + " {" + pendingData.Length + "}";
