@@ -19,73 +19,73 @@ namespace ImapCommands
             this.flags = ImapFlags.None;
         }
 
-        public AppendCommand(Stream message, Mailbox box, ImapFlags flags, DateTime dt) : base("APPEND", box)
+        public AppendCommand(Stream message, Mailbox box, ImapFlags flags, DateTime internalDate) : base("APPEND", box)
         {
             this.messageStream = message;
             this.flags = flags;
-            this.internalDate = dt;
+            this.internalDate = internalDate;
         }
 
         protected override string InternalToString()
         {
-            string format = "APPEND " + base.TargetMailbox.EncodedName;
-            string str2 = "";
+            string command = "APPEND " + base.TargetMailbox.EncodedName;
+            string flagList = "";
             if ((this.flags & ImapFlags.Answered) == ImapFlags.Answered)
             {
-                if (str2.Length > 0)
+                if (flagList.Length > 0)
                 {
-                    str2 = str2 + " ";
+                    flagList = flagList + " ";
                 }
-                str2 = str2 + @"\Answered";
+                flagList = flagList + @"\Answered";
             }
             if ((this.flags & ImapFlags.Deleted) == ImapFlags.Deleted)
             {
-                if (str2.Length > 0)
+                if (flagList.Length > 0)
                 {
-                    str2 = str2 + " ";
+                    flagList = flagList + " ";
                 }
-                str2 = str2 + @"\Deleted";
+                flagList = flagList + @"\Deleted";
             }
             if ((this.flags & ImapFlags.Draft) == ImapFlags.Draft)
             {
-                if (str2.Length > 0)
+                if (flagList.Length > 0)
                 {
-                    str2 = str2 + " ";
+                    flagList = flagList + " ";
                 }
-                str2 = str2 + @"\Draft";
+                flagList = flagList + @"\Draft";
             }
             if ((this.flags & ImapFlags.Flagged) == ImapFlags.Flagged)
             {
-                if (str2.Length > 0)
+                if (flagList.Length > 0)
                 {
-                    str2 = str2 + " ";
+                    flagList = flagList + " ";
                 }
-                str2 = str2 + @"\Flagged";
+                flagList = flagList + @"\Flagged";
             }
             if ((this.flags & ImapFlags.Seen) == ImapFlags.Seen)
             {
-                if (str2.Length > 0)
+                if (flagList.Length > 0)
                 {
-                    str2 = str2 + " ";
+                    flagList = flagList + " ";
                 }
-                str2 = str2 + @"\Seen";
+                flagList = flagList + @"\Seen";
             }
-            if (str2.Length > 0)
+            if (flagList.Length > 0)
             {
-                format = format + " (";
-                format = format + str2 + ")";
+                command = command + " (";
+                command = command + flagList + ")";
             }
-            format = format + " \"" + ImapParser.FormatDate(this.internalDate) + "\"";
+            command = command + " \"" + ImapParser.FormatDate(this.internalDate) + "\"";
             MemoryStream stream = new MemoryStream();
             byte[] buffer = new byte[0x400];
             for (int i = this.messageStream.Read(buffer, 0, buffer.Length); i > 0; i = this.messageStream.Read(buffer, 0, buffer.Length))
             {
                 stream.Write(buffer, 0, i);
             }
-            format = format + " {" + stream.Length + "}";
+            command = command + " {" + stream.Length + "}";
             stream.Position = 0L;
             this.messageStream = stream;
-            return format;
+            return command;
         }
 
         public override bool ProcessData(ImapResponse data)

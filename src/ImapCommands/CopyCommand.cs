@@ -16,10 +16,10 @@ namespace ImapCommands
             this.destinationMailbox = target;
         }
 
-        public CopyCommand(ImapMessage msg, Mailbox target) : base("COPY", msg.Mailbox)
+        public CopyCommand(ImapMessage message, Mailbox target) : base("COPY", message.Mailbox)
         {
             this.destinationMailbox = target;
-            this.messageList = new ImapMessage[] { msg };
+            this.messageList = new ImapMessage[] { message };
         }
 
         public CopyCommand(ImapMessage start, ImapMessage end, Mailbox target) : base("COPY", start.Mailbox)
@@ -29,9 +29,9 @@ namespace ImapCommands
             this.isRange = true;
         }
 
-        public CopyCommand(ImapMessage[] msglist, Mailbox source, Mailbox target) : base("COPY", source)
+        public CopyCommand(ImapMessage[] messages, Mailbox source, Mailbox target) : base("COPY", source)
         {
-            this.messageList = msglist;
+            this.messageList = messages;
             this.destinationMailbox = target;
         }
 
@@ -46,32 +46,32 @@ namespace ImapCommands
 
         protected override string InternalToString()
         {
-            string str = "";
+            string command = "";
             if (AllHaveUids(this.messageList))
             {
-                str = "UID ";
+                command = "UID ";
             }
-            str = str + "COPY ";
+            command = command + "COPY ";
             if (this.isRange)
             {
                 if (AllHaveUids(this.messageList))
                 {
-                    str = str + this.messageList[0].Uid;
-                    str = str + ":";
-                    str = str + this.messageList[this.messageList.Length - 1].Uid;
+                    command = command + this.messageList[0].Uid;
+                    command = command + ":";
+                    command = command + this.messageList[this.messageList.Length - 1].Uid;
                 }
                 else
                 {
-                    str = str + this.messageList[0].Id;
-                    str = str + ":";
-                    str = str + this.messageList[this.messageList.Length - 1].Id;
+                    command = command + this.messageList[0].Id;
+                    command = command + ":";
+                    command = command + this.messageList[this.messageList.Length - 1].Id;
                 }
             }
             else
             {
-                str = str + GetMessageSet(this.messageList);
+                command = command + GetMessageSet(this.messageList);
             }
-            return (str + " " + this.destinationMailbox.EncodedName);
+            return (command + " " + this.destinationMailbox.EncodedName);
         }
     }
 }

@@ -10,11 +10,10 @@ namespace ImapCommands
         private List<ImapResponse> expungeResponses;
 
         // Methods
-        public ExpungeCommand(Mailbox box, bool bClearAll) : base("EXPUNGE", box)
+        public ExpungeCommand(Mailbox box, bool clearAll) : base("EXPUNGE", box)
         {
             this.expungeResponses = new List<ImapResponse>();
-            this.clearAll = false;
-            this.clearAll = bClearAll;
+            this.clearAll = clearAll;
         }
 
         internal override void Prepare()

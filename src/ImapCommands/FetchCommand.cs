@@ -1,7 +1,6 @@
 using Briderix.Mail;
 using System;
 using System.IO;
-using System.Runtime.CompilerServices;
 
 namespace ImapCommands
 {
@@ -20,25 +19,25 @@ namespace ImapCommands
         private bool peek;
 
         // Methods
-        public FetchCommand(ImapMessage msg) : base("FETCH", msg.Mailbox, true)
+        public FetchCommand(ImapMessage message) : base("FETCH", message.Mailbox, true)
         {
             this.pendingText = "";
             this.attributes = ImapMessageInfo.Message | ImapMessageInfo.Flags | ImapMessageInfo.Date | ImapMessageInfo.Size | ImapMessageInfo.Uid;
             this.section = "";
             this.partialOffset = -1;
             this.partialLength = -1;
-            this.messages = new ImapMessage[] { msg };
+            this.messages = new ImapMessage[] { message };
         }
 
-        public FetchCommand(ImapMessage msg, Briderix.Mail.Part part, bool peek) : base("FETCH", msg.Mailbox, true)
+        public FetchCommand(ImapMessage message, Briderix.Mail.Part part, bool peek) : base("FETCH", message.Mailbox, true)
         {
             this.pendingText = "";
             this.attributes = ImapMessageInfo.Message | ImapMessageInfo.Flags | ImapMessageInfo.Date | ImapMessageInfo.Size | ImapMessageInfo.Uid;
             this.section = "";
             this.partialOffset = -1;
             this.partialLength = -1;
-            this.Section = this.GetPartSection(msg.Message, part);
-            this.messages = new ImapMessage[] { msg };
+            this.Section = this.GetPartSection(message.Message, part);
+            this.messages = new ImapMessage[] { message };
             this.peek = peek;
             if (part is Briderix.Mail.Attachment)
             {
@@ -51,26 +50,26 @@ namespace ImapCommands
             this.TargetStream = part.GetContentEncodingStream();
         }
 
-        public FetchCommand(ImapMessage msg, ImapMessageInfo info) : base("FETCH", msg.Mailbox, true)
+        public FetchCommand(ImapMessage message, ImapMessageInfo info) : base("FETCH", message.Mailbox, true)
         {
             this.pendingText = "";
             this.attributes = ImapMessageInfo.Message | ImapMessageInfo.Flags | ImapMessageInfo.Date | ImapMessageInfo.Size | ImapMessageInfo.Uid;
             this.section = "";
             this.partialOffset = -1;
             this.partialLength = -1;
-            this.messages = new ImapMessage[] { msg };
+            this.messages = new ImapMessage[] { message };
             this.attributes = info;
             this.hasAttributeList = true;
         }
 
-        public FetchCommand(ImapMessage msgStart, ImapMessage msgEnd, ImapMessageInfo info) : base("FETCH", msgStart.Mailbox, true)
+        public FetchCommand(ImapMessage first, ImapMessage last, ImapMessageInfo info) : base("FETCH", first.Mailbox, true)
         {
             this.pendingText = "";
             this.attributes = ImapMessageInfo.Message | ImapMessageInfo.Flags | ImapMessageInfo.Date | ImapMessageInfo.Size | ImapMessageInfo.Uid;
             this.section = "";
             this.partialOffset = -1;
             this.partialLength = -1;
-            this.messages = new ImapMessage[] { msgStart, msgEnd };
+            this.messages = new ImapMessage[] { first, last };
             this.isRange = true;
             this.attributes = info;
             this.hasAttributeList = true;
@@ -101,7 +100,6 @@ namespace ImapCommands
         {
             base.Prepare();
             base.Client.MessageStream = this.TargetStream;
-            int messageCount = base.TargetMailbox.Count;
             Mailbox box = base.TargetMailbox;
             if (this.messages != null)
             {
@@ -120,136 +118,136 @@ namespace ImapCommands
 
         protected override string InternalToString()
         {
-            string str = "";
+            string command = "";
             if (AllHaveUids(this.messages))
             {
-                str = "UID ";
+                command = "UID ";
             }
-            str = str + "FETCH ";
+            command = command + "FETCH ";
             if (this.isRange)
             {
                 if (AllHaveUids(this.messages))
                 {
-                    str = str + this.messages[0].Uid;
-                    str = str + ":";
-                    str = str + this.messages[this.messages.Length - 1].Uid;
+                    command = command + this.messages[0].Uid;
+                    command = command + ":";
+                    command = command + this.messages[this.messages.Length - 1].Uid;
                 }
                 else
                 {
-                    str = str + this.messages[0].Id;
-                    str = str + ":";
-                    str = str + this.messages[this.messages.Length - 1].Id;
+                    command = command + this.messages[0].Id;
+                    command = command + ":";
+                    command = command + this.messages[this.messages.Length - 1].Id;
                 }
             }
             else
             {
-                str = str + GetMessageSet(this.messages);
+                command = command + GetMessageSet(this.messages);
             }
             if (this.hasAttributeList)
             {
-                string str2 = "";
-                str = str + " (";
+                string items = "";
+                command = command + " (";
                 if ((this.attributes & ImapMessageInfo.Message) == ImapMessageInfo.Message)
                 {
                     if (this.section.Length > 0)
                     {
-                        str2 = str2 + "BODY";
+                        items = items + "BODY";
                         if (this.peek)
                         {
-                            str2 = str2 + ".PEEK";
+                            items = items + ".PEEK";
                         }
-                        str2 = str2 + "[";
-                        str2 = str2 + this.section;
-                        str2 = str2 + "]";
+                        items = items + "[";
+                        items = items + this.section;
+                        items = items + "]";
                         if (this.partialOffset >= 0)
                         {
-                            str2 = str2 + "<";
-                            str2 = str2 + this.partialOffset.ToString();
+                            items = items + "<";
+                            items = items + this.partialOffset.ToString();
                             if (this.partialLength > 0)
                             {
-                                str2 = str2 + ".";
-                                str2 = str2 + this.partialLength.ToString();
+                                items = items + ".";
+                                items = items + this.partialLength.ToString();
                             }
-                            str2 = str2 + ">";
+                            items = items + ">";
                         }
                     }
                     else
                     {
-                        str2 = str2 + "RFC822";
+                        items = items + "RFC822";
                     }
                 }
                 if ((this.attributes & ImapMessageInfo.Structure) == ImapMessageInfo.Structure)
                 {
-                    if (str2.Length > 0)
+                    if (items.Length > 0)
                     {
-                        str2 = str2 + " ";
+                        items = items + " ";
                     }
-                    str2 = str2 + "BODYSTRUCTURE";
+                    items = items + "BODYSTRUCTURE";
                 }
                 if ((this.attributes & ImapMessageInfo.Date) == ImapMessageInfo.Date)
                 {
-                    if (str2.Length > 0)
+                    if (items.Length > 0)
                     {
-                        str2 = str2 + " ";
+                        items = items + " ";
                     }
-                    str2 = str2 + "INTERNALDATE";
+                    items = items + "INTERNALDATE";
                 }
                 if ((this.attributes & ImapMessageInfo.Envelope) == ImapMessageInfo.Envelope)
                 {
-                    if (str2.Length > 0)
+                    if (items.Length > 0)
                     {
-                        str2 = str2 + " ";
+                        items = items + " ";
                     }
-                    str2 = str2 + ImapMessageInfo.Envelope.ToString().ToUpper();
+                    items = items + ImapMessageInfo.Envelope.ToString().ToUpper();
                 }
                 if ((this.attributes & ImapMessageInfo.Flags) == ImapMessageInfo.Flags)
                 {
-                    if (str2.Length > 0)
+                    if (items.Length > 0)
                     {
-                        str2 = str2 + " ";
+                        items = items + " ";
                     }
-                    str2 = str2 + ImapMessageInfo.Flags.ToString().ToUpper();
+                    items = items + ImapMessageInfo.Flags.ToString().ToUpper();
                 }
                 if ((this.attributes & ImapMessageInfo.Header) == ImapMessageInfo.Header)
                 {
-                    if (str2.Length > 0)
+                    if (items.Length > 0)
                     {
-                        str2 = str2 + " ";
+                        items = items + " ";
                     }
-                    str2 = str2 + "RFC822.HEADER";
+                    items = items + "RFC822.HEADER";
                 }
                 if ((this.attributes & ImapMessageInfo.Size) == ImapMessageInfo.Size)
                 {
-                    if (str2.Length > 0)
+                    if (items.Length > 0)
                     {
-                        str2 = str2 + " ";
+                        items = items + " ";
                     }
-                    str2 = str2 + "RFC822.SIZE";
+                    items = items + "RFC822.SIZE";
                 }
                 if ((this.attributes & ImapMessageInfo.Text) == ImapMessageInfo.Text)
                 {
-                    if (str2.Length > 0)
+                    if (items.Length > 0)
                     {
-                        str2 = str2 + " ";
+                        items = items + " ";
                     }
-                    str2 = str2 + "RFC822.TEXT";
+                    items = items + "RFC822.TEXT";
                 }
                 if ((this.attributes & ImapMessageInfo.Uid) == ImapMessageInfo.Uid)
                 {
-                    if (str2.Length > 0)
+                    if (items.Length > 0)
                     {
-                        str2 = str2 + " ";
+                        items = items + " ";
                     }
-                    str2 = str2 + ImapMessageInfo.Uid.ToString().ToUpperInvariant();
+                    items = items + ImapMessageInfo.Uid.ToString().ToUpperInvariant();
                 }
-                str = str + str2;
-                str = str + ")";
+                command = command + items;
+                command = command + ")";
             }
             else
             {
-                str = str + " (FLAGS UID INTERNALDATE RFC822)";
+                command = command + " (FLAGS UID INTERNALDATE RFC822)";
             }
-            return str;
+            return command;
         }
 
         public override bool ProcessData(ImapResponse data)
@@ -261,42 +259,40 @@ namespace ImapCommands
             return false;
         }
 
-        private string GetPartSection(MailMessage y, Briderix.Mail.Part z)
+        private string GetPartSection(MailMessage message, Briderix.Mail.Part part)
         {
-            string str = this.GetPartSection(y.Parts, z);
-            if (str == null)
+            string section = this.GetPartSection(message.Parts, part);
+            if (section == null)
             {
                 throw new ArgumentException(LocalizedStrings.LocalizeString("BadPart"));
             }
-            return str;
+            return section;
         }
 
-        private string GetPartSection(MultipartContent y, Briderix.Mail.Part z)
+        private string GetPartSection(MultipartContent parts, Briderix.Mail.Part part)
         {
-            string str;
-            for (int i = 0; i < y.Count; i++)
+            string section;
+            for (int i = 0; i < parts.Count; i++)
             {
-                if (y[i] == z)
+                if (parts[i] == part)
                 {
-                    int num = i + 1;
-                    return num.ToString();
+                    return (i + 1).ToString();
                 }
-                if (y[i] is Multipart)
+                if (parts[i] is Multipart)
                 {
-                    str = this.GetPartSection((y[i] as Multipart).Parts, z);
-                    if (str != null)
+                    section = this.GetPartSection((parts[i] as Multipart).Parts, part);
+                    if (section != null)
                     {
-                        int num2 = i + 1;
-                        return (num2.ToString() + "." + str);
+                        return ((i + 1).ToString() + "." + section);
                     }
                     continue;
                 }
-                if (y[i] is Messagepart)
+                if (parts[i] is Messagepart)
                 {
-                    str = this.GetPartSection((y[i] as Messagepart).Content.Parts, z);
-                    if (str != null)
+                    section = this.GetPartSection((parts[i] as Messagepart).Content.Parts, part);
+                    if (section != null)
                     {
-                        return ((i + 1).ToString() + "." + str);
+                        return ((i + 1).ToString() + "." + section);
                     }
                 }
             }

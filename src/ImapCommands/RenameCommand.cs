@@ -31,27 +31,27 @@ namespace ImapCommands
             {
                 if (base.TargetMailbox.ParentMailbox != null)
                 {
-                    int num = base.TargetMailbox.PathName.LastIndexOf(base.Client.Delimiter);
-                    string str = "";
-                    if (num == -1)
+                    int oldEnd = base.TargetMailbox.PathName.LastIndexOf(base.Client.Delimiter);
+                    string oldParent = "";
+                    if (oldEnd == -1)
                     {
-                        str = base.TargetMailbox.PathName;
+                        oldParent = base.TargetMailbox.PathName;
                     }
                     else
                     {
-                        str = base.TargetMailbox.PathName.Substring(0, num);
+                        oldParent = base.TargetMailbox.PathName.Substring(0, oldEnd);
                     }
-                    int num2 = this.newName.LastIndexOf(base.Client.Delimiter);
-                    string str2 = "";
-                    if (num2 == -1)
+                    int newEnd = this.newName.LastIndexOf(base.Client.Delimiter);
+                    string newParent = "";
+                    if (newEnd == -1)
                     {
-                        str2 = this.newName;
+                        newParent = this.newName;
                     }
                     else
                     {
-                        str2 = this.newName.Substring(0, num2);
+                        newParent = this.newName.Substring(0, newEnd);
                     }
-                    if (str != str2)
+                    if (oldParent != newParent)
                     {
                         base.TargetMailbox.ParentMailbox.Mailboxes.RemoveInternal(base.TargetMailbox);
                         base.TargetMailbox.ParentMailbox = null;

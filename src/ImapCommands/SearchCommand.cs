@@ -11,41 +11,41 @@ namespace ImapCommands
         internal ImapSearchParameter[] searchTerms;
 
         // Methods
-        public SearchCommand(Mailbox box, ImapSearchParameter[] searchterms) : base("SEARCH", box, false)
+        public SearchCommand(Mailbox box, ImapSearchParameter[] searchTerms) : base("SEARCH", box, false)
         {
             this.matches = new List<ImapMessage>();
-            this.searchTerms = searchterms;
+            this.searchTerms = searchTerms;
         }
 
         protected override string InternalToString()
         {
-            string str = "SEARCH";
+            string command = "SEARCH";
             foreach (ImapSearchParameter parameter in this.searchTerms)
             {
-                str = str + " ";
-                str = str + parameter.ToString(Imap.GetInvariantFormat());
+                command = command + " ";
+                command = command + parameter.ToString(Imap.GetInvariantFormat());
             }
-            return str;
+            return command;
         }
 
         public override bool ProcessData(ImapResponse data)
         {
             if ((data.ResponseType == ImapResponseType.Data) && (data.Operation == "SEARCH"))
             {
-                string[] strArray = data.Explanation.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                foreach (string str in strArray)
+                string[] ids = data.Explanation.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                foreach (string id in ids)
                 {
-                    int num = int.Parse(str, Imap.GetInvariantFormat());
-                    if (num == 0)
+                    int number = int.Parse(id, Imap.GetInvariantFormat());
+                    if (number == 0)
                     {
                         throw new ProtocolException(LocalizedStrings.LocalizeString("MessageSequence0"));
                     }
                     ImapMessage item = null;
-                    if (base.TargetMailbox.Count < num)
+                    if (base.TargetMailbox.Count < number)
                     {
                         throw new ProtocolException(LocalizedStrings.LocalizeString("NoMatch"));
                     }
-                    item = base.TargetMailbox[num - 1];
+                    item = base.TargetMailbox[number - 1];
                     this.matches.Add(item);
                 }
                 return true;

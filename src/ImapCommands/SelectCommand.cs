@@ -12,19 +12,16 @@ namespace ImapCommands
         // Methods
         public SelectCommand(string mailboxName, bool select, Imap imap) : base(select ? "SELECT" : "EXAMINE", mailboxName, imap)
         {
-            this.isSelect = false;
             this.isSelect = select;
         }
 
         public SelectCommand(string mailboxName, bool select, Imap imap, MailboxCollection boxes) : base(select ? "SELECT" : "EXAMINE", mailboxName, imap, boxes)
         {
-            this.isSelect = false;
             this.isSelect = select;
         }
 
         public SelectCommand(Mailbox box, bool select) : base(select ? "SELECT" : "EXAMINE", box)
         {
-            this.isSelect = false;
             box.FirstUnseenIndex = 0;
             this.isSelect = select;
         }
@@ -63,8 +60,7 @@ namespace ImapCommands
                 string operation = data.Operation;
                 if (((operation != null) && ((operation == "FLAGS") || (operation == "EXISTS"))) || (operation == "RECENT"))
                 {
-                    flag = true;
-                    return flag;
+                    return true;
                 }
                 switch (data.Code)
                 {

@@ -24,14 +24,14 @@ namespace ImapCommands
                 {
                     return false;
                 }
-                string propertiesStr = data.Explanation.Substring(startIndex);
-                string str2 = Command.ExtractValue(propertiesStr, "MESSAGES");
-                if (str2.Length > 0)
+                string properties = data.Explanation.Substring(startIndex);
+                string messages = Command.ExtractValue(properties, "MESSAGES");
+                if (messages.Length > 0)
                 {
-                    int num = int.Parse(str2, Imap.GetInvariantFormat());
-                    if (base.TargetMailbox.Count != num)
+                    int count = int.Parse(messages, Imap.GetInvariantFormat());
+                    if (base.TargetMailbox.Count != count)
                     {
-                        base.TargetMailbox.LoadMessageStubs(num);
+                        base.TargetMailbox.LoadMessageStubs(count);
                     }
                     return true;
                 }

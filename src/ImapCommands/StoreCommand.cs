@@ -28,9 +28,9 @@ namespace ImapCommands
             this.isRange = true;
         }
 
-        public StoreCommand(ImapMessage[] msglist, Mailbox source, bool set, ImapFlags flags) : base("STORE", source)
+        public StoreCommand(ImapMessage[] messages, Mailbox source, bool set, ImapFlags flags) : base("STORE", source)
         {
-            this.messageList = msglist;
+            this.messageList = messages;
             this.setFlags = set;
             this.flagsToChange = flags;
         }
@@ -50,92 +50,92 @@ namespace ImapCommands
 
         protected override string InternalToString()
         {
-            string str = "";
+            string command = "";
             if (AllHaveUids(this.messageList))
             {
-                str = "UID ";
+                command = "UID ";
             }
-            str = str + "STORE ";
+            command = command + "STORE ";
             if (this.isRange)
             {
                 if (AllHaveUids(this.messageList))
                 {
-                    str = str + this.messageList[0].Uid;
-                    str = str + ":";
-                    str = str + this.messageList[this.messageList.Length - 1].Uid;
+                    command = command + this.messageList[0].Uid;
+                    command = command + ":";
+                    command = command + this.messageList[this.messageList.Length - 1].Uid;
                 }
                 else
                 {
-                    str = str + this.messageList[0].Id;
-                    str = str + ":";
-                    str = str + this.messageList[this.messageList.Length - 1].Id;
+                    command = command + this.messageList[0].Id;
+                    command = command + ":";
+                    command = command + this.messageList[this.messageList.Length - 1].Id;
                 }
             }
             else
             {
-                str = str + GetMessageSet(this.messageList);
+                command = command + GetMessageSet(this.messageList);
             }
             if (this.setFlags)
             {
-                str = str + " +";
+                command = command + " +";
             }
             else
             {
-                str = str + " -";
+                command = command + " -";
             }
-            str = str + "FLAGS";
+            command = command + "FLAGS";
             if (this.silent)
             {
-                str = str + ".SILENT";
+                command = command + ".SILENT";
             }
-            str = str + " (";
-            string str2 = "";
+            command = command + " (";
+            string flagList = "";
             if ((this.flagsToChange & ImapFlags.Answered) == ImapFlags.Answered)
             {
-                if (str2.Length > 0)
+                if (flagList.Length > 0)
                 {
-                    str2 = str2 + " ";
+                    flagList = flagList + " ";
                 }
-                str2 = str2 + "\\Answered";
+                flagList = flagList + "\\Answered";
             }
             if ((this.flagsToChange & ImapFlags.Deleted) == ImapFlags.Deleted)
             {
-                if (str2.Length > 0)
+                if (flagList.Length > 0)
                 {
-                    str2 = str2 + " ";
+                    flagList = flagList + " ";
                 }
-                str2 = str2 + "\\Deleted";
+                flagList = flagList + "\\Deleted";
             }
             if ((this.flagsToChange & ImapFlags.Draft) == ImapFlags.Draft)
             {
-                if (str2.Length > 0)
+                if (flagList.Length > 0)
                 {
-                    str2 = str2 + " ";
+                    flagList = flagList + " ";
                 }
-                str2 = str2 + "\\Draft";
+                flagList = flagList + "\\Draft";
             }
             if ((this.flagsToChange & ImapFlags.Flagged) == ImapFlags.Flagged)
             {
-                if (str2.Length > 0)
+                if (flagList.Length > 0)
                 {
-                    str2 = str2 + " ";
+                    flagList = flagList + " ";
                 }
-                str2 = str2 + "\\Flagged";
+                flagList = flagList + "\\Flagged";
             }
             if ((this.flagsToChange & ImapFlags.Seen) == ImapFlags.Seen)
             {
-                if (str2.Length > 0)
+                if (flagList.Length > 0)
                 {
-                    str2 = str2 + " ";
+                    flagList = flagList + " ";
                 }
-                str2 = str2 + "\\Seen";
+                flagList = flagList + "\\Seen";
             }
-            if (str2.Length > 0)
+            if (flagList.Length > 0)
             {
-                str = str + str2;
+                command = command + flagList;
             }
-            str = str + ")";
-            return base.Client.EncodeMailboxName(str);
+            command = command + ")";
+            return base.Client.EncodeMailboxName(command);
         }
 
         public override bool ProcessData(ImapResponse data)

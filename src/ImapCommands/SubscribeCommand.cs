@@ -13,7 +13,7 @@ namespace ImapCommands
         {
             if (base.Response.Status == ImapStatus.Ok)
             {
-                base.TargetMailbox.ExtraFlag = true;
+                base.TargetMailbox.Subscribed = true;
             }
             return base.Response;
         }

@@ -13,7 +13,7 @@ namespace ImapCommands
         {
             if (base.Response.Status == ImapStatus.Ok)
             {
-                base.TargetMailbox.ExtraFlag = false;
+                base.TargetMailbox.Subscribed = false;
             }
             return base.Response;
         }
