@@ -19,8 +19,8 @@ namespace Briderix.Mail
     public class Smtp : MailBase
     {
         bool
-            almostPipelined,
-            pipelinedDsns,
+            supportsPipelining,
+            supportsDsn,
             supportsSize,
             supports8bitMime;
         EventHandler<SmtpProgressEventArgs> _progress;
@@ -213,7 +213,7 @@ namespace Briderix.Mail
             {
                 Connection.Write(block, 0, read);
                 data += read;
-                OnProgress(new SmtpProgressEventArgs(message, data, Math.Max((long)data, total), false));
+                OnProgress(new SmtpProgressEventArgs(message, data, Math.Max(data, total), false));
             }
             Connection.Write(MimeConstants.CrLfDotCrLf, 0, MimeConstants.CrLfDotCrLf.Length);
             OnProgress(new SmtpProgressEventArgs(message, data, data, true));
@@ -268,7 +268,7 @@ namespace Briderix.Mail
                 if (Session.Security.Encrypt == Encrypt.Implicit)
                     AuthenticateClient();
                 CheckResponse(220, string.Empty);
-                almostPipelined = pipelinedDsns = supportsSize = supports8bitMime = false;
+                supportsPipelining = supportsDsn = supportsSize = supports8bitMime = false;
                 SayHelloNative();
             }
             finally
@@ -282,8 +282,8 @@ namespace Briderix.Mail
         {
             if (Session.Security.Encrypt == Encrypt.Explicit)
             {
-                CommandExchange r = SendCommand("STARTTLS");
-                if (r.Response.Code == 220)
+                CommandExchange reply = SendCommand("STARTTLS");
+                if (reply.Response.Code == 220)
                 {
                     AuthenticateClient();
                     SayHelloNative();
@@ -291,7 +291,7 @@ namespace Briderix.Mail
                 else
                 {
                     Close();
-                    ThrowProtocolError(r);
+                    ThrowProtocolError(reply);
                 }
             }
             SmtpAuthenticator.Authenticate(this);
@@ -367,18 +367,18 @@ namespace Briderix.Mail
             return result;
         }
 
-        private void SendSender(Stream source, string verb, System.Net.Mail.MailAddress p,
+        private void SendSender(Stream source, string verb, System.Net.Mail.MailAddress sender,
           System.Net.Mail.MailAddressCollection recipients)
         {
             try
             {
-                SendCommand(GetBareSender(verb, source, p), 250);
+                SendCommand(GetBareSender(verb, source, sender), 250);
             }
             catch (ProtocolException)
             {
                 SayHelloNative();
                 SmtpAuthenticator.Authenticate(this);
-                SendCommand(GetBareSender(verb, source, p), 250);
+                SendCommand(GetBareSender(verb, source, sender), 250);
             }
 
             foreach (System.Net.Mail.MailAddress address in new List<System.Net.Mail.MailAddress>(recipients))
@@ -396,9 +396,9 @@ namespace Briderix.Mail
             if (text.Code == 250)
             {
                 if (text.Text.IndexOf("PIPELINING", StringComparison.OrdinalIgnoreCase) > -1)
-                    almostPipelined = true;
+                    supportsPipelining = true;
                 if (text.Text.IndexOf("DSN", StringComparison.OrdinalIgnoreCase) > -1)
-                    pipelinedDsns = true;
+                    supportsDsn = true;
                 if (AutoSize && text.Text.IndexOf("SIZE", StringComparison.OrdinalIgnoreCase) > -1)
                     supportsSize = true;
                 if (text.Text.IndexOf("8BITMIME", StringComparison.OrdinalIgnoreCase) > -1)
@@ -426,9 +426,9 @@ namespace Briderix.Mail
         }
 
         private SmtpResult SendNonPipelinedNative(MailMessage message, Stream source,
-          string bareSender, System.Net.Mail.MailAddress senderAddress, System.Net.Mail.MailAddressCollection recipientAddresses)
+          string verb, System.Net.Mail.MailAddress senderAddress, System.Net.Mail.MailAddressCollection recipientAddresses)
         {
-            SendSender(source, bareSender, senderAddress, recipientAddresses);
+            SendSender(source, verb, senderAddress, recipientAddresses);
             string header = "DATA\r\n";
             Connection.Write(header);
             long sent = SendMail(message, source, header);
@@ -450,7 +450,7 @@ namespace Briderix.Mail
                 s.Append(" SIZE=");
                 s.Append(source.Length);
             }
-            if (pipelinedDsns && source != null && DeliveryStatusNotification.Options != System.Net.Mail.DeliveryNotificationOptions.None)
+            if (supportsDsn && source != null && DeliveryStatusNotification.Options != System.Net.Mail.DeliveryNotificationOptions.None)
             {
                 s.Append(" RET=");
                 if (DeliveryStatusNotification.ReturnMessage)
@@ -496,14 +496,14 @@ namespace Briderix.Mail
             return notify.ToString();
         }
 
-        private string GetRecipient(System.Net.Mail.MailAddress p)
+        private string GetRecipient(System.Net.Mail.MailAddress recipient)
         {
             StringBuilder s = new StringBuilder();
             s.Append("RCPT TO:");
             IdnMapping m = new IdnMapping();
-            string bareAddress = p.User + "@" + m.GetAscii(p.Host);
+            string bareAddress = recipient.User + "@" + m.GetAscii(recipient.Host);
             s.Append('<' + bareAddress + '>');
-            if (pipelinedDsns && DeliveryStatusNotification.Options != System.Net.Mail.DeliveryNotificationOptions.None)
+            if (supportsDsn && DeliveryStatusNotification.Options != System.Net.Mail.DeliveryNotificationOptions.None)
             {
                 s.Append(" NOTIFY=");
                 s.Append(GetNotifyOptions());
@@ -515,24 +515,24 @@ namespace Briderix.Mail
         }
 
         private SmtpResult SendPipelinedNative(MailMessage message, Stream source,
-          string bareSender, System.Net.Mail.MailAddress senderAddress, System.Net.Mail.MailAddressCollection recipientAddresses)
+          string verb, System.Net.Mail.MailAddress senderAddress, System.Net.Mail.MailAddressCollection recipientAddresses)
         {
-            StringBuilder m = new StringBuilder();
-            m.Append(GetBareSender(bareSender, source, senderAddress)).Append("\r\n");
+            StringBuilder batch = new StringBuilder();
+            batch.Append(GetBareSender(verb, source, senderAddress)).Append("\r\n");
             foreach (System.Net.Mail.MailAddress address in recipientAddresses)
             {
-                m.Append(GetRecipient(address));
+                batch.Append(GetRecipient(address));
             }
-            m.Append("DATA");
-            SendCommand(m.ToString(), 250);
+            batch.Append("DATA");
+            SendCommand(batch.ToString(), 250);
             foreach (System.Net.Mail.MailAddress address in new List<System.Net.Mail.MailAddress>(recipientAddresses))
             {
                 if (ReadResponseLine().Code / 100 != 2)
                     recipientAddresses.Remove(address);
             }
-            CheckResponseLine(354, m.ToString());
+            CheckResponseLine(354, batch.ToString());
             long sent = SendData(message, source);
-            CheckResponse(250, m.ToString());
+            CheckResponse(250, batch.ToString());
             return new SmtpResult(recipientAddresses, sent);
         }
 
@@ -546,7 +546,7 @@ namespace Briderix.Mail
                 if (SendDirectToMx == false)
                 {
                     SayHello();
-                    if (almostPipelined && AutoPipeline)
+                    if (supportsPipelining && AutoPipeline)
                         result = SendPipelinedNative(message, source, "MAIL", senderAddress, recipientAddresses);
                     else
                         result = SendNonPipelinedNative(message, source, "MAIL", senderAddress, recipientAddresses);
@@ -564,7 +564,7 @@ namespace Briderix.Mail
                         GetPrimaryMxEndPoint(senderAddress, allRecipients, mxRecipients);
                         SmtpResult localResult = null;
 
-                        if (almostPipelined && AutoPipeline)
+                        if (supportsPipelining && AutoPipeline)
                             localResult = SendPipelinedNative(message, source, "MAIL", senderAddress, mxRecipients);
                         else
                             localResult = SendNonPipelinedNative(message, source, "MAIL", senderAddress, mxRecipients);

@@ -15,8 +15,6 @@ namespace ImapCommands
 
         public CommandExchange(string request, ResponseLine response)
         {
-            this.request = "";
-            this.response = new ResponseLine("");
             this.request = request;
             this.response = response;
         }

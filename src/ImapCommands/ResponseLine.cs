@@ -7,9 +7,9 @@ namespace ImapCommands
     {
         private string line;
 
-        internal ResponseLine(string y)
+        internal ResponseLine(string line)
         {
-            this.line = y;
+            this.line = line;
         }
 
         public override string ToString()
@@ -21,7 +21,7 @@ namespace ImapCommands
         {
             get
             {
-                return int.Parse(this.line.Substring(0, 3), (IFormatProvider)System.Globalization.CultureInfo.InvariantCulture);
+                return int.Parse(this.line.Substring(0, 3), System.Globalization.CultureInfo.InvariantCulture);
             }
         }
 
@@ -29,21 +29,21 @@ namespace ImapCommands
         {
             get
             {
-                string str = this.line.Substring(0, 3);
-                string str2 = this.line.Substring(4);
+                string code = this.line.Substring(0, 3);
+                string text = this.line.Substring(4);
                 if (this.line.Substring(3, 1) == "-")
                 {
-                    str2 = str2.Replace(str + "-", "");
-                    str2 = str2.Replace(str + " ", "");
-                    if (str2.EndsWith(str + "\r\n)"))
+                    text = text.Replace(code + "-", "");
+                    text = text.Replace(code + " ", "");
+                    if (text.EndsWith(code + "\r\n)"))
                     {
-                        str2 = str2.Replace(str + "\r\n", "");
+                        text = text.Replace(code + "\r\n", "");
                     }
                 }
-                str2 = str2.Replace("\r\n", " ");
-                str2 = str2.Replace("   ", " ");
-                str2 = str2.Replace("  ", " ");
-                return str2;
+                text = text.Replace("\r\n", " ");
+                text = text.Replace("   ", " ");
+                text = text.Replace("  ", " ");
+                return text;
             }
         }
     }
