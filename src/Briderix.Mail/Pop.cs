@@ -56,29 +56,29 @@ namespace Briderix.Mail
 		{
 			add
 			{
-				EventHandler<PopProgressEventArgs> eventHandler = this.progressHandler;
+				EventHandler<PopProgressEventArgs> handler = this.progressHandler;
 
-				EventHandler<PopProgressEventArgs> eventHandler2;
+				EventHandler<PopProgressEventArgs> comparand;
 				do
 				{
-					eventHandler2 = eventHandler;
-					EventHandler<PopProgressEventArgs> value2 = (EventHandler<PopProgressEventArgs>)Delegate.Combine(eventHandler2, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler<PopProgressEventArgs>>(ref this.progressHandler, value2, eventHandler2);
+					comparand = handler;
+					EventHandler<PopProgressEventArgs> updated = (EventHandler<PopProgressEventArgs>)Delegate.Combine(comparand, value);
+					handler = Interlocked.CompareExchange(ref this.progressHandler, updated, comparand);
 				}
-				while (eventHandler != eventHandler2);
+				while (handler != comparand);
 			}
 			remove
 			{
-				EventHandler<PopProgressEventArgs> eventHandler = this.progressHandler;
+				EventHandler<PopProgressEventArgs> handler = this.progressHandler;
 
-				EventHandler<PopProgressEventArgs> eventHandler2;
+				EventHandler<PopProgressEventArgs> comparand;
 				do
 				{
-					eventHandler2 = eventHandler;
-					EventHandler<PopProgressEventArgs> value2 = (EventHandler<PopProgressEventArgs>)Delegate.Remove(eventHandler2, value);
-					eventHandler = Interlocked.CompareExchange<EventHandler<PopProgressEventArgs>>(ref this.progressHandler, value2, eventHandler2);
+					comparand = handler;
+					EventHandler<PopProgressEventArgs> updated = (EventHandler<PopProgressEventArgs>)Delegate.Remove(comparand, value);
+					handler = Interlocked.CompareExchange(ref this.progressHandler, updated, comparand);
 				}
-				while (eventHandler != eventHandler2);
+				while (handler != comparand);
 			}
 		}
 
@@ -91,9 +91,7 @@ namespace Briderix.Mail
 
 		protected override void Dispose(bool disposing)
 		{
-			object syncRoot;
-			Monitor.Enter(syncRoot = this.SyncRoot);
-			try
+			lock (this.SyncRoot)
 			{
 				if (!this.disposed)
 				{
@@ -123,19 +121,13 @@ namespace Briderix.Mail
 					this.disposed = true;
 				}
 			}
-			finally
-			{
-				Monitor.Exit(syncRoot);
-			}
 		}
 
 		public void Close()
 		{
 			if (this.Connection.State != ConnectionState.Closed)
 			{
-				object syncRoot;
-				Monitor.Enter(syncRoot = this.SyncRoot);
-				try
+				lock (this.SyncRoot)
 				{
 					try
 					{
@@ -158,18 +150,12 @@ namespace Briderix.Mail
 						this.Connection.Close();
 					}
 				}
-				finally
-				{
-					Monitor.Exit(syncRoot);
-				}
 			}
 		}
 
 		internal void RetrieveMessage(PopMessage message, Stream destination, int bodyLines)
 		{
-			object syncRoot;
-			Monitor.Enter(syncRoot = this.SyncRoot);
-			try
+			lock (this.SyncRoot)
 			{
 				try
 				{
@@ -185,52 +171,30 @@ namespace Briderix.Mail
 					string text = (bodyLines == -1) ? string.Format("RETR {0}", message.Id) : string.Format("TOP {0} {1}", message.Id, bodyLines);
 					this.SendCommand(text);
 					this.OnProgress(new PopProgressEventArgs(message, 0L, message.Size, false));
-					Stream dataDestination = new BoundarySearchStream(new byte[]
-					{
-						13,
-						10,
-						46,
-						46
-					}, new byte[]
-					{
-						13,
-						10,
-						46
-					}, destination, 0);
-					DelimiterStream d = new DelimiterStream(dataDestination, new byte[]
-					{
-						13,
-						10,
-						46,
-						13,
-						10
-					});
+					Stream dataDestination = new BoundarySearchStream(MimeConstants.CrLfDotDot, MimeConstants.CrLfDot, destination, 0);
+					DelimiterStream delimited = new DelimiterStream(dataDestination, MimeConstants.CrLfDotCrLf);
 					byte[] copyBuffer = new byte[this.Session.BlockSize];
 					Data data = this.Connection.Read(copyBuffer);
 					Exception writeError = null;
-					while (data != null && d.CanWrite)
+					while (data != null && delimited.CanWrite)
 					{
 						try
 						{
-							d.WriteToLimit(data.Buffer, 0, data.Count);
+							delimited.WriteToLimit(data.Buffer, 0, data.Count);
 							this.OnProgress(new PopProgressEventArgs(message, destination.Length, Math.Max(destination.Length, message.Size), false));
 						}
 						catch (Exception ex)
 						{
 							writeError = ex;
-							d.innerStream = new MemoryStream();
+							delimited.innerStream = new MemoryStream();
 						}
-						if (d.CanWrite)
+						if (delimited.CanWrite)
 						{
 							data = this.Connection.Read(copyBuffer);
 						}
 					}
-					d.innerStream.Write(new byte[]
-					{
-						13,
-						10
-					}, 0, 2);
-					d.Flush();
+					delimited.innerStream.Write(MimeConstants.CrLfBytes, 0, 2);
+					delimited.Flush();
 					if (writeError != null)
 					{
 						throw writeError;
@@ -242,17 +206,11 @@ namespace Briderix.Mail
 					throw ((ex.InnerException != null) ? ex.InnerException : ex);
 				}
 			}
-			finally
-			{
-				Monitor.Exit(syncRoot);
-			}
 		}
 
 		public void Connect()
 		{
-			object syncRoot;
-			Monitor.Enter(syncRoot = this.SyncRoot);
-			try
+			lock (this.SyncRoot)
 			{
 				int port = this.Session.RemoteEndPoint.Port;
 				try
@@ -284,17 +242,11 @@ namespace Briderix.Mail
 					this.Session.RemoteEndPoint.Port = port;
 				}
 			}
-			finally
-			{
-				Monitor.Exit(syncRoot);
-			}
 		}
 
 		public void Authenticate(bool getSizes, bool getUids)
 		{
-			object syncRoot;
-			Monitor.Enter(syncRoot = this.SyncRoot);
-			try
+			lock (this.SyncRoot)
 			{
 				if (this.Session.Security.Encrypt == Encrypt.Explicit)
 				{
@@ -313,25 +265,21 @@ namespace Briderix.Mail
 				PopAuthenticator.Authenticate(this, this.ServerGreeting);
 				this.LoadMessageList(getSizes, getUids);
 			}
-			finally
-			{
-				Monitor.Exit(syncRoot);
-			}
 		}
 
-		private string[] SendListCommand(string s, bool throwios)
+		private string[] SendListCommand(string command, bool throwUnlessOk)
 		{
 			try
 			{
 				List<string> list = new List<string>();
-				byte[] bytes = this.Connection.Encoding.GetBytes(s + "\r\n");
+				byte[] bytes = this.Connection.Encoding.GetBytes(command + "\r\n");
 				this.Connection.Write(bytes);
 				string text = this.Connection.ReadToDelimiter(MimeConstants.CrLfBytes).ToString().Trim();
 				if (!text.StartsWith("+OK"))
 				{
-					if (throwios)
+					if (throwUnlessOk)
 					{
-						throw new ProtocolException(string.Format(LocalizedStrings.LocalizeString("Request") + ": {0}\r\n" + LocalizedStrings.LocalizeString("Response") + ": {1}", s, text));
+						throw new ProtocolException(string.Format(LocalizedStrings.LocalizeString("Request") + ": {0}\r\n" + LocalizedStrings.LocalizeString("Response") + ": {1}", command, text));
 					}
 					return list.ToArray();
 				}
@@ -352,16 +300,16 @@ namespace Briderix.Mail
 			}
 		}
 
-		internal string SendCommand(string s, Boolean throwios)
+		internal string SendCommand(string command, Boolean throwUnlessOk)
 		{
 			try
 			{
-				byte[] bytes = this.Connection.Encoding.GetBytes(s + "\r\n");
+				byte[] bytes = this.Connection.Encoding.GetBytes(command + "\r\n");
 				this.Connection.Write(bytes);
 				string text = this.Connection.ReadToDelimiter(MimeConstants.CrLfBytes).ToString().Trim();
-				if (!text.StartsWith("+") || (throwios && !text.StartsWith("+OK")))
+				if (!text.StartsWith("+") || (throwUnlessOk && !text.StartsWith("+OK")))
 				{
-					throw new ProtocolException(string.Format(LocalizedStrings.LocalizeString("Request") + ": {0}\r\n" + LocalizedStrings.LocalizeString("Response") + ": {1}", s, text));
+					throw new ProtocolException(string.Format(LocalizedStrings.LocalizeString("Request") + ": {0}\r\n" + LocalizedStrings.LocalizeString("Response") + ": {1}", command, text));
 				}
 				return text;
 			}
@@ -371,47 +319,47 @@ namespace Briderix.Mail
 			}
 		}
 
-		internal string SendCommand(string s)
+		internal string SendCommand(string command)
 		{
-			return this.SendCommand(s, true);
+			return this.SendCommand(command, true);
 		}
 
 		private void LoadMessageList(bool getSizes, bool getUids)
 		{
 			string text = this.SendCommand("STAT");
-			string[] array = text.Split(MimeConstants.SpaceChars);
-			this.Messages.mailboxSize = long.Parse(array[2], NumberStyles.Integer);
-			long num = long.Parse(array[1], NumberStyles.Integer);
+			string[] fields = text.Split(MimeConstants.SpaceChars);
+			this.Messages.mailboxSize = long.Parse(fields[2], NumberStyles.Integer);
+			long count = long.Parse(fields[1], NumberStyles.Integer);
 			this.Messages.Clear();
-			for (int i = 1; i <= num; i++)
+			for (int i = 1; i <= count; i++)
 			{
 				this.Messages.Add(new PopMessage(this, i));
 			}
 			if (getSizes)
 			{
-				string[] array2 = this.SendListCommand("LIST", true);
-				for (int j = 0; j < array2.Length; j++)
+				string[] sizes = this.SendListCommand("LIST", true);
+				for (int j = 0; j < sizes.Length; j++)
 				{
-					string s = array2[j];
-					array = s.Split(MimeConstants.SpaceChars);
-					int num2 = int.Parse(array[0], NumberStyles.Integer) - 1;
-					if (num2 < this.Messages.Count)
+					string sizeLine = sizes[j];
+					fields = sizeLine.Split(MimeConstants.SpaceChars);
+					int sizeIndex = int.Parse(fields[0], NumberStyles.Integer) - 1;
+					if (sizeIndex < this.Messages.Count)
 					{
-						this.Messages[num2].Size = long.Parse(array[1]);
+						this.Messages[sizeIndex].Size = long.Parse(fields[1]);
 					}
 				}
 			}
 			if (getUids)
 			{
-				string[] array3 = this.SendListCommand("UIDL", true);
-				for (int k = 0; k < array3.Length; k++)
+				string[] uids = this.SendListCommand("UIDL", true);
+				for (int k = 0; k < uids.Length; k++)
 				{
-					string s2 = array3[k];
-					array = s2.Split(MimeConstants.SpaceChars);
-					int num3 = int.Parse(array[0], NumberStyles.Integer) - 1;
-					if (num3 < this.Messages.Count)
+					string uidLine = uids[k];
+					fields = uidLine.Split(MimeConstants.SpaceChars);
+					int uidIndex = int.Parse(fields[0], NumberStyles.Integer) - 1;
+					if (uidIndex < this.Messages.Count)
 					{
-						this.Messages[num3].Uid = array[1];
+						this.Messages[uidIndex].Uid = fields[1];
 					}
 				}
 			}

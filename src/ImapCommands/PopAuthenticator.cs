@@ -1,5 +1,4 @@
 using System;
-using System.Security;
 using System.Text;
 using Briderix.Mail;
 using System.Security.Cryptography;
@@ -138,9 +137,7 @@ namespace ImapCommands {
 		#region LoginHelper 
 
 		private static void AuthenticateLogin(Pop pop) {
-			string s="AUTH LOGIN";
-
-			string response=pop.SendCommand(s, false);
+			string response=pop.SendCommand("AUTH LOGIN", false);
 
 			response=Encoding.ASCII.GetString(Convert.FromBase64String(response.Substring(2)));
 
@@ -161,29 +158,28 @@ namespace ImapCommands {
 		#region NtlmHelper 
 
 		private static void AuthenticateNtlm(Pop pop) {
-            AuthenticateSspi(pop, "NTLM", "NTLM");
+            AuthenticateSspi(pop, NtlmPackageName, NtlmPackageName);
 			}
 
 		private static void AuthenticateGssApi(Pop pop) {
-			AuthenticateSspi(pop, "Negotiate", "GSSAPI");
+			AuthenticateSspi(pop, NegotiatePackageName, GssapiPackageName);
 			}  
 
-		private static unsafe void AuthenticateSspi(Pop pPop, string pPackageName, string pSchannelPackageName) {
-            string lastResponse = pPop.SendCommand("AUTH " + pSchannelPackageName, false);
+		private static unsafe void AuthenticateSspi(Pop pop, string packageName, string mechanism) {
+            string lastResponse = pop.SendCommand("AUTH " + mechanism, false);
             SECURITY_HANDLE credentialsHandle;
             SECURITY_HANDLE securityContextHandle;
-            lastResponse = pPop.SendCommand(BuildInitialToken(pPackageName, pPop.Session.Domain, pPop.Session.Username, pPop.Session.Password, pPop.Session.Domain, &credentialsHandle, &securityContextHandle), false);
+            lastResponse = pop.SendCommand(BuildInitialToken(packageName, pop.Session.Domain, pop.Session.Username, pop.Session.Password, pop.Session.Domain, &credentialsHandle, &securityContextHandle), false);
             while (lastResponse.StartsWith("+ ", StringComparison.Ordinal)) {
                 string toServer = ProcessChallenge(lastResponse.Substring(2), &credentialsHandle, &securityContextHandle);
-                lastResponse = pPop.SendCommand(toServer, false);
+                lastResponse = pop.SendCommand(toServer, false);
                 if (toServer.Length == 0 && lastResponse.StartsWith("+ ", StringComparison.Ordinal)) {
                     toServer = DecryptServerMessage(lastResponse.Substring(2), &securityContextHandle);
-                    lastResponse = pPop.SendCommand(toServer, false);
+                    lastResponse = pop.SendCommand(toServer, false);
                     }
                 }
             SspiNative.DeleteSecurityContext(&securityContextHandle);
             SspiNative.FreeCredentialsHandle(&credentialsHandle);
-            return;
 			}        
 
 		#endregion
