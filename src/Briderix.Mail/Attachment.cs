@@ -137,18 +137,18 @@ namespace Briderix.Mail
                 if (DecodeToMemory) {
                     return base.GetContentStream();
                 }
-                string str = System.IO.Path.GetRandomFileName();
+                string fileName = System.IO.Path.GetRandomFileName();
                 try {
                     if (ContentDisposition != null && !String.IsNullOrEmpty(ContentDisposition.FileName)) {
-                        str = System.IO.Path.ChangeExtension(str, System.IO.Path.GetExtension(string.Join("", ContentDisposition.FileName.Split(System.IO.Path.GetInvalidPathChars()))));
+                        fileName = System.IO.Path.ChangeExtension(fileName, System.IO.Path.GetExtension(string.Join("", ContentDisposition.FileName.Split(System.IO.Path.GetInvalidPathChars()))));
                     } else if (!String.IsNullOrEmpty(ContentType.Name)) {
-                        str = System.IO.Path.ChangeExtension(str, System.IO.Path.GetExtension(string.Join("", ContentType.Name.Split(System.IO.Path.GetInvalidPathChars()))));
+                        fileName = System.IO.Path.ChangeExtension(fileName, System.IO.Path.GetExtension(string.Join("", ContentType.Name.Split(System.IO.Path.GetInvalidPathChars()))));
                     }
                 } catch {}
                 if (!System.IO.Directory.Exists(Attachment.Directory)) {
                     System.IO.Directory.CreateDirectory(Attachment.Directory);
                 }
-                string savename = System.IO.Path.Combine(Directory, str);
+                string savename = System.IO.Path.Combine(Directory, fileName);
                 while (File.Exists(savename)) {
                     savename = System.IO.Path.Combine(Directory, System.IO.Path.GetRandomFileName());
                 }

@@ -32,13 +32,13 @@ namespace Briderix.Mail {
 				builder.Append ("; filename=\"" + base.FileName + "\"");
 			}
 			if (CreationDate.Ticks != 0L) {
-				builder.Append ("; creation-date=\"" + CreationDate.ToString ("ddd, dd MMM yyyy HH:mm:ss zz", CultureInfo.InvariantCulture) + "00\"");
+				builder.Append ("; creation-date=\"" + CreationDate.ToString (HeaderDictionary.DateFormatFull, CultureInfo.InvariantCulture) + "00\"");
 			}
 			if (Size != -1L) {
 				builder.Append ("; size=" + Size.ToString ());
 			}
 			if (ModificationDate.Ticks != 0L) {
-				builder.Append ("; modification-date=\"" + ModificationDate.ToString ("ddd, dd MMM yyyy HH:mm:ss zz", CultureInfo.InvariantCulture) + "00\"");
+				builder.Append ("; modification-date=\"" + ModificationDate.ToString (HeaderDictionary.DateFormatFull, CultureInfo.InvariantCulture) + "00\"");
 			}
 			return builder.ToString ();
 		}

@@ -333,8 +333,7 @@ namespace Briderix.Mail
         {
             get
             {
-                byte[] ba = ToArray();                
-                return ba.Length;
+                return ToArray().Length;
             }
         }
 

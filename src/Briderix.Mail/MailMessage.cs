@@ -542,16 +542,16 @@ namespace Briderix.Mail
 			{
 				if (ContentType != null)
 				{
-					if (ContentType.MediaType.Equals("multipart/signed", StringComparison.OrdinalIgnoreCase))
+					if (ContentType.MediaType.Equals(MimeConstants.MultipartSignedType, StringComparison.OrdinalIgnoreCase))
 						return SecureEncoding.SignedDetached;
 					if (Parts.Count == 1 && Parts[0].ContentType != null)
 					{
-						if (Parts[0].ContentType.MediaType.Equals("application/pkcs7-mime", StringComparison.OrdinalIgnoreCase) || 
-							Parts[0].ContentType.MediaType.Equals("application/x-pkcs7-mime", StringComparison.OrdinalIgnoreCase))
+						if (Parts[0].ContentType.MediaType.Equals(MimeConstants.Pkcs7MimeType, StringComparison.OrdinalIgnoreCase) || 
+							Parts[0].ContentType.MediaType.Equals(MimeConstants.XPkcs7MimeType, StringComparison.OrdinalIgnoreCase))
 						{
-							if (Parts[0].ContentType.Parameters.ContainsValue("signed-data"))
+							if (Parts[0].ContentType.Parameters.ContainsValue(MimeConstants.SignedDataSmimeType))
 								return SecureEncoding.Signed;
-							if (Parts[0].ContentType.Parameters.ContainsValue("enveloped-data"))
+							if (Parts[0].ContentType.Parameters.ContainsValue(MimeConstants.EnvelopedDataSmimeType))
 								return SecureEncoding.Encrypted;
 						}
 					}
@@ -590,8 +590,8 @@ namespace Briderix.Mail
 					if (Parts.Count != 2)
 						throw new FormatException(LocalizedStrings.LocalizeString("MultipartSignedError"));
 					if (Parts[1].ContentType == null || !(Parts[1] is Attachment) || 
-						(!Parts[1].ContentType.MediaType.Equals("application/pkcs7-signature", StringComparison.OrdinalIgnoreCase) && 
-						!Parts[1].ContentType.MediaType.Equals("application/x-pkcs7-signature", StringComparison.OrdinalIgnoreCase)))
+						(!Parts[1].ContentType.MediaType.Equals(MimeConstants.Pkcs7SignatureType, StringComparison.OrdinalIgnoreCase) && 
+						!Parts[1].ContentType.MediaType.Equals(MimeConstants.XPkcs7SignatureType, StringComparison.OrdinalIgnoreCase)))
 						throw new FormatException(LocalizedStrings.LocalizeString("MissingDigitalSignature"));
 
 					// get the digital signature
@@ -776,7 +776,7 @@ namespace Briderix.Mail
 				}
 			}
 
-			ContentInfo contentInfo = getEncodingCid(includeHeaders, false);
+			ContentInfo contentInfo = GetContentInfo(includeHeaders, false);
 			AlgorithmIdentifier ai = null;
 			switch (encryptingAlgorithm)
 			{
@@ -815,7 +815,7 @@ namespace Briderix.Mail
 
 			byte[] encodedMessage = encryptedCms.Encode();
 			Attachment enveloped = new Attachment(encodedMessage, "smime.p7m");
-			enveloped.ContentType.Parameters.Add("smime-type", "enveloped-data");
+			enveloped.ContentType.Parameters.Add(MimeConstants.SmimeTypeParameter, MimeConstants.EnvelopedDataSmimeType);
 
 			ContentType = enveloped.ContentType;
 			Parts.Clear();
@@ -830,7 +830,7 @@ namespace Briderix.Mail
 			SecureEncrypt(null, EncryptingAlgorithm.TripleDes, false);
 		}
 
-		private ContentInfo getEncodingCid(bool includeHeaders, bool detached)
+		private ContentInfo GetContentInfo(bool includeHeaders, bool detached)
 		{
 			if (includeHeaders && !detached)
 			{
@@ -914,7 +914,7 @@ namespace Briderix.Mail
 					throw new InvalidOperationException(LocalizedStrings.LocalizeString("NoSigningCertificate") + " " + lookup);
 			}
 
-			ContentInfo contentInfo = getEncodingCid(includeHeaders, detached);
+			ContentInfo contentInfo = GetContentInfo(includeHeaders, detached);
 			SignedCms signedCms = new SignedCms(contentInfo, detached);
 			CmsSigner cmsSigner = new CmsSigner(signingCertificate);
 			cmsSigner.IncludeOption = includeOption;
@@ -936,8 +936,8 @@ namespace Briderix.Mail
 			if (detached)
 			{
 				Attachment signature = new Attachment(digitalSignature, "smime.p7s");
-				SetContentType("multipart/signed");
-				ContentType.Parameters.Add("protocol", "application/pkcs7-signature");
+				SetContentType(MimeConstants.MultipartSignedType);
+				ContentType.Parameters.Add("protocol", MimeConstants.Pkcs7SignatureType);
 
 				if (digestAlgorithm == DigestAlgorithm.Md5)
 					ContentType.Parameters.Add("micalg", "md5");
@@ -951,7 +951,7 @@ namespace Briderix.Mail
 			else
 			{
 				Attachment signature = new Attachment(digitalSignature, "smime.p7m");
-				signature.ContentType.Parameters.Add("smime-type", "signed-data");
+				signature.ContentType.Parameters.Add(MimeConstants.SmimeTypeParameter, MimeConstants.SignedDataSmimeType);
 
 				ContentType = signature.ContentType;
 				Parts.Clear();

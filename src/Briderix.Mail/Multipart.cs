@@ -120,7 +120,7 @@ namespace ImapCommands
                         case WriteState.Crlf:
                             if ((this.stream.innerStream as MemoryStream).Length == 0)
                             {
-                                if (multipart.ContentType.MediaType.Equals("multipart/signed", StringComparison.OrdinalIgnoreCase) && multipart.Parts.Count == 0)
+                                if (multipart.ContentType.MediaType.Equals(MimeConstants.MultipartSignedType, StringComparison.OrdinalIgnoreCase) && multipart.Parts.Count == 0)
                                     this.stream = new DelimiterStream(new PartStream(true), PartBoundary);
                                 else
                                     this.stream = new DelimiterStream(new PartStream(false), PartBoundary);
@@ -139,10 +139,10 @@ namespace ImapCommands
                                 }
                             break;
                         case WriteState.PartBoundary:
-                            PartStream wos = this.stream.innerStream as PartStream;
-                            wos.Flush();
-                            wos.Close();
-                            Part p = wos.GetPart();
+                            PartStream partStream = this.stream.innerStream as PartStream;
+                            partStream.Flush();
+                            partStream.Close();
+                            Part p = partStream.GetPart();
                             multipart.Parts.Add(p);
                             this.stream = new DelimiterStream(new MemoryStream(), MimeConstants.CrLfBytes);
                             this.writeState = WriteState.Crlf;
@@ -156,10 +156,10 @@ namespace ImapCommands
         {
             if (this.writeState == WriteState.PartBoundary)
             {
-                PartStream wos = this.stream.innerStream as PartStream;
-                wos.Flush();
-                wos.Close();
-                Part p = wos.GetPart();
+                PartStream partStream = this.stream.innerStream as PartStream;
+                partStream.Flush();
+                partStream.Close();
+                Part p = partStream.GetPart();
                 if (p != null)
                     multipart.Parts.Add(p);
             }

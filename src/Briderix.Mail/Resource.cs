@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Briderix;
 using ImapCommands;
 
 namespace Briderix.Mail
@@ -96,12 +95,12 @@ namespace Briderix.Mail
             get
             {
                 try {
-                    int ContentLength = (Content == null) ? 0 : Content.Length;
+                    int contentLength = (Content == null) ? 0 : Content.Length;
                     switch (this.TransferEncoding) {
                         case TransferEncoding.Base64:
-                            return Headers.Length + ContentLength * 4 / 3 + ContentLength / 38;
+                            return Headers.Length + contentLength * 4 / 3 + contentLength / 38;
                         default:
-                            return Headers.Length + ContentLength;
+                            return Headers.Length + contentLength;
                     }
                 } catch (Exception) {
                     return Headers.Length;

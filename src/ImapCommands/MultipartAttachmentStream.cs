@@ -28,9 +28,9 @@ namespace ImapCommands {
 				delimiterStream.WriteToLimit (MimeConstants.CrLfBytes, 0, 2);
 			}
 			while (count > 0) {
-				int offsetBytes = delimiterStream.WriteToLimit (buffer, offset, count);
-				offset += offsetBytes;
-				count -= offsetBytes;
+				int written = delimiterStream.WriteToLimit (buffer, offset, count);
+				offset += written;
+				count -= written;
 				if (!delimiterStream.CanWrite) {
 					switch (writeState) {
 						case WriteState.Text:
@@ -39,10 +39,10 @@ namespace ImapCommands {
 							writeState = WriteState.FileName;
 							break;
 						case WriteState.FileName:
-							string str = Encoding.ASCII.GetString ((delimiterStream.innerStream as MemoryStream).ToArray ());
+							string beginLine = Encoding.ASCII.GetString ((delimiterStream.innerStream as MemoryStream).ToArray ());
 							HeaderDictionary header = new HeaderDictionary ();
 							header.ContentDisposition = new ContentDisposition ("attachment");
-							header.ContentDisposition.FileName = str.Substring (4).Trim ();
+							header.ContentDisposition.FileName = beginLine.Substring (4).Trim ();
 							header.TransferEncoding = TransferEncoding.Uuencode;
 							Attachment attachment = new Attachment (header);
 							multipart.Add (attachment);

@@ -72,17 +72,17 @@ namespace ImapCommands
 					{
 						this.currentPart = (this.currentPart as Multipart).Parts[0];
 					}
-					HeaderDictionary headerDictionary2 = this.part.Headers.Copy();
-					headerDictionary2.ContentType = this.currentPart.ContentType;
+					HeaderDictionary innerHeaders = this.part.Headers.Copy();
+					innerHeaders.ContentType = this.currentPart.ContentType;
 					if (this.currentPart is Resource)
 					{
-						headerDictionary2.TransferEncoding = (this.currentPart as Resource).TransferEncoding;
+						innerHeaders.TransferEncoding = (this.currentPart as Resource).TransferEncoding;
 					}
 					if (this.currentPart is Attachment)
 					{
-						headerDictionary2.ContentDisposition = (this.currentPart as Attachment).ContentDisposition;
+						innerHeaders.ContentDisposition = (this.currentPart as Attachment).ContentDisposition;
 					}
-					this.innerStream = headerDictionary2.OpenReadStream();
+					this.innerStream = innerHeaders.OpenReadStream();
 					if (this.currentPart is Textpart)
 					{
 						textpart = (this.currentPart as Textpart);
@@ -97,13 +97,13 @@ namespace ImapCommands
 					this.innerStream = this.currentPart.Headers.OpenReadStream();
 				}
 			}
-			int num = 0;
-			while (num < count)
+			int total = 0;
+			while (total < count)
 			{
-				int num2 = this.innerStream.Read(buffer, offset + num, count - num);
-				this.streamPosition += num2;
-				num += num2;
-				if (num2 == 0)
+				int read = this.innerStream.Read(buffer, offset + total, count - total);
+				this.streamPosition += read;
+				total += read;
+				if (read == 0)
 				{
 					if (!(this.innerStream is HeaderStream))
 					{
@@ -113,26 +113,22 @@ namespace ImapCommands
 					if (this.appendLineBreak)
 					{
 						this.innerStream.Position = this.innerStream.Length;
-						this.innerStream.Write(new byte[]
-						{
-							13,
-							10
-						}, 0, 2);
+						this.innerStream.Write(MimeConstants.CrLfBytes, 0, 2);
 						this.innerStream.Position = 0L;
 					}
 				}
 			}
-			return num;
+			return total;
 		}
 
 		public override void Write(byte[] buffer, int offset, int count)
 		{
-			this.writtenLength += (long)count;
+			this.writtenLength += count;
 			if (this.rawBuffer != null)
 			{
 				this.rawBuffer.Write(buffer, offset, count);
 			}
-			int num = 0;
+			int written = 0;
 			if (this.innerStream == null)
 			{
 				if (this.part is MailMessage)
@@ -154,13 +150,13 @@ namespace ImapCommands
 			}
 			if (this.innerStream is DelimiterStream)
 			{
-				DelimiterStream d = this.innerStream as DelimiterStream;
-				num = d.WriteToLimit(buffer, offset, count);
-				if (!d.CanWrite)
+				DelimiterStream delimited = this.innerStream as DelimiterStream;
+				written = delimited.WriteToLimit(buffer, offset, count);
+				if (!delimited.CanWrite)
 				{
-					HeaderStream i = d.innerStream as HeaderStream;
-					i.Write(MimeConstants.CrLfBytes, 0, 2);
-					i.Flush();
+					HeaderStream headerStream = delimited.innerStream as HeaderStream;
+					headerStream.Write(MimeConstants.CrLfBytes, 0, 2);
+					headerStream.Flush();
 					if (this.part is MailMessage)
 					{
 						MailMessage mailMessage = this.part as MailMessage;
@@ -194,7 +190,7 @@ namespace ImapCommands
 					}
 					else
 					{
-						this.part = i.Headers.CreatePart();
+						this.part = headerStream.Headers.CreatePart();
 						this.part.RawData = this.rawBuffer;
 						if (this.part is MailMessage)
 						{
@@ -209,7 +205,7 @@ namespace ImapCommands
 			}
 			if (!(this.innerStream is DelimiterStream))
 			{
-				this.innerStream.Write(buffer, offset + num, count - num);
+				this.innerStream.Write(buffer, offset + written, count - written);
 			}
 			this.streamPosition += count;
 		}
@@ -219,9 +215,9 @@ namespace ImapCommands
 			base.Flush();
 			if (this.part == null && this.innerStream is DelimiterStream)
 			{
-				DelimiterStream d = this.innerStream as DelimiterStream;
-				HeaderStream i = d.innerStream as HeaderStream;
-				this.part = i.Headers.CreatePart();
+				DelimiterStream delimited = this.innerStream as DelimiterStream;
+				HeaderStream headerStream = delimited.innerStream as HeaderStream;
+				this.part = headerStream.Headers.CreatePart();
 			}
 		}
 	}

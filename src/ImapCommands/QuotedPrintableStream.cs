@@ -142,7 +142,7 @@ namespace ImapCommands {
 				linePosition = 0;
 				return 3;
 			}
-			if (buffer[index] == 9 || buffer[index] == 32) {
+			if (buffer[index] == Tab || buffer[index] == Space) {
 				//the current data is TAB or SP
 				WriteLiteralByte (buffer[index++], outBuffer, true);
 				return 1;
@@ -194,14 +194,14 @@ namespace ImapCommands {
 		}
 		
 		private int HexValue (byte data) {
-			if (data >= 48 && data <= 57) {
-				return data - 48;
+			if (data >= DigitZero && data <= DigitNine) {
+				return data - DigitZero;
 			}
-			if (data >= 65 && data <= 70) {
-				return data - 65 + 10;
+			if (data >= UpperA && data <= UpperF) {
+				return data - UpperA + 10;
 			}
-			if (data >= 97 && data <= 102) {
-				return data - 97 + 10;
+			if (data >= LowerA && data <= LowerF) {
+				return data - LowerA + 10;
 			}
 			return 16;
 		}
