@@ -63,8 +63,8 @@ namespace Briderix.Mail
 				do
 				{
 					comparand = handler;
-					var value2 = (EventHandler<ErrorEventArgs>)Delegate.Combine(comparand, value);
-					handler = Interlocked.CompareExchange(ref errorHandler, value2, comparand);
+					var updated = (EventHandler<ErrorEventArgs>)Delegate.Combine(comparand, value);
+					handler = Interlocked.CompareExchange(ref errorHandler, updated, comparand);
 				} while (handler != comparand);
 			}
 			remove
@@ -74,8 +74,8 @@ namespace Briderix.Mail
 				do
 				{
 					comparand = handler;
-					var value2 = (EventHandler<ErrorEventArgs>)Delegate.Remove(comparand, value);
-					handler = Interlocked.CompareExchange(ref errorHandler, value2, comparand);
+					var updated = (EventHandler<ErrorEventArgs>)Delegate.Remove(comparand, value);
+					handler = Interlocked.CompareExchange(ref errorHandler, updated, comparand);
 				} while (handler != comparand);
 			}
 		}
@@ -91,8 +91,8 @@ namespace Briderix.Mail
 				do
 				{
 					comparand = handler;
-					var value2 = (EventHandler<UserStateEventArgs>)Delegate.Combine(comparand, value);
-					handler = Interlocked.CompareExchange(ref userStateHandler, value2, comparand);
+					var updated = (EventHandler<UserStateEventArgs>)Delegate.Combine(comparand, value);
+					handler = Interlocked.CompareExchange(ref userStateHandler, updated, comparand);
 				} while (handler != comparand);
 			}
 			remove
@@ -102,8 +102,8 @@ namespace Briderix.Mail
 				do
 				{
 					comparand = handler;
-					var value2 = (EventHandler<UserStateEventArgs>)Delegate.Remove(comparand, value);
-					handler = Interlocked.CompareExchange(ref userStateHandler, value2, comparand);
+					var updated = (EventHandler<UserStateEventArgs>)Delegate.Remove(comparand, value);
+					handler = Interlocked.CompareExchange(ref userStateHandler, updated, comparand);
 				} while (handler != comparand);
 			}
 		}
