@@ -39,26 +39,26 @@ namespace Briderix.Mail
             add
             {
                 EventHandler<SmtpProgressEventArgs> current = _progress;
-                EventHandler<SmtpProgressEventArgs> d;
+                EventHandler<SmtpProgressEventArgs> comparand;
                 do
                 {
-                    d = current;
-                    EventHandler<SmtpProgressEventArgs> d2 = (EventHandler<SmtpProgressEventArgs>)Delegate.Combine(d, value);
+                    comparand = current;
+                    EventHandler<SmtpProgressEventArgs> updated = (EventHandler<SmtpProgressEventArgs>)Delegate.Combine(comparand, value);
                     current = Interlocked.CompareExchange(
-                      ref _progress, d2, d);
-                } while ((object)current != (object)d);
+                      ref _progress, updated, comparand);
+                } while ((object)current != (object)comparand);
             }
             remove
             {
                 EventHandler<SmtpProgressEventArgs> current = _progress;
-                EventHandler<SmtpProgressEventArgs> d;
+                EventHandler<SmtpProgressEventArgs> comparand;
                 do
                 {
-                    d = current;
-                    EventHandler<SmtpProgressEventArgs> d2 = (EventHandler<SmtpProgressEventArgs>)Delegate.Remove(d, value);
+                    comparand = current;
+                    EventHandler<SmtpProgressEventArgs> updated = (EventHandler<SmtpProgressEventArgs>)Delegate.Remove(comparand, value);
                     current = Interlocked.CompareExchange(
-                      ref _progress, d2, d);
-                } while ((object)current != (object)d);
+                      ref _progress, updated, comparand);
+                } while ((object)current != (object)comparand);
             }
         }
 
