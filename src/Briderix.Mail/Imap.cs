@@ -95,7 +95,7 @@ namespace Briderix.Mail
 
 			Mailboxes = new MailboxCollection(this);
 			MailboxNameEncoding = new ImapUTF7();
-			Delimiter = '/';
+			Delimiter = DefaultDelimiterChar;
 		}
 
 		#endregion

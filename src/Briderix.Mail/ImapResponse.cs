@@ -35,11 +35,11 @@ namespace Briderix.Mail
 
 			string arg = line.Substring(0, tagEnd);
 
-			if (arg == "+")
+			if (arg == Imap.ContinuationMarker)
 			{
 				responseType = ImapResponseType.Continuation;
 			}
-			else if (arg == "*")
+			else if (arg == Imap.UntaggedMarker)
 			{
 				responseType = ImapResponseType.Data;
 
@@ -122,7 +122,7 @@ namespace Briderix.Mail
 					statusResult = ImapStatus.None;
 					tag = "";
 
-					if (arg != "+" && arg != "*")
+					if (arg != Imap.ContinuationMarker && arg != Imap.UntaggedMarker)
 					{
 						responseType = ImapResponseType.Raw;
 						return;
