@@ -142,9 +142,9 @@ namespace ImapCommands
 			for (; j >= i; j--)
 				if (str[j] > 127)
 					break;
-			string rst = str.Substring(i, j - i + 1);
+			string nonAscii = str.Substring(i, j - i + 1);
 			string post = str.Substring(j + 1);
-			return pre + HeaderStream.EncodeBase64Word(rst, encoding) + post;
+			return pre + HeaderStream.EncodeBase64Word(nonAscii, encoding) + post;
 		}
 
 		internal static string EncodeBase64Word(string str, Encoding encoding)
